@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MathNet.Numerics.Statistics;
+using Newtonsoft.Json.Linq;
+
+namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic.Attribute
+{
+    /// <summary>
+    /// Reduces a set of numeric samples to their lower quartile, rounded to three decimals.
+    /// </summary>
+    public class FirstQuartile : StatisticsAttribute
+    {
+        public FirstQuartile(string attrId)
+        {
+            AttributeId = attrId;
+        }
+
+        public override string AttributeId { get; }
+
+        public override object Calculate(List<JValue> elements, object value)
+        {
+            switch (elements[0].Type)
+            {
+                case JTokenType.Float:
+                case JTokenType.Integer:
+                    return Math.Round(Statistics.LowerQuartile(
+                        elements.Select(element => Convert.ToDouble(element.Value)).ToList()), 3);
+                default:
+                    throw new ArgumentException(string.Format("Type {0} not supported for FirstQuartile calculation",
+                            JTokenType.None),
+                        elements[0].Type.ToString());
+            }
+        }
+    }
+}

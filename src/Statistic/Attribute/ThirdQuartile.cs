@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MathNet.Numerics.Statistics;
+using Newtonsoft.Json.Linq;
+
+namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic.Attribute
+{
+    /// <summary>
+    /// Reduces a set of numeric samples to their upper quartile, rounded to three decimals.
+    /// </summary>
+    public class ThirdQuartile : StatisticsAttribute
+    {
+        public ThirdQuartile(string attrId)
+        {
+            AttributeId = attrId;
+        }
+
+        public override string AttributeId { get; }
+
+        public override object Calculate(List<JValue> elements, object value)
+        {
+            // The first element's type decides the branch, so an empty list throws here.
+            switch (elements[0].Type)
+            {
+                case JTokenType.Float:
+                case JTokenType.Integer:
+                    return Math.Round(Statistics.UpperQuartile(
+                            elements.Select(element => Convert.ToDouble(element.Value)).ToList()),
+                        3);
+                default:
+                    throw new ArgumentException(
+                        string.Format("Type {0} not supported for ThridQuartile calculation",
+                            JTokenType.None),
+                        elements[0].Type.ToString());
+            }
+        }
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.Threading;
+
+namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils
+{
+	/// <summary>
+	/// Non-blocking lock for a using block: if another thread holds obj, HasLock stays false and
+	/// callers skip the work instead of waiting.
+	/// </summary>
+	public class TryLock : IDisposable
+	{
+		private object locked;
+		public bool HasLock { get; private set; }
+
+		public TryLock(object obj)
+		{
+			try
+			{
+				if (Monitor.TryEnter(obj))
+				{
+					HasLock = true;
+					locked = obj;
+				}
+			}
+			catch { }
+		}
+
+		/// <summary>
+		/// Exits only when this instance entered, so disposing a failed attempt never releases
+		/// another holder's lock.
+		/// </summary>
+		public void Dispose()
+		{
+			if (HasLock)
+			{
+				try
+				{
+					Monitor.Exit(locked);
+					locked = null;
+					HasLock = false;
+				}
+				catch
+				{ }
+			}
+		}
+	}
+}
