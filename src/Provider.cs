@@ -4,7 +4,6 @@ using System.Linq;
 
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces;
-using IXVEVO.TouchpointAnalyticsClient.Commons.NetworkServices.Interface;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;

@@ -12,7 +12,7 @@ using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Enums;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
-using static IXVEVO.TouchpointAnalyticsClient.Commons.Enums.DevicePolicyEnums;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Enums.DevicePolicyEnums;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
 {

@@ -211,7 +211,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                     LOG.Info("Lock acquired : success");
                     try
                     {
-                        FileSystemUtils.CopyTo(currentFile, tempFileName, overWrite: true);
+                        FileSystemUtils.CopyTo(currentFile, tempFileName, overwrite: true);
                         FileSystemUtils.DeleteFile(currentFile);
                     }
                     catch (Exception e)

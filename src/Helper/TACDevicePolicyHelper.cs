@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Enums;
+using DevicePolicyEnums = IXVEVO.TouchpointAnalyticsClient.Commons.Enums.DevicePolicyEnums;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Handler;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Model;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
@@ -274,7 +275,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
         {
             if (devicePolicy != null)
             {
-                if (devicePolicy.Policy == DevicePolicyEnums.PolicyEnum.None || devicePolicy.Policy == DevicePolicyEnums.PolicyEnum._)
+                if (devicePolicy.Policy == DevicePolicyEnums.PolicyEnum.None || devicePolicy.Policy == DevicePolicyEnums.PolicyEnum.Version)
                 {
                     return false;
                 }
@@ -297,8 +298,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
             {
                 // This first status is provisional; UpdateBasedOnPolicyDecision reassigns it right
                 // after.
-                currentDevicePolicy.PolicyStatus = currentDevicePolicy.ActionStatus == DevicePolicyEnums.ActionStatusEnum._
-                            ? DevicePolicyEnums.PolicyStatusEnum._
+                currentDevicePolicy.PolicyStatus = currentDevicePolicy.ActionStatus == DevicePolicyEnums.ActionStatusEnum.Failure
+                            ? DevicePolicyEnums.PolicyStatusEnum.NA
                             : DevicePolicyEnums.PolicyStatusEnum.Active;
                 UpdateBasedOnPolicyDecision(ref currentDevicePolicy);
             }
@@ -315,7 +316,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
             ProxyOutputDecision proxyOutputDecision = ProxyOutputDecision.GetProxyOpDecisionInstance();
             if (currentResult != null)
             {
-                if (currentResult.ActionStatus == DevicePolicyEnums.ActionStatusEnum._)
+                if (currentResult.ActionStatus == DevicePolicyEnums.ActionStatusEnum.Failure)
                 {
                     currentResult.PolicyStatus = DevicePolicyEnums.PolicyStatusEnum.NA;
                 }

@@ -4,7 +4,7 @@ using IXVEVO.TouchpointAnalyticsClient.Commons.Helper;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using static IXVEVO.TouchpointAnalyticsClient.Commons.Enums.DevicePolicyEnums;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Enums.DevicePolicyEnums;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Commons.Model
 {

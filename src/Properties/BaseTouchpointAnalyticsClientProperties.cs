@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Wmi;
 using System.ServiceProcess;
 using log4net;
 

@@ -62,6 +62,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Properties
         /// </summary>
         public static string VelvitoCalmelixPolicyRegistryPath { get { return POLICY_REGISTRY_SUBKEY_64BITS; } }
 
+        /// <summary>
+        /// The MellaDor twins of the paths above: chosen by operating system bitness, and the
+        /// non-Wow6432Node policy path.
+        /// </summary>
+        public static string MellaDorRegistryPath { get { return System.Environment.Is64BitOperatingSystem ? @"SOFTWARE\Wow6432Node\MellaDor" : @"SOFTWARE\MellaDor"; } }
+        public static string MellaDorPolicyRegistryPath { get { return @"SOFTWARE\Policies\MellaDor"; } }
+
 
         public const string ALTERNATE_SERIAL_IDENTITY = "Identity";
 

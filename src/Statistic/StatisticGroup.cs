@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using IXVEVO.TouchpointAnalyticsClient.Commons.SendData;
 
 using log4net;
 

@@ -309,7 +309,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             }
         }
 
-        public static bool WriteLine(FileInfo fileInfo, string content, bool append, bool isHiddenFile = false)
+        public static bool WriteLine(FileInfo fileInfo, string content, bool append = false, bool isHiddenFile = false)
         {
             if (fileInfo != null)
             {

@@ -230,7 +230,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             /// </summary>
             DisableAllProvider = 1,
             EnableAllProvider = 2,
-            RestrictBlackListProvider = 3
+            RestrictBlackListProvider = 3,
+            BetaVersion = 4
         }
     }
 }

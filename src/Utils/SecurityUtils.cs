@@ -191,7 +191,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         /// online true means an online revocation check followed by an offline one; false means
         /// offline only; null means no revocation check.
         /// </summary>
-        public static bool VerifyCertificate(X509Certificate certificate, bool? online)
+        public static bool VerifyCertificate(X509Certificate certificate, bool? online = null)
         {
             var isValid = true;
 

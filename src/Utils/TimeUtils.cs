@@ -68,7 +68,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             }
         }
 
-        public static DateTime ParseDateTime(string dateTime, string[] dateFormats)
+        public static DateTime ParseDateTime(string dateTime, params string[] dateFormats)
         {
             // Dots are stripped before parsing, so the given formats must not contain dots.
             return DateTime.ParseExact(dateTime.Replace(".", ""), dateFormats, CultureInfo.InvariantCulture,

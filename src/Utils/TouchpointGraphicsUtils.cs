@@ -6,7 +6,7 @@ using IXVEVO.TouchpointAnalyticsClient.Commons.Helper;
 using IXVEVO.TouchpointAnalyticsClient.Commons.InternalAppsCommunication;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces;
 using log4net;
-using static IXVEVO.TouchpointAnalyticsClient.Commons.TouchpointGraphicEnums;
+using IXVEVO.TouchpointAnalyticsClient.Commons.TouchpointGraphicEnums;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 {
