@@ -157,7 +157,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 
                 // The trusted-name check only looks at the subject; this call verifies that the
                 // file content matches its Authenticode signature.
-                var isVerified = AuthenticodeHelper.WinTrust.VerifyAuthenticodeSignature(file.FullName);
+                var isVerified = TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils.AuthenticodeHelper.WinTrust.VerifyAuthenticodeSignature(file.FullName);
                 LOG.Info(isVerified ? "External app certificate is verified. Connection allowed" : "External app certificate is NOT verified. Connection not allowed.");
                 return isVerified;
             }
