@@ -75,9 +75,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Properties
         protected const string INI_SECTION_DEBUG = "Debug";
 
         /// <summary>
-        /// Declared, but not read by any accessor in this class.
+        /// Read by TestingProperties.
         /// </summary>
-        private const string TEST_MODE = "TestMode";
+        protected const string TEST_MODE = "TestMode";
         #endregion Regions
 
         #endregion Members
