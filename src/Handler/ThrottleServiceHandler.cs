@@ -168,7 +168,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
 
                             // Splitting on both CR and LF with empty entries removed handles CRLF
                             // or bare LF endings and skips blank lines.
-                            var fileLines = FileSystemUtils.ReadLineWithPermission(latestsampleCSV)?.Split(@"\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries) ?? new string[] { };
+                            var fileLines = FileSystemUtils.ReadLineWithPermission(latestsampleCSV)?.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries) ?? new string[] { };
                             var cpuValues = CpuDataSet(fileLines);
 
                             if (cpuValues != null && cpuValues.Count() > 0)

@@ -1,0 +1,35 @@
+using System.Collections.Generic;
+using System.Linq;
+using IXVEVO.TouchpointAnalyticsClient.Commons;
+using Xunit;
+
+namespace TouchpointAnalyticsClientCommons.Tests
+{
+    public class ProviderCollectionTests
+    {
+        public ProviderCollectionTests()
+        {
+            Library.Start();
+        }
+
+        private static List<string> Run(DeviceProvider provider, ProviderStateFile state, params string[] names)
+        {
+            provider.Devices = names.Select(n => new Device(n)).ToList();
+            var collector = new ListCollector();
+            provider.CollectNewDataClasses(state, collector);
+            return collector.Collected.Select(d => d.Name + ":" + d.Detected).ToList();
+        }
+
+        [Fact]
+        public void MergeCollectsNewEntriesAndReportsRemovedOnesAsMissing()
+        {
+            var state = Library.NewStateFile("merge");
+            var provider = new DeviceProvider { Collect = (p, s, c) => p.Merge(s, c) };
+
+            Assert.Equal(new[] { "A:detected", "B:detected" }, Run(provider, state, "A", "B"));
+            Assert.Equal(new[] { "C:detected", "A:missing" }, Run(provider, state, "B", "C"));
+            Assert.Empty(Run(provider, state, "B", "C"));
+            state.Delete();
+        }
+    }
+}
