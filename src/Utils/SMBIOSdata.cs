@@ -189,11 +189,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             int stringStart = start;
             for (int i = start; i <= end; i++)
             {
-                if (i == end || rawSmbiosData[i] == 0)
+                bool terminator = i < rawSmbiosData.Length && rawSmbiosData[i] == 0;
+                if (i == end || terminator)
                 {
                     if (i > stringStart)
                     {
-                        ushort[] characters = new ushort[i - stringStart];
+                        // The ending NUL is passed along, so ConvertASCIIToString strips it and
+                        // trims the padding around the text.
+                        ushort[] characters = new ushort[i - stringStart + (terminator ? 1 : 0)];
                         Array.Copy(rawSmbiosData, stringStart, characters, 0, characters.Length);
                         strings.Add(StringUtils.ConvertASCIIToString(characters));
                     }
