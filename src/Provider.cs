@@ -218,7 +218,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons
 
             // save entries in state file
             if (lastNewDataClasses.Count > 0)
-                stateFile.WriteToFile(JsonConvert.SerializeObject(lastNewDataClasses));
+                stateFile.WriteToFile(JsonConvert.SerializeObject(dataclasses));
 
             // collect
             lastNewDataClasses.ForEach(dataclass =>

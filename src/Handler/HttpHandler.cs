@@ -11,6 +11,7 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Model;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
@@ -188,6 +189,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
                 if (NetworkUtils.HasInternetConnection)
                 {
                     var proxies = Proxy.GetAllProxyURLList(address);
+                    ProxyOutputDecision decision = ProxyOutputDecision.GetProxyOpDecisionInstance();
+                    decision.IsCurrentProxyPresent = proxies != null && proxies.Count > 0;
 
                     if (proxies != null && proxies.Count > 0)
                     {
@@ -422,10 +425,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
 
                     // This covers three cases: no proxies configured, every proxy failing, and the
                     // last attempt not returning 200.
+                    decision.HadProxyWorked = processed;
+                    decision.HadDirectWorked = false;
+                    decision.HadNothingWorked = !processed;
                     if (processed == false)
                     {
                         LOG.Info("Default web-request call, without proxy");
                         webResponse = CreateWebRequest(address);
+                        decision.HadDirectWorked = webResponse != null && ((HttpWebResponse)webResponse).StatusCode == HttpStatusCode.OK;
+                        decision.HadNothingWorked = !decision.HadDirectWorked;
                     }
                 }
                 else

@@ -13,10 +13,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
         private static readonly ILog LOG = LogManager.GetLogger(typeof(JsonHelper));
 
         /// <summary>
-        /// The hh placeholder is a 12-hour clock with no AM/PM marker, so 13:05 serializes as 01.
+        /// The HH placeholder is a 24-hour clock, so 13:05 serializes as 13.
         /// The Z is a literal character and is written without converting the time to UTC.
         /// </summary>
-        private const string DATE_FORMAT = "yyyyMMddThhmmssZ";
+        private const string DATE_FORMAT = "yyyyMMddTHHmmssZ";
 
         public static string GetJson<T>(T input)
         {

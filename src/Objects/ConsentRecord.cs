@@ -301,11 +301,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
             // The source is overwritten on every load when the device is enrolled, but otherwise
             // kept.
             consentRecord.ConsentSource = DaasHelper.DeviceIsEnrolled ? "Device DaaS" : consentRecord.ConsentSource;
+            consentRecord.PrivacyDocuments = consentRecord.PrivacyDocuments ?? new PrivacyDocuments();
+            consentRecord.ProcessingPermissions = consentRecord.ProcessingPermissions ?? new ProcessingPermissions();
             // On first load the hash is set from the current content, so a Save straight after
             // this does not issue a new ConsentId.
             consentRecord.Hash = consentRecord.Hash ?? consentRecord.GetHash();
-            consentRecord.PrivacyDocuments = consentRecord.PrivacyDocuments ?? new PrivacyDocuments();
-            consentRecord.ProcessingPermissions = consentRecord.ProcessingPermissions ?? new ProcessingPermissions();
             return consentRecord;
         }
 

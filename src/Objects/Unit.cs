@@ -228,9 +228,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
             int N;
             {
                 const int sequence = 10;
-                // The bound is Length - sequence = 16 - 10 = 6, so start offsets 0 to 5 are
+                // The bound is Length - sequence = 16 - 10 = 6, so start offsets 0 to 6 are
                 // checked, e.g. "1234567890" and "7890ABCDEF".
-                for (int i = 0; i < targetDigits.Length - sequence; i++)
+                for (int i = 0; i <= targetDigits.Length - sequence; i++)
                 {
                     if (uuid.Contains(targetDigits.Substring(i, sequence)))
                     {

@@ -31,5 +31,17 @@ namespace TouchpointAnalyticsClientCommons.Tests
             Assert.Empty(Run(provider, state, "B", "C"));
             state.Delete();
         }
+
+        [Fact]
+        public void OnlyNewEntriesAreCollectedAcrossRuns()
+        {
+            var state = Library.NewStateFile("onlynew");
+            var provider = new DeviceProvider { Collect = (p, s, c) => p.OnlyNew(s, c) };
+
+            Assert.Equal(new[] { "A:detected", "B:detected" }, Run(provider, state, "A", "B"));
+            Assert.Equal(new[] { "C:detected" }, Run(provider, state, "A", "B", "C"));
+            Assert.Empty(Run(provider, state, "A", "B", "C"));
+            state.Delete();
+        }
     }
 }

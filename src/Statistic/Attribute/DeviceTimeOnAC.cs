@@ -161,8 +161,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic.Attribute
 
         /// <summary>
         /// Adds a record at endDateTime using the state of the record after the last one in the
-        /// window, or that record's own state if it is the newest. Nothing is added when the last
-        /// record is the very first in the history (index 0).
+        /// window, or that record's own state if it is the newest.
         /// </summary>
         private static void AppendEndTimeRecord(List<PowerOptimizationAttr> attrs, ref PowerOptimizationAttr lastRecord, ref List<PowerOptimizationAttr> filtereddata, DateTime endDateTime)
         {
@@ -172,7 +171,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic.Attribute
                 if (lastRecord != null)
                 {
                     int index = attrs.IndexOf(lastRecord);
-                    if (index > 0 && attrs.Count > index)
+                    if (index >= 0 && attrs.Count > index)
                     {
                         if (attrs.Count - 1 > index)
                         {

@@ -1,0 +1,35 @@
+using System.Collections.Generic;
+using System.IO;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Enums.DevicePolicyEnums;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Handler;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Model;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
+using Xunit;
+
+namespace TouchpointAnalyticsClientCommons.Tests
+{
+    public class ProxyPolicyTests
+    {
+        public ProxyPolicyTests()
+        {
+            Library.Start();
+        }
+
+        [Fact]
+        public void DirectDownloadOutcomeIsSavedAndLoadsBack()
+        {
+            File.Delete(Path.Combine(TouchpointAnalyticsClientConstants.CommonDataFolderPath, "TACProxyOutput.json"));
+            using (var server = new LocalHttpServer(request => new KeyValuePair<int, string>(200, "hello")))
+            {
+                Assert.Equal("hello", HttpHandler.DownloadString(server.Url + "file", "ProxyPolicyTests", 1, 1000, 1000));
+            }
+
+            new TACDevicePolicy { Policy = PolicyEnum.Proxy, Method = MethodEnum.Registry }.Save();
+
+            TACDevicePolicy saved = new TACDevicePolicy().Load();
+            Assert.NotNull(saved);
+            Assert.Equal(OperationEnum.Missing, saved.Operation);
+            Assert.Equal(ActionStatusEnum.Success, saved.ActionStatus);
+        }
+    }
+}
