@@ -1,4 +1,7 @@
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Text;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Test;
 using Xunit;
@@ -34,6 +37,33 @@ namespace TouchpointAnalyticsClientCommons.Tests
                 TestingProperties.Instance.ConfigurationOverrides.Remove(testOverride);
             }
             Assert.Equal(7, config.ReadInt("sample.count"));
+        }
+
+        [Fact]
+        public void DownloadedConfigurationWithoutAValidSignatureIsRefusedAndTheCacheStays()
+        {
+            var download = new MemoryStream();
+            using (var gzip = new GZipStream(download, CompressionMode.Compress))
+            {
+                byte[] json = Encoding.UTF8.GetBytes("{ \"sample\": { \"name\": \"downloaded\" } }\r\nbm90IGEgc2lnbmF0dXJl");
+                gzip.Write(json, 0, json.Length);
+            }
+            using (var server = new LocalHttpServer(request => new KeyValuePair<int, byte[]>(200, download.ToArray())))
+            {
+                var location = new ConfigurationOverride { Configuration = "general.configFileLocation", Value = server.Url + "ta-client{0}/{1}/config.json.gz" };
+                TestingProperties.Instance.ConfigurationOverrides.Add(location);
+                try
+                {
+                    Assert.True(TaConfigurationFile.Instance.DownloadConfigFromCloud());
+                }
+                finally
+                {
+                    TestingProperties.Instance.ConfigurationOverrides.Remove(location);
+                }
+                Assert.NotEmpty(server.Requests);
+            }
+            Assert.True(TaConfigurationFile.Instance.FileAvailable);
+            Assert.Equal("cached", TaConfigurationFile.Instance.ReadString("sample.name"));
         }
     }
 }

@@ -14,7 +14,7 @@ namespace TouchpointAnalyticsClientCommons.Tests
     public sealed class LocalHttpServer : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
-        private readonly Func<HttpListenerRequest, KeyValuePair<int, string>> _handler;
+        private readonly Func<HttpListenerRequest, KeyValuePair<int, byte[]>> _handler;
         private readonly Thread _thread;
 
         public List<string> Requests { get; } = new List<string>();
@@ -22,6 +22,15 @@ namespace TouchpointAnalyticsClientCommons.Tests
         public string Url => "http://127.0.0.1:" + Port + "/";
 
         public LocalHttpServer(Func<HttpListenerRequest, KeyValuePair<int, string>> handler)
+            : this(request =>
+            {
+                var answer = handler(request);
+                return new KeyValuePair<int, byte[]>(answer.Key, Encoding.UTF8.GetBytes(answer.Value ?? string.Empty));
+            })
+        {
+        }
+
+        public LocalHttpServer(Func<HttpListenerRequest, KeyValuePair<int, byte[]>> handler)
         {
             _handler = handler;
             Port = FreePort();
@@ -52,7 +61,7 @@ namespace TouchpointAnalyticsClientCommons.Tests
                         Requests.Add(context.Request.Url.ToString());
                     }
                     var answer = _handler(context.Request);
-                    byte[] body = Encoding.UTF8.GetBytes(answer.Value ?? string.Empty);
+                    byte[] body = answer.Value;
                     context.Response.StatusCode = answer.Key;
                     context.Response.ContentLength64 = body.Length;
                     context.Response.OutputStream.Write(body, 0, body.Length);
