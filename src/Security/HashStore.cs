@@ -31,7 +31,7 @@ namespace  IXVEVO.TouchpointAnalyticsClient.Commons.Security
         private const char ITEM_SPLITTER = ';';
         private static readonly IEventLog _logManager = EventLogManager.GetEventLogWrapper(typeof(HashStore));
         private static readonly ILog LOG = LogManager.GetLogger(typeof(HashStore));
-        private Dictionary<string, string> _fileHashes;
+        private Dictionary<string, string> _fileHashes = new Dictionary<string, string>();
         /// <summary>
         /// The thread-safe Lazy builds the single instance once. The lock on the path string also
         /// serialises creation with loading.

@@ -244,9 +244,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                         .Where(error => !error.Status.Equals("") && !error.Status.Equals("NotTimeValid"))
                         .ToList();
 
-                    // The chain is only marked invalid when no errors remain after filtering; with
-                    // errors present, isValid stays true.
-                    if (chainErrors.Count == 0)
+                    // The chain is marked invalid when any error remains after filtering.
+                    if (chainErrors.Count > 0)
                     {
                         if (online != null)
                         {
