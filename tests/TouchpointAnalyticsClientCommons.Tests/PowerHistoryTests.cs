@@ -4,7 +4,6 @@ using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Helper;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Test;
-using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils;
 using Xunit;
@@ -16,8 +15,6 @@ namespace TouchpointAnalyticsClientCommons.Tests
         public PowerHistoryTests()
         {
             Library.Start();
-            // The history is read once per process, by whichever test first reaches it.
-            StatisticsTests.WriteHistory(new PowerOptimizationUtils.PowerOptimizationAttr { PowerMode = PowerModes.Resume, RecoredTime = DateTime.Now });
         }
 
         [Fact]
@@ -35,7 +32,7 @@ namespace TouchpointAnalyticsClientCommons.Tests
         [Fact]
         public void CollectionWaitsAfterAResumeOnlyForListedProviders()
         {
-            var config = new ConfigurationOverride { Configuration = "dataCollector", Value = JObject.Parse("{'enable': true, 'elapsedTime': '00:01:00', 'pAllowed': 'PowerHistoryProvider'}") };
+            var config = new ConfigurationOverride { Configuration = "dataCollector", Value = JObject.Parse("{'enable': true, 'elapsedTime': '01:00:00', 'pAllowed': 'PowerHistoryProvider'}") };
             TestingProperties.Instance.ConfigurationOverrides.Add(config);
             try
             {

@@ -6,7 +6,11 @@ using IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Security;
+using Microsoft.Win32;
 using Newtonsoft.Json;
+using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils;
+using Xunit;
+using PowerOptimizationAttr = TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils.PowerOptimizationUtils.PowerOptimizationAttr;
 
 namespace TouchpointAnalyticsClientCommons.Tests
 {
@@ -95,6 +99,9 @@ namespace TouchpointAnalyticsClientCommons.Tests
                 var config = new FileInfo(Path.Combine(TouchpointAnalyticsClientConstants.CommonDataFolderPath, "config.json"));
                 config.Directory.Create();
                 File.WriteAllText(config.FullName, CryptoUtils.EncryptString(ConfigJson));
+                // The power history is read once per process: it holds a resume of just now.
+                StatisticsTests.WriteHistory(new PowerOptimizationAttr { PowerMode = PowerModes.Resume, RecoredTime = DateTime.Now });
+                Assert.NotNull(PowerOptimizationUtils.LastDeviceResumeAttribute);
                 _started = true;
             }
         }
