@@ -23,9 +23,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             try
             {
                 RegistryKey key = rootKey.OpenSubKey(subKey);
-                // The value name is upper-cased before lookup. Registry value names are
-                // case-insensitive, so this only changes the name shown in errors.
-                return key == null ? null : (string)key.GetValue(keyName.ToUpper());
+                // The value name is passed as given. Windows matches value names without regard to
+                // case, but Mono's registry matches them exactly, so an upper-cased name would miss
+                // a value written as e.g. "AllowMarketing".
+                return key == null ? null : (string)key.GetValue(keyName);
             }
             catch (Exception e)
             {
@@ -47,7 +48,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 
             try
             {
-                return registryKey == null ? null : (string)registryKey.GetValue(keyName.ToUpper());
+                return registryKey == null ? null : (string)registryKey.GetValue(keyName);
             }
             catch (Exception e)
             {
@@ -70,7 +71,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 
             try
             {
-                return registryKey == null ? default(T) : (T)registryKey.GetValue(keyName.ToUpper());
+                return registryKey == null ? default(T) : (T)registryKey.GetValue(keyName);
             }
             catch (Exception e)
             {
@@ -97,7 +98,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                     .OpenSubKey(subkey, false);
 
                 if (registryKey != null)
-                    return (T)registryKey.GetValue(valueName.ToUpper());
+                    return (T)registryKey.GetValue(valueName);
 
                 // A missing subkey is turned into an exception so it takes the same log and event
                 // path as a failed read. The caller still gets default(T).
