@@ -36,7 +36,7 @@ namespace TouchpointAnalyticsClientCommons.Tests
         public void SerialNumberIsTheRegistryIdentity()
         {
             _seed.Set(TouchpointAnalyticsClientConstants.VelvitoCalmelixPolicyRegPath64 + @"\IXVEVO Touchpoint Manager",
-                TouchpointAnalyticsClientConstants.ALTERNATE_SERIAL_IDENTITY.ToUpper(), "DeviceSerialTests-SN");
+                TouchpointAnalyticsClientConstants.ALTERNATE_SERIAL_IDENTITY, "DeviceSerialTests-SN");
 
             Assert.Equal("DeviceSerialTests-SN", SystemInfoUtils.DeviceSerialNumber);
         }

@@ -40,12 +40,12 @@ namespace TouchpointAnalyticsClientCommons.Tests
             string support = TouchpointAnalyticsClientConstants.MellaDorRegistryPath + @"\HPActiveSupport";
             string windows = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
             _seed.Set(Agent, "DeviceEnrolled", "true")
-                .Set(Agent, "VALIDATEDCOMPANYNAME", "RegistryFactsTests")
+                .Set(Agent, "ValidatedCompanyName", "RegistryFactsTests")
                 .Set(support, "Version", "9.3.1")
-                .Set(support + @"\HPSF\Warranty", "OPTIN", "1")
-                .Set(TouchpointAnalyticsClientConstants.VelvitoCalmelixRegistryPath + @"\HPActiveSupport\HPSF\Warranty", "BORN_ON_DATE", "20150315")
-                .Set(windows, "CURRENTMAJORVERSIONNUMBER", 10).Set(windows, "CURRENTMINORVERSIONNUMBER", 0)
-                .Set(windows, "CURRENTBUILD", "19045").Set(windows, "UBR", 3803);
+                .Set(support + @"\HPSF\Warranty", "Optin", "1")
+                .Set(TouchpointAnalyticsClientConstants.VelvitoCalmelixRegistryPath + @"\HPActiveSupport\HPSF\Warranty", "Born_On_Date", "20150315")
+                .Set(windows, "CurrentMajorVersionNumber", 10).Set(windows, "CurrentMinorVersionNumber", 0)
+                .Set(windows, "CurrentBuild", "19045").Set(windows, "UBR", 3803);
 
             Assert.True(DaasHelper.DeviceIsEnrolled);
             Assert.True(LighthouseInformation.Installed);

@@ -5,52 +5,64 @@ using Microsoft.Win32;
 namespace TouchpointAnalyticsClientCommons.Tests
 {
     /// <summary>
-    /// Seeds values under Registry.LocalMachine and, when disposed, removes the keys it created
-    /// and the values it set under keys that were already there. Mono's file registry matches
-    /// key names in any case but value names exactly.
+    /// Values under HKLM set for one test. Dispose puts back what was there: an earlier
+    /// value returns, a new value goes, and so do the keys made for it once they are empty.
     /// </summary>
     public sealed class RegistrySeed : IDisposable
     {
-        private readonly List<string> _createdKeys = new List<string>();
-        private readonly List<KeyValuePair<string, string>> _setValues = new List<KeyValuePair<string, string>>();
+        private readonly List<Action> _undo = new List<Action>();
 
         public RegistrySeed Set(string path, string name, object value)
         {
-            string[] parts = path.Split('\\');
-            string created = null;
-            for (int i = 1; i <= parts.Length && created == null; i++)
+            var made = new List<string>();
+            for (string key = path; key.Length > 0 && !Exists(key); key = key.Substring(0, Math.Max(0, key.LastIndexOf('\\'))))
             {
-                string part = string.Join("\\", parts, 0, i);
-                using (RegistryKey existing = Registry.LocalMachine.OpenSubKey(part))
-                {
-                    created = existing == null ? part : null;
-                }
+                made.Add(key);
             }
 
+            object earlier;
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(path))
             {
+                earlier = key.GetValue(name);
                 key.SetValue(name, value);
             }
 
-            if (created != null)
-                _createdKeys.Add(created);
-            else
-                _setValues.Add(new KeyValuePair<string, string>(path, name));
+            _undo.Add(() =>
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path, true))
+                {
+                    if (earlier == null)
+                        key.DeleteValue(name, false);
+                    else
+                        key.SetValue(name, earlier);
+                }
+                foreach (string key in made)
+                {
+                    bool empty;
+                    using (RegistryKey opened = Registry.LocalMachine.OpenSubKey(key))
+                    {
+                        empty = opened.ValueCount == 0 && opened.SubKeyCount == 0;
+                    }
+                    if (empty)
+                        Registry.LocalMachine.DeleteSubKey(key, false);
+                }
+            });
             return this;
+        }
+
+        private static bool Exists(string path)
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path))
+            {
+                return key != null;
+            }
         }
 
         public void Dispose()
         {
-            foreach (var value in _setValues)
+            for (int i = _undo.Count - 1; i >= 0; i--)
             {
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(value.Key, true))
-                {
-                    key?.DeleteValue(value.Value, false);
-                }
-            }
-            foreach (string key in _createdKeys)
-            {
-                Registry.LocalMachine.DeleteSubKeyTree(key, false);
+                _undo[i]();
             }
         }
     }
