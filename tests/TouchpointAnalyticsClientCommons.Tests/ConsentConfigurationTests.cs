@@ -43,10 +43,10 @@ namespace TouchpointAnalyticsClientCommons.Tests
             _serialExisted = File.Exists(_serialFile);
             using (var manager = Registry.LocalMachine.CreateSubKey(Manager))
             {
-                _identitySeeded = manager.GetValue("IDENTITY") == null;
+                _identitySeeded = manager.GetValue("Identity") == null;
                 if (_identitySeeded)
                 {
-                    manager.SetValue("IDENTITY", "ConsentConfigurationTests-serial");
+                    manager.SetValue("Identity", "ConsentConfigurationTests-serial");
                 }
             }
         }
@@ -55,7 +55,7 @@ namespace TouchpointAnalyticsClientCommons.Tests
         {
             using (var agent = Registry.LocalMachine.CreateSubKey(Agent))
             {
-                agent.SetValue("TAENDPOINTURL", url);
+                agent.SetValue("TAEndpointURL", url);
             }
         }
 
@@ -107,7 +107,7 @@ namespace TouchpointAnalyticsClientCommons.Tests
             {
                 if (_identitySeeded)
                 {
-                    manager?.DeleteValue("IDENTITY", false);
+                    manager?.DeleteValue("Identity", false);
                 }
             }
             foreach (string key in new[] { @"SOFTWARE\Velvito-Calmelix\IXVEVO Touchpoint Manager", @"SOFTWARE\Velvito-Calmelix", Manager })
