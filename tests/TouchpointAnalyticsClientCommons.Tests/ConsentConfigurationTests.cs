@@ -15,10 +15,6 @@ using Xunit;
 
 namespace TouchpointAnalyticsClientCommons.Tests
 {
-    /// <summary>
-    /// Registry values are seeded under upper-case names: RegistryUtils looks names up upper-cased,
-    /// and Mono's registry, unlike Windows', matches value names case-sensitively.
-    /// </summary>
     public class ConsentConfigurationTests : IDisposable
     {
         private const string Agent = @"SOFTWARE\Velvito-Calmelix\IXVEVO Touchpoint Manager\Agent";
@@ -30,8 +26,7 @@ namespace TouchpointAnalyticsClientCommons.Tests
         private readonly bool _identitySeeded;
         private readonly List<ConfigurationOverride> _overrides = new List<ConfigurationOverride>
         {
-            new ConfigurationOverride { Configuration = "cccConfigDefaults", Value = JObject.Parse(@"{ ""deviceHealth"": true, ""swInventory"": false, ""byod"": false }") },
-            new ConfigurationOverride { Configuration = "nonproviders.IXVEVO.TouchpointAnalyticsClient.Commons.Configuration", Value = JObject.Parse(@"{ ""c"": ""HPTAClient"" }") }
+            new ConfigurationOverride { Configuration = "cccConfigDefaults", Value = JObject.Parse(@"{ ""deviceHealth"": true, ""swInventory"": false, ""byod"": false }") }
         };
 
         public ConsentConfigurationTests()

@@ -84,6 +84,7 @@ namespace TouchpointAnalyticsClientCommons.Tests
   ""general"": { ""configFileLocation"": ""http://127.0.0.1:9/ta-client{0}/{1}/config.json.gz"" },
   ""configUpdateIntervalMs"": 3600000,
   ""eventLogging"": { ""enable"": true },
+  ""nonproviders"": { ""IXVEVO"": { ""TouchpointAnalyticsClient"": { ""Commons"": { ""Configuration"": { ""c"": ""HPTAClient"" } } } } },
   ""sample"": { ""flag"": true, ""count"": 7, ""ratio"": 0.5, ""name"": ""cached"", ""list"": [ ""a"", ""b"" ] }
 }";
 
