@@ -15,9 +15,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Json
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            // Returns the current property value converted, not the token being read, so JSON
-            // input is not applied.
-            return Convert.ToDouble(existingValue);
+            return Convert.ChangeType(reader.Value, objectType);
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)

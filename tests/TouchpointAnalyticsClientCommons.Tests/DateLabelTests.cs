@@ -12,6 +12,12 @@ namespace TouchpointAnalyticsClientCommons.Tests
         public DateTime At { get; set; }
     }
 
+    public class RatioRecord
+    {
+        [JsonConverter(typeof(FourDecimalPlacesConverter))]
+        public double Ratio { get; set; }
+    }
+
     public class DateLabelTests
     {
         [Fact]
@@ -36,6 +42,15 @@ namespace TouchpointAnalyticsClientCommons.Tests
 
             Assert.Equal("{\"At\":\"20261213T140509\"}", json);
             Assert.Equal(new DateTime(2026, 12, 13, 14, 5, 9), JsonConvert.DeserializeObject<StampedRecord>(json).At);
+        }
+
+        [Fact]
+        public void FourDecimalPlacesConverterReadsBackWhatItWrote()
+        {
+            var json = JsonConvert.SerializeObject(new RatioRecord { Ratio = 3.14159265 });
+
+            Assert.Equal("{\"Ratio\":3.1416}", json);
+            Assert.Equal(3.1416, JsonConvert.DeserializeObject<RatioRecord>(json).Ratio);
         }
     }
 }
