@@ -321,7 +321,8 @@ namespace  IXVEVO.TouchpointAnalyticsClient.Commons.Security
         }
 
         /// <summary>
-        /// The signer's public key must be in the internal list, and the certificate must then pass
+        /// The signer's public key must be in the internal list, the file must match its
+        /// Authenticode signature, and the certificate must then pass
         /// SecurityUtils.VerifyCertificate. Any exception counts as unsigned.
         /// </summary>
         private bool VerifySelfSignature(FileInfo file)
@@ -351,6 +352,10 @@ namespace  IXVEVO.TouchpointAnalyticsClient.Commons.Security
                     LOG.Warn("No digital signature found or it is invalid.");
                     return false;
                 }
+
+                // The certificate alone says nothing of the content signed with it.
+                if (!TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils.AuthenticodeHelper.WinTrust.VerifyAuthenticodeSignature(file.FullName))
+                    return false;
 
                 var certificate = SecurityUtils.VerifyCertificate(x509Cert);
                 return certificate;

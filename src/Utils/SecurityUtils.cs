@@ -116,9 +116,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                     return false;
                 }
 
-                // A known public key is not enough: the certificate chain must also build, with no
-                // revocation check because online is null.
-                return VerifyCertificate(x509Certificate, null);
+                // A known public key is not enough: the file must match its Authenticode signature,
+                // and the certificate chain must also build, with no revocation check because
+                // online is null.
+                return TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils.AuthenticodeHelper.WinTrust.VerifyAuthenticodeSignature(file.FullName)
+                    && VerifyCertificate(x509Certificate, null);
             }
             catch (Exception e)
             {
