@@ -44,8 +44,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         private const string HP_SUBJECT_NAME = "CN=IXVEVO Inc., O=IXVEVO Inc., L=Sampletown, S=Sample State, C=US, PostalCode=00000, STREET=100 Example Avenue, SERIALNUMBER=0000000, OID.1.3.6.1.4.1.311.60.2.1.2=Delaware, OID.1.3.6.1.4.1.311.60.2.1.3=US, OID.2.5.4.15=Private Organization";
 
         /// <summary>
-        /// Subject check is a substring match, so any subject containing one of these names passes
-        /// the check.
+        /// The subject's common name must equal one of these names exactly.
         /// </summary>
         private static readonly string[] TRUSTED_CN = { "Velvito-Calmelix Company", "Velvito-Calmelix", "IXVEVO Inc.", "IXVEVO Inc" };
 
@@ -144,8 +143,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                 {   // Find CN company from certificate 
                     var certificate = X509Certificate.CreateFromSignedFile(file.FullName);
                     var x509Certificate2 = new X509Certificate2(certificate);
-                    var s = x509Certificate2.Subject;
-                    if (!TRUSTED_CN.Any(s.Contains))
+                    var s = x509Certificate2.GetNameInfo(X509NameType.SimpleName, false);
+                    if (!TRUSTED_CN.Contains(s))
                     {
                         LOG.Error("Certificate does not include any trusted CN.");
                         return false;
