@@ -97,9 +97,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         private void AddACLtoFolder(FileSecurity fileACL, DirectoryInfo directoryInfo)
         {
             fileACL.AddAccessRule(new FileSystemAccessRule(_builtinAdministrators, FileSystemRights.FullControl, AccessControlType.Allow));
-            // Protection on with inherited rules kept as explicit copies, so later changes to the
-            // parent no longer flow down.
-            fileACL.SetAccessRuleProtection(true, true);
+            // Protection on with inherited rules dropped, so only the rules set here apply and
+            // later changes to the parent no longer flow down.
+            fileACL.SetAccessRuleProtection(true, false);
             File.SetAccessControl(directoryInfo.FullName, fileACL);
 
             // Security is read again after writing so the inheritable rule is added on top of the
