@@ -231,16 +231,20 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         }
 
         /// <summary>
-        /// A null value saves the file unchanged; it does not remove the key.
+        /// A null value saves the file unchanged; it does not remove the key. The change and the
+        /// save hold the lock of the readers' reload, so neither sees the other half done.
         /// </summary>
         public void AddSetting(string sectionName, string settingName, object settingValue)
         {
-            if (settingValue != null)
+            lock (_FILE_CONTENTS)
             {
-                AddSetting(sectionName, settingName, settingValue.ToString());
-            }
+                if (settingValue != null)
+                {
+                    AddSetting(sectionName, settingName, settingValue.ToString());
+                }
 
-            SaveSettings();
+                SaveSettings();
+            }
         }
 
         /// <summary>
