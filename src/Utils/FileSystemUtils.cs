@@ -281,6 +281,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             StreamWriter streamWriter = null;
             try
             {
+                // Creating over an existing hidden or system file is denied, so those attributes
+                // are cleared first; they are set again below when asked for.
+                if (!append && File.Exists(path))
+                    File.SetAttributes(path, File.GetAttributes(path) & ~(FileAttributes.Hidden | FileAttributes.System));
                 using (streamWriter = new StreamWriter(path, append))
                 {
                     if (isHiddenFile)
@@ -333,6 +337,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             StreamWriter streamWriter = null;
             try
             {
+                // As above: an existing hidden or system file can't be created over.
+                if (!append && File.Exists(path))
+                    File.SetAttributes(path, File.GetAttributes(path) & ~(FileAttributes.Hidden | FileAttributes.System));
                 using (streamWriter = new StreamWriter(path, append))
                 {
                     if (isHiddenFile)
