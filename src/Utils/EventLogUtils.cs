@@ -117,8 +117,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                 }
             }
 
-            //Check if log exists.
-            if (!EventLog.Exists(logName))
+            //Check if the source is registered; a missing log is created with it.
+            if (!EventLog.SourceExists(source))
             {
                 //Create the log and Source.
                 EventLog.CreateEventSource(source, logName);

@@ -113,6 +113,26 @@ namespace TouchpointAnalyticsClientCommons.Tests
             }
         }
 
+        [Fact]
+        public void AnotherSourceIsRegisteredUnderTheLogThatExists()
+        {
+            string source = "EventLoggingTests" + Guid.NewGuid().ToString("N");
+            try
+            {
+                // With no provider nothing is written, so only the library registers the source.
+                EventLogUtils.WriteEntryInEvents(_text, EventLogEntryType.Information, WindowsEventCodes.Casl, null, EventLogEntryType.Information, source);
+
+                Assert.True(EventLog.Exists(EventLogUtils.HPAnalyticsLogName));
+                Assert.True(EventLog.SourceExists(source));
+                Assert.Equal(EventLogUtils.HPAnalyticsLogName, EventLog.LogNameFromSourceName(source, "."));
+            }
+            finally
+            {
+                if (EventLog.SourceExists(source))
+                    EventLog.DeleteEventSource(source);
+            }
+        }
+
         public void Dispose()
         {
             _overrides.ForEach(o => TestingProperties.Instance.ConfigurationOverrides.Remove(o));
