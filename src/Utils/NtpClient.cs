@@ -85,14 +85,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             catch (Exception ex)
             {
                 // If any exception is thrown, return a "None-Time" to indicate something went wrong.
-                parsedDate = new DateTime(1970, 1, 1);
+                parsedDate = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                 // Callers detect failure by comparing against 1970-01-01, not by catching
                 // exceptions.
                 EventLogUtils.WriteEntryInEvents(string.Format("Could not retrieve Network Time data from Endpoint {0}.  Msg: {1}", httpSource, ex.Message), EventLogEntryType.Warning, WindowsEventCodes.Network);
             }
 
             // ParseExact with AssumeUniversal alone returns local time, and this converts it back
-            // to UTC.
+            // to UTC; the failure value is already UTC and stays 1970-01-01.
             return parsedDate.ToUniversalTime();
         }
 

@@ -68,6 +68,23 @@ namespace TouchpointAnalyticsClientCommons.Tests
             Assert.Null(TimeUtils.GetNTPTimeDiff());
         }
 
+        [Fact]
+        public void TheFailureValueIsTheStartOf1970InAnyTimeZone()
+        {
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.Equal(new DateTime(1970, 1, 1), NtpClient.GetNetworkTime("127.0.0.2"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
         public void Dispose()
         {
             TestingProperties.Instance.NTPServer = _ntpServer;
