@@ -76,6 +76,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         public bool ExecuteGpuProcessMethod(MethodNameEnum methodName, string manufactureId)
         {
             bool bReturn;
+            // added 10 seconds delay to give ' DataUploadProvider ' more priority in getting names pipe before ' ThermalMonitor ' 
+            // It runs before the shared lock is taken, so the other providers are not held up by it.
+            if (methodName == MethodNameEnum.ConnectNamePipe && CanExecuteGpuProcess)
+                Delay();
             try
             {
                 // Enter is inside the try, so the finally block releases the lock on every path,
@@ -89,8 +93,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                         {
                             var graphicArguments = GraphicsInfoUtils.SetArgument(methodName.ToString(), new[] { manufactureId, _callerName });
                             var processHanlder = _processHandler?.GPUProcessInfo;
-                            // added 10 seconds delay to give ' DataUploadProvider ' more priority in getting names pipe before ' ThermalMonitor ' 
-                            Delay();
                             // Starts the process only if it is not running. Otherwise the pipe is
                             // pinged and the result comes from the reply, which must parse as a
                             // bool or Convert throws.
@@ -311,7 +313,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         private void Delay()
         {
             // The name is compared without regard to case. Only ThermalMonitor waits, and it does
-            // so while holding the shared lock.
+            // so before taking the shared lock.
             if (_callerName.ToLower() == ("ThermalMonitor").ToLower())
             {
                 // added 10 seconds delay to give ' DataUploadProvider ' more priority in getting names pipe before ' ThermalMonitor ' 
