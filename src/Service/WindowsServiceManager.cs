@@ -129,7 +129,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Service
 
                     switch (currentStartUpType.Trim().ToLower())
                     {
-                        case "automatic":
+                        case "auto":
                             startupType = ServiceStartMode.Automatic;
                             break;
                         case "disabled":
