@@ -10,6 +10,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
+using System.Text;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 {
@@ -53,7 +54,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             // the required buffer size (i.e. the size of the summary information 
             // property plus one) in the location pointed to by pcchBufferLength. 
             // No data will be copied as in response to this NULL usage.
-            /* out, optional */ string lpVersionBuf,
+            /* out, optional */ StringBuilder lpVersionBuf,
 
             // If either of the lpVersionBuf or lpLangBuf parameters are NULL 
             // and lpVersionBuf parameter is not NULL, pcchVersionBuf must point to 
@@ -450,18 +451,18 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                 FileInfo file = new FileInfo(filePath);
                 if (file != null && file.Exists)
                 {
-                    // The version buffer is a string of 255 spaces. On success the native call
-                    // reports the real length, and only that prefix is kept.
+                    // The native call writes the version into a buffer of 255 characters and reports
+                    // its real length.
                     int versionBufLength = 255;
                     int langBufLength = 0; // Language Buffer Length is not defined, hence passing Zero
-                    string versionBuf = new string(' ', versionBufLength);
+                    StringBuilder versionBuf = new StringBuilder(versionBufLength);
                     string langBuf = null;
 
                     int err = FileSystemUtils.MsiGetFileVersion(filePath, versionBuf, ref versionBufLength, langBuf, ref langBufLength);
 
                     if (err == ERROR_SUCCESS && versionBufLength > 0)
                     {
-                        fileVersion = versionBuf.Substring(0, versionBufLength);
+                        fileVersion = versionBuf.ToString();
                     }
                     else throw new Exception($"Failed to get File-Version from msi.dll at path '{filePath}'.\nError-Value : [{err}]\nVersion-Buffer : [{versionBufLength}] ");
                 }
