@@ -95,33 +95,34 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                 WorkingDirectory = Path.GetDirectoryName(outputFilePath.FullName)
             };
 
-            Process process = new Process
+            using (Process process = new Process
             {
                 StartInfo = startInfo
-            };
-
-            // A failed start is only logged. WaitForExit and ExitCode are still reached, and they
-            // throw on a process that never started.
-            if (!process.Start())
+            })
             {
-                var logEntry = "ETD_GetSmartExe failed to start.";
-                LOG.Warn(logEntry);
-                _logManager.LogWindowsEventWarning(logEntry, WindowsEventCodes.ETD_GetSmartExeStartFailed);
-            }
+                // A failed start is only logged. WaitForExit and ExitCode are still reached, and they
+                // throw on a process that never started.
+                if (!process.Start())
+                {
+                    var logEntry = "ETD_GetSmartExe failed to start.";
+                    LOG.Warn(logEntry);
+                    _logManager.LogWindowsEventWarning(logEntry, WindowsEventCodes.ETD_GetSmartExeStartFailed);
+                }
 
-            // Blocks with no timeout while holding __SYNC_LOCK, so a hung tool stalls every caller
-            // of GetData.
-            process.WaitForExit();
+                // Blocks with no timeout while holding __SYNC_LOCK, so a hung tool stalls every caller
+                // of GetData.
+                process.WaitForExit();
 
-            if (process.ExitCode != 0)
-            {
-                var logEntry = string.Format("Process {0} failed during execution. ExitCode = {1}", exeFile.FullName, process.ExitCode);
-                LOG.Warn(logEntry);
-                _logManager.LogWindowsEventWarning(logEntry, WindowsEventCodes.ETD_GetSmartExeStartFailed);
-            }
-            else
-            {
-                LOG.DebugFormat("Process {0} finished", exeFile.FullName);
+                if (process.ExitCode != 0)
+                {
+                    var logEntry = string.Format("Process {0} failed during execution. ExitCode = {1}", exeFile.FullName, process.ExitCode);
+                    LOG.Warn(logEntry);
+                    _logManager.LogWindowsEventWarning(logEntry, WindowsEventCodes.ETD_GetSmartExeStartFailed);
+                }
+                else
+                {
+                    LOG.DebugFormat("Process {0} finished", exeFile.FullName);
+                }
             }
         }
 

@@ -196,45 +196,46 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         {
             LOG.DebugFormat("Executing {0}, generating output {1}...", exeFile.FullName, outputFilePath.FullName);
 
-            var process = Process.Start(new ProcessStartInfo(exeFile.FullName)
+            using (var process = Process.Start(new ProcessStartInfo(exeFile.FullName)
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden,
                 WorkingDirectory = Path.GetDirectoryName(outputFilePath.FullName),
                 Arguments = arguments
-            });
-
-            process.WaitForExit(10000); // Wait maximum 10 secs
-
-            if (!process.HasExited)
+            }))
             {
-                process.Kill();
+                process.WaitForExit(10000); // Wait maximum 10 secs
 
-                string windowsEventLogErrorMessage = string.Format($"ETD_SmartCMD utility didn't finish in able time.");
-                LOG.Warn(windowsEventLogErrorMessage);
+                if (!process.HasExited)
+                {
+                    process.Kill();
 
-                _logManager.LogWindowsEventWarning(windowsEventLogErrorMessage, WindowsEventCodes.ETD_GetSmartCmdFailed);
+                    string windowsEventLogErrorMessage = string.Format($"ETD_SmartCMD utility didn't finish in able time.");
+                    LOG.Warn(windowsEventLogErrorMessage);
 
-                throw new Exception(windowsEventLogErrorMessage);
-            }
+                    _logManager.LogWindowsEventWarning(windowsEventLogErrorMessage, WindowsEventCodes.ETD_GetSmartCmdFailed);
 
-            if (process.ExitCode != 0)
-            {
-                string windowsEventLogErrorMessage = $"ETD_GetSmartCmd failed during execution. Exit Code = {process.ExitCode}";
-                LOG.Warn(windowsEventLogErrorMessage);
+                    throw new Exception(windowsEventLogErrorMessage);
+                }
 
-                _logManager.LogWindowsEventWarning(windowsEventLogErrorMessage, WindowsEventCodes.ETD_GetSmartCmdFailed);
-            }
-            LOG.DebugFormat("Process {0} finished", exeFile.FullName);
+                if (process.ExitCode != 0)
+                {
+                    string windowsEventLogErrorMessage = $"ETD_GetSmartCmd failed during execution. Exit Code = {process.ExitCode}";
+                    LOG.Warn(windowsEventLogErrorMessage);
 
-            // The tool's log sits next to the CSV under the same name with a ".log" extension. Its
-            // size is capped at MAX_LOG_SIZE by keeping only the newest tenth of its lines.
-            var logFile = new FileInfo(outputFilePath.FullName.Replace(".csv", ".log"));
-            if (logFile.Length > MAX_LOG_SIZE)
-            {
-                // Remove the first 90% of the log file, which holds the older logs.
-                FileSystemUtils.ShrinkFile(logFile.FullName, 0.9d);
+                    _logManager.LogWindowsEventWarning(windowsEventLogErrorMessage, WindowsEventCodes.ETD_GetSmartCmdFailed);
+                }
+                LOG.DebugFormat("Process {0} finished", exeFile.FullName);
+
+                // The tool's log sits next to the CSV under the same name with a ".log" extension. Its
+                // size is capped at MAX_LOG_SIZE by keeping only the newest tenth of its lines.
+                var logFile = new FileInfo(outputFilePath.FullName.Replace(".csv", ".log"));
+                if (logFile.Length > MAX_LOG_SIZE)
+                {
+                    // Remove the first 90% of the log file, which holds the older logs.
+                    FileSystemUtils.ShrinkFile(logFile.FullName, 0.9d);
+                }
             }
         }
 

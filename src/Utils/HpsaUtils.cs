@@ -209,17 +209,19 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 			get
 			{
 				var installationKey = Registry.LocalMachine;
-				var productKey = installationKey.OpenSubKey(HPSA_REG);
-				if (productKey == null)
+				using (var productKey = installationKey.OpenSubKey(HPSA_REG))
 				{
-					return null;
+					if (productKey == null)
+					{
+						return null;
+					}
+					string version = (string)productKey.GetValue("Version");
+					if (string.IsNullOrEmpty(version))
+					{
+						return null;
+					}
+					return version;
 				}
-				string version = (string)productKey.GetValue("Version");
-				if (string.IsNullOrEmpty(version))
-				{
-					return null;
-				}
-				return version;
 			}
 		}
 

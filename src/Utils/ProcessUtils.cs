@@ -127,6 +127,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             finally
             {
                 Monitor.Exit(lockObj);
+                processExe.Dispose();
             }
         }
 

@@ -14,32 +14,35 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         /// </summary>
         public static T GetSingleWmiValue<T>(string managementClassPath, string property)
         {
-            ManagementClass classInst = new ManagementClass(managementClassPath);
-
-            try
+            using (ManagementClass classInst = new ManagementClass(managementClassPath))
             {
-                ManagementObjectCollection collection = classInst.GetInstances();
-                // An empty collection falls through to the path-not-found exception below.
-                if (collection.Count != 0)
+                try
                 {
-                    foreach (ManagementObject obj in collection)
+                    using (ManagementObjectCollection collection = classInst.GetInstances())
                     {
-                        try
+                        // An empty collection falls through to the path-not-found exception below.
+                        if (collection.Count != 0)
                         {
-                            return (T)Convert.ChangeType(obj[property], typeof(T));
-                        }
-                        catch (Exception)
-                        {
-                            // Caught by the outer catch, so callers always receive the
-                            // path-not-found message instead of this one.
-                            throw new ArgumentException(string.Format("Property '{0}' not found in path '{1}'!",
-                                property, managementClassPath));
+                            foreach (ManagementObject obj in collection)
+                            {
+                                try
+                                {
+                                    return (T)Convert.ChangeType(obj[property], typeof(T));
+                                }
+                                catch (Exception)
+                                {
+                                    // Caught by the outer catch, so callers always receive the
+                                    // path-not-found message instead of this one.
+                                    throw new ArgumentException(string.Format("Property '{0}' not found in path '{1}'!",
+                                        property, managementClassPath));
+                                }
+                            }
                         }
                     }
                 }
-            }
-            catch (Exception)
-            {
+                catch (Exception)
+                {
+                }
             }
 
             throw new ArgumentException(string.Format("Management path '{0}' not found!", managementClassPath));
