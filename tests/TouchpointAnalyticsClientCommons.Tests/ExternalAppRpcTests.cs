@@ -1,8 +1,12 @@
 using System;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Hp.Bridge.Client;
+using IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsCommunication;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication;
+using IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Management;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Security;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Test;
 using Newtonsoft.Json.Linq;
@@ -77,6 +81,21 @@ namespace TouchpointAnalyticsClientCommons.Tests
 
             Send(App + "::CONNECT_APP::");
             Assert.Equal("ApplicationPipeNotMatch", ErrorCode(Send("Stranger::GET_CONSENT::")));
+        }
+
+        [Fact]
+        public void ConnectionDisconnectedFromSeveralThreadsAtOnceIsDisconnectedOnce()
+        {
+            ExternalAppAuthorizationManager manager = ExternalAppAuthorizationManager.Instance();
+            for (int round = 0; round < 200; round++)
+            {
+                var connection = new RPCServicePeer(round, IntPtr.Zero, App, 0);
+                Assert.True(manager.ConnectApp(App, connection));
+                var start = new Barrier(2);
+                Action disconnect = () => { start.SignalAndWait(); manager.DisconnectApp(connection); };
+                Task.WaitAll(Task.Run(disconnect), Task.Run(disconnect));
+                Assert.False(manager.IsConnected(App));
+            }
         }
 
         private static string ErrorCode(string reply)

@@ -128,9 +128,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Man
         /// <param name="pPipeService"></param>
         public void DisconnectApp(AbstractConnectionService pPipeService)
         {
-            if (_connectionContextDictionary.Keys.Contains(pPipeService))
+            // Checked under the lock, so two disconnects of one connection remove it only once.
+            lock (_mutex)
             {
-                lock (_mutex)
+                if (_connectionContextDictionary.Keys.Contains(pPipeService))
                 {
                     string appId = _connectionContextDictionary[pPipeService];
                     _connectionContextDictionary.Remove(pPipeService);
@@ -150,7 +151,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Man
         /// <returns></returns>
         public bool IsConnected(AbstractConnectionService pPipeService)
         {
-            return _connectionContextDictionary.Keys.Contains(pPipeService);
+            lock (_mutex)
+            {
+                return _connectionContextDictionary.Keys.Contains(pPipeService);
+            }
         }
 
         /// <summary>
@@ -160,7 +164,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Man
         /// <returns></returns>
         public bool IsConnected(string pAppId)
         {
-            return _connectionContextDictionary.ContainsValue(pAppId);
+            lock (_mutex)
+            {
+                return _connectionContextDictionary.ContainsValue(pAppId);
+            }
         }
 
         /// <summary>
@@ -171,9 +178,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Man
         public string GetAppId(AbstractConnectionService pPipeService)
         {
             string appId = string.Empty;
-            if (_connectionContextDictionary.ContainsKey(pPipeService))
+            lock (_mutex)
             {
-                appId = _connectionContextDictionary[pPipeService];
+                if (_connectionContextDictionary.ContainsKey(pPipeService))
+                {
+                    appId = _connectionContextDictionary[pPipeService];
+                }
             }
             return appId;
         }
