@@ -34,6 +34,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
 
         private PipeSecurity _pipeSecurity;
         private int _maxNumberOfClients;
+        /// <summary>How often creating a listener is retried after an error other than IOException.</summary>
+        private const int MAX_LISTENER_RETRIES = 3;
 
         /// <summary>
         /// Static and rebuilt by each constructor, so all servers in the process share the most
@@ -160,7 +162,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
         #endregion
 
         /// <summary>Wait for connections from NamedPipeClients on named pipe</summary>
-        private void WaitForConnections()
+        private void WaitForConnections(int pRetries = MAX_LISTENER_RETRIES)
         {
             try
             {
@@ -192,7 +194,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
             catch (System.IO.IOException ex)
             {
                 // An IOException is logged without retrying; any other error logs and then retries
-                // immediately.
+                // immediately, at most MAX_LISTENER_RETRIES times.
                 LOG.Error("Too many pipe instances: " + ex.Message);
             }
             catch (Exception ex)
@@ -200,7 +202,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
                 var message = "Error waiting for NamedPipe Connections: " + ex.Message; 
                 LOG.Error(message);
                 _logManager.LogWindowsEventError(message, Commons.Objects.WindowsEventCodes.NamedPipe_NamedPipeConnectionsError);
-                WaitForConnections();
+                if (pRetries > 0)
+                {
+                    WaitForConnections(pRetries - 1);
+                }
             }
         }
 
