@@ -36,6 +36,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
         private int _maxNumberOfClients;
         /// <summary>How often creating a listener is retried after an error other than IOException.</summary>
         private const int MAX_LISTENER_RETRIES = 3;
+        /// <summary>True while a listener queued by WaitForConnections waits for a client.</summary>
+        private bool _isListening;
 
         /// <summary>
         /// Static and rebuilt by each constructor, so all servers in the process share the most
@@ -185,6 +187,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
                         _pipeSecurity);
                     pipePeer = new NamedPipeServerPeer(pipeStream, PipeName);
                     pipeStream.BeginWaitForConnection(WaitForConnectionCallBack, pipePeer);
+                    _isListening = true;
                 }
                 else
                 {
@@ -218,6 +221,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
             lock (_mutex)
             {
                 NamedPipeServerPeer serverPeer = null;
+                _isListening = false;
                 try
                 {
                     serverPeer = (NamedPipeServerPeer)pAsyncResult.AsyncState;
@@ -295,6 +299,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
                     if (serverPeer != null)
                     {
                         SendMessageAndDisconnectClient(serverPeer, "Error in WaitForConnectionCallBack");
+                    }
+                    // When the connection failed before OnConnected, no next listener was queued yet.
+                    if (!_isListening)
+                    {
+                        WaitForConnections();
                     }
                 }
                 finally
@@ -378,8 +387,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
                 namedPipeServerPeer.MessageReceived -= OnMessageReceived;
 
                 namedPipeServerPeer.Close();
-                // A new listener is queued once this peer's slot has been freed.
-                WaitForConnections();
+                // A new listener is queued once this peer's slot has been freed, unless one is
+                // still waiting, so listeners do not pile up on every disconnect.
+                if (!_isListening)
+                {
+                    WaitForConnections();
+                }
 
                 if (DisconnectedEvent != null)
                 {
