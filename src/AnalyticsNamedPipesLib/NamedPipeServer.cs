@@ -40,9 +40,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
         private bool _isListening;
 
         /// <summary>
-        /// Static and rebuilt by each constructor, so all servers in the process share the most
-        /// recently created lists. Maps a caller process id to its connected peers; it is created
-        /// only for the internal communication group and stays null otherwise.
+        /// Static and created by the first constructor that needs them, so all servers in the
+        /// process share the same lists. Maps a caller process id to its connected peers; it is
+        /// created only for the internal communication group and stays null otherwise.
         /// </summary>
         public static Dictionary<int, List<NamedPipeServerPeer>> _connectedClientsInfo = null;
         public static List<NamedPipeServerPeer> _connectedClients = null;
@@ -61,13 +61,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
             // new listeners while fewer than 5 clients are connected.
             _maxNumberOfClients = pMaxNumberOfClients + 1;
 
-            _connectedClients = new List<NamedPipeServerPeer>();
+            _connectedClients = _connectedClients ?? new List<NamedPipeServerPeer>();
             
             // Per-process tracking is enabled only for this exact group name, and the comparison
             // is case-sensitive.
             if ("TouchpointInternalCommunicationGroup".Equals(pAllowedUserGroupName))
             { 
-                _connectedClientsInfo = new Dictionary<int, List<NamedPipeServerPeer>>();
+                _connectedClientsInfo = _connectedClientsInfo ?? new Dictionary<int, List<NamedPipeServerPeer>>();
             }
 
             // If a rule fails with an ArgumentException, the error is logged and the pipe is still
