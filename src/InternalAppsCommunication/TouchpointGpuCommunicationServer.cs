@@ -68,11 +68,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.InternalAppsCommunication
 
         protected override string OnMessageReceived(AbstractConnectionService pConnectionService, string pMessage)
         {
+            bool isPing = pMessage != null && pMessage.Trim().ToLower() == ("Ping".ToLower());
             try
             {
-                // Ping messages are keep-alives; they release the semaphore but leave the stored
-                // reply unchanged.
-                if (!string.IsNullOrEmpty(pMessage) && pMessage.Trim().ToLower() != ("Ping".ToLower()))
+                // Ping messages are keep-alives; they leave the stored reply unchanged and do not
+                // wake a waiting GetPMessage.
+                if (!string.IsNullOrEmpty(pMessage) && !isPing)
                 {
                     SetPMessage(pMessage);
                 }
@@ -81,7 +82,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.InternalAppsCommunication
             {
                 // Released in finally so a waiting GetPMessage is woken even if storing the
                 // message throws.
-                ReleaseMessageSemaphore();
+                if (!isPing)
+                {
+                    ReleaseMessageSemaphore();
+                }
             }
 
             return pMessage;
