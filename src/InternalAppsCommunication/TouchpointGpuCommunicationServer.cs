@@ -136,6 +136,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.InternalAppsCommunication
             {
                 //Mutual Exclusion for "SendMessage", to avoid parallelism, recieveing old pipe message value
                 Monitor.Enter(_sendMessageMutex);
+                // A reply that came after an earlier request timed out is dropped, so it cannot
+                // answer this request.
+                MessageSemaphore.WaitOne(0);
+                SetPMessage(string.Empty);
 
                 if (GPUProcessInfo.GpuExeProcess != null)
                 {
