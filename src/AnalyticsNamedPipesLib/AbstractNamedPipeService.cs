@@ -154,7 +154,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
 
         protected void EndReadCallBack(IAsyncResult result)
         {
-            int bytesRead = _PipeStream.EndRead(result);
+            int bytesRead = 0;
+            try
+            {
+                bytesRead = _PipeStream.EndRead(result);
+            }
+            catch (Exception ex)
+            {
+                // A stream closed by Stop or a pipe broken by the client fails the read; it ends
+                // like a closed pipe below instead of escaping this completion callback.
+                LOG.Info("Pipe read ended: " + ex.Message);
+            }
             if (bytesRead > 0)
             {
                 var info = (BufferInfo)result.AsyncState;
@@ -185,8 +195,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
             }
             else
             {
-                // Zero bytes means the other end closed; checked again under the lock so a Stop
-                // running at the same time suppresses the event.
+                // Zero bytes or a failed read means the other end closed; checked again under the
+                // lock so a Stop running at the same time suppresses the event.
                 if (!_IsStopping)
                 {
                     lock (_LockingObject)
