@@ -168,14 +168,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
             if (bytesRead > 0)
             {
                 var info = (BufferInfo)result.AsyncState;
-                if (UseUnicodeEncoding)
+                // One decoder per message keeps the bytes of a character split across two reads,
+                // so the character is decoded whole once its last byte arrives.
+                if (info.Decoder == null)
                 {
-                    info.StringBuilder.Append(Encoding.Unicode.GetString(info.Buffer, 0, bytesRead));
+                    info.Decoder = UseUnicodeEncoding ? Encoding.Unicode.GetDecoder() : Encoding.UTF8.GetDecoder();
                 }
-                else
-                {
-                    info.StringBuilder.Append(Encoding.UTF8.GetString(info.Buffer, 0, bytesRead));
-                }
+                var chars = new char[info.Decoder.GetCharCount(info.Buffer, 0, bytesRead)];
+                info.StringBuilder.Append(chars, 0, info.Decoder.GetChars(info.Buffer, 0, bytesRead, chars, 0));
 
                 // A message longer than BUFFER_SIZE arrives in several reads that are appended to
                 // the same builder until the message is complete.

@@ -11,6 +11,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
         public static int BUFFER_SIZE = 512;
         public readonly byte[] Buffer;
         public readonly StringBuilder StringBuilder;
+        /// <summary>Set by the first read of a message, in the encoding the pipe uses.</summary>
+        public Decoder Decoder;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="BufferInfo"/> class.
