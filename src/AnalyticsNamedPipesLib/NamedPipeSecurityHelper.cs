@@ -207,6 +207,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
                     fullFileNamePath = GetProcessPath(pid);
                 }
               
+                // A service's PathName can be a quoted executable followed by arguments, for example
+                // "\"C:\\App\\a.exe\" -k arg"; only the quoted executable is kept.
+                int closingQuote = fullFileNamePath.StartsWith("\"") ? fullFileNamePath.IndexOf('"', 1) : -1;
+                if (closingQuote > 0)
+                {
+                    fullFileNamePath = fullFileNamePath.Substring(1, closingQuote - 1);
+                }
+
                 // Strips surrounding quotes, spaces and backslashes so the path can be opened as a
                 // file, for example "\"C:\\App\\a.exe\"" becomes C:\App\a.exe.
                 fullFileNamePath = fullFileNamePath.Trim(new char[] { '"', ' ', '\'', '\\' });
