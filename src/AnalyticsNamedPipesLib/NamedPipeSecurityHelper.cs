@@ -141,13 +141,19 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
 
             try
             {
-                ManagementObjectSearcher mos = new ManagementObjectSearcher("root\\CIMV2", "SELECT Name FROM Win32_Service WHERE ProcessId = " + pProcessId);
                 // Only the first service found for the process id is used; if none is found, the
                 // name stays empty and the following lookup throws.
-                foreach (ManagementObject mo in mos.Get())
+                using (ManagementObjectSearcher mos = new ManagementObjectSearcher("root\\CIMV2", "SELECT Name FROM Win32_Service WHERE ProcessId = " + pProcessId))
+                using (ManagementObjectCollection services = mos.Get())
                 {
-                    serviceNameKey = mo["Name"].ToString();
-                    break;
+                    foreach (ManagementObject mo in services)
+                    {
+                        using (mo)
+                        {
+                            serviceNameKey = mo["Name"].ToString();
+                        }
+                        break;
+                    }
                 }
 
                 using (ManagementObject wmiService = new ManagementObject("Win32_Service.Name='" + serviceNameKey + "'"))
