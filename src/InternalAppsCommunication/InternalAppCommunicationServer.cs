@@ -14,7 +14,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.InternalAppsCommunication
     public abstract class InternalAppCommunicationServer : AbstractExternalAppReceiver
     {
         // Member variables
-        private static readonly ILog LOG = LogManager.GetLogger(typeof(ExternalAppCommunicationServer));
+        private static readonly ILog LOG = LogManager.GetLogger(typeof(InternalAppCommunicationServer));
         /// <summary>
         /// Used when internalApps.maxNumberOfConnectedClients is missing or cannot be read.
         /// </summary>
