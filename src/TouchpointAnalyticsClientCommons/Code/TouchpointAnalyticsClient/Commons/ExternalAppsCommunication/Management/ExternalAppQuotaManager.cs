@@ -26,11 +26,7 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
         public static long GetAppQuotaUsage(string pAppName)
         {
             // An unknown app is registered at zero usage.
-            if (!QuotaUsage.ContainsKey(pAppName))
-            {
-                QuotaUsage[pAppName] = 0;
-            }
-            return QuotaUsage[pAppName];
+            return QuotaUsage.GetOrAdd(pAppName, 0);
         }
         
         //loads the size limits from the config file in bytes
