@@ -21,6 +21,10 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
         /// </summary>
         private static ConcurrentDictionary<string, long> QuotaUsage { get; set; } = GetCurrentQuotaUsage();
         private static readonly Dictionary<string, long> QuotaLimits = GetQuotaLimits();
+        /// <summary>
+        /// Held while AddToQuota checks and increments, so two messages cannot both pass the check.
+        /// </summary>
+        private static readonly object _quotaMutex = new object();
 
         //returns the usage of the input app in SIZE s
         public static long GetAppQuotaUsage(string pAppName)
@@ -99,17 +103,20 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
                 throw new KeyNotFoundException("Application " + pAppName + " missing from configuration");
             }
 
-            //if the resulting message won't exceed quota, increment the usage.
-            if (GetAppQuotaUsage(pAppName) + message.Length < QuotaLimits[pAppName])
+            lock (_quotaMutex)
             {
-                QuotaUsage[pAppName] += message.Length;
-                LOG.Info($"Updated quota usage for {pAppName}: using {QuotaUsage[pAppName]}kb of {QuotaLimits[pAppName]}kb");
-                return true;
-            }
-            else
-            {
-                LOG.Warn($"Adding message recieved from {pAppName} would exceed its quota: {pAppName} is using {QuotaUsage[pAppName]}kb of {QuotaLimits[pAppName]}kb of its limit.");
-                return false;
+                //if the resulting message won't exceed quota, increment the usage.
+                if (GetAppQuotaUsage(pAppName) + message.Length < QuotaLimits[pAppName])
+                {
+                    QuotaUsage[pAppName] += message.Length;
+                    LOG.Info($"Updated quota usage for {pAppName}: using {QuotaUsage[pAppName]}kb of {QuotaLimits[pAppName]}kb");
+                    return true;
+                }
+                else
+                {
+                    LOG.Warn($"Adding message recieved from {pAppName} would exceed its quota: {pAppName} is using {QuotaUsage[pAppName]}kb of {QuotaLimits[pAppName]}kb of its limit.");
+                    return false;
+                }
             }
         }
 
