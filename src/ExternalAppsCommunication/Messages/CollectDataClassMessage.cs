@@ -355,12 +355,20 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Mes
 
                 string encryptedContent = CryptoUtils.EncryptString(_messagePayload);
 
-                // The quota is charged with the encrypted size before the write, so if the write
-                // fails the quota has already been counted.
+                // The quota is charged with the encrypted size before the write; if the write
+                // fails, the usage is counted again from the files on disk.
                 if (TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Management.ExternalAppQuotaManager.AddToQuota(ExternalAppId, encryptedContent))
                 {
-                    // write content to target location
-                    File.WriteAllText(Path.Combine(registrationTargetDir, pTransactionId + ".json"), encryptedContent);
+                    try
+                    {
+                        // write content to target location
+                        File.WriteAllText(Path.Combine(registrationTargetDir, pTransactionId + ".json"), encryptedContent);
+                    }
+                    catch
+                    {
+                        TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Management.ExternalAppQuotaManager.RecountQuotaUsage();
+                        throw;
+                    }
 
                     LOG.Debug(string.Format("Processing message {0}::{1}::{2}", ExternalAppId, ExternalAppsMessageTypeEnum.REGISTER_DATACLASS, _messagePayload));
 
