@@ -282,9 +282,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Mes
                 case "double":
 
                     double dpValue = 0;
-                    // Parses with the current culture, so whether "1,5" or "1.5" is accepted
-                    // depends on the machine's locale.
-                    return Double.TryParse(pValue, out dpValue);
+                    // Parses with the invariant culture, so "1.5" is accepted on every machine
+                    // whatever its locale.
+                    return Double.TryParse(pValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dpValue);
 
                 case "datetime":
 
