@@ -159,7 +159,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Mes
                 UseShellExecute = false
             };
 
-            Process.Start(psi);
+            // Only the handle is released; the started process keeps running.
+            Process.Start(psi)?.Dispose();
         }
 
         private static string GetPathToCore()
