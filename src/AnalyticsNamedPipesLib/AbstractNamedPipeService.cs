@@ -154,18 +154,28 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
 
         protected void EndReadCallBack(IAsyncResult result)
         {
-            int bytesRead = _PipeStream.EndRead(result);
+            int bytesRead = 0;
+            try
+            {
+                bytesRead = _PipeStream.EndRead(result);
+            }
+            catch (Exception ex)
+            {
+                // A stream closed by Stop or a pipe broken by the client fails the read; it ends
+                // like a closed pipe below instead of escaping this completion callback.
+                LOG.Info("Pipe read ended: " + ex.Message);
+            }
             if (bytesRead > 0)
             {
                 var info = (BufferInfo)result.AsyncState;
-                if (UseUnicodeEncoding)
+                // One decoder per message keeps the bytes of a character split across two reads,
+                // so the character is decoded whole once its last byte arrives.
+                if (info.Decoder == null)
                 {
-                    info.StringBuilder.Append(Encoding.Unicode.GetString(info.Buffer, 0, bytesRead));
+                    info.Decoder = UseUnicodeEncoding ? Encoding.Unicode.GetDecoder() : Encoding.UTF8.GetDecoder();
                 }
-                else
-                {
-                    info.StringBuilder.Append(Encoding.UTF8.GetString(info.Buffer, 0, bytesRead));
-                }
+                var chars = new char[info.Decoder.GetCharCount(info.Buffer, 0, bytesRead)];
+                info.StringBuilder.Append(chars, 0, info.Decoder.GetChars(info.Buffer, 0, bytesRead, chars, 0));
 
                 // A message longer than BUFFER_SIZE arrives in several reads that are appended to
                 // the same builder until the message is complete.
@@ -185,8 +195,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
             }
             else
             {
-                // Zero bytes means the other end closed; checked again under the lock so a Stop
-                // running at the same time suppresses the event.
+                // Zero bytes or a failed read means the other end closed; checked again under the
+                // lock so a Stop running at the same time suppresses the event.
                 if (!_IsStopping)
                 {
                     lock (_LockingObject)

@@ -141,13 +141,19 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
 
             try
             {
-                ManagementObjectSearcher mos = new ManagementObjectSearcher("root\\CIMV2", "SELECT Name FROM Win32_Service WHERE ProcessId = " + pProcessId);
                 // Only the first service found for the process id is used; if none is found, the
                 // name stays empty and the following lookup throws.
-                foreach (ManagementObject mo in mos.Get())
+                using (ManagementObjectSearcher mos = new ManagementObjectSearcher("root\\CIMV2", "SELECT Name FROM Win32_Service WHERE ProcessId = " + pProcessId))
+                using (ManagementObjectCollection services = mos.Get())
                 {
-                    serviceNameKey = mo["Name"].ToString();
-                    break;
+                    foreach (ManagementObject mo in services)
+                    {
+                        using (mo)
+                        {
+                            serviceNameKey = mo["Name"].ToString();
+                        }
+                        break;
+                    }
                 }
 
                 using (ManagementObject wmiService = new ManagementObject("Win32_Service.Name='" + serviceNameKey + "'"))
@@ -207,6 +213,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
                     fullFileNamePath = GetProcessPath(pid);
                 }
               
+                // A service's PathName can be a quoted executable followed by arguments, for example
+                // "\"C:\\App\\a.exe\" -k arg"; only the quoted executable is kept.
+                int closingQuote = fullFileNamePath.StartsWith("\"") ? fullFileNamePath.IndexOf('"', 1) : -1;
+                if (closingQuote > 0)
+                {
+                    fullFileNamePath = fullFileNamePath.Substring(1, closingQuote - 1);
+                }
+
                 // Strips surrounding quotes, spaces and backslashes so the path can be opened as a
                 // file, for example "\"C:\\App\\a.exe\"" becomes C:\App\a.exe.
                 fullFileNamePath = fullFileNamePath.Trim(new char[] { '"', ' ', '\'', '\\' });

@@ -34,11 +34,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
 
         private PipeSecurity _pipeSecurity;
         private int _maxNumberOfClients;
+        /// <summary>How often creating a listener is retried after an error other than IOException.</summary>
+        private const int MAX_LISTENER_RETRIES = 3;
+        /// <summary>True while a listener queued by WaitForConnections waits for a client.</summary>
+        private bool _isListening;
 
         /// <summary>
-        /// Static and rebuilt by each constructor, so all servers in the process share the most
-        /// recently created lists. Maps a caller process id to its connected peers; it is created
-        /// only for the internal communication group and stays null otherwise.
+        /// Static and created by the first constructor that needs them, so all servers in the
+        /// process share the same lists. Maps a caller process id to its connected peers; it is
+        /// created only for the internal communication group and stays null otherwise.
         /// </summary>
         public static Dictionary<int, List<NamedPipeServerPeer>> _connectedClientsInfo = null;
         public static List<NamedPipeServerPeer> _connectedClients = null;
@@ -57,13 +61,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
             // new listeners while fewer than 5 clients are connected.
             _maxNumberOfClients = pMaxNumberOfClients + 1;
 
-            _connectedClients = new List<NamedPipeServerPeer>();
+            _connectedClients = _connectedClients ?? new List<NamedPipeServerPeer>();
             
             // Per-process tracking is enabled only for this exact group name, and the comparison
             // is case-sensitive.
             if ("TouchpointInternalCommunicationGroup".Equals(pAllowedUserGroupName))
             { 
-                _connectedClientsInfo = new Dictionary<int, List<NamedPipeServerPeer>>();
+                _connectedClientsInfo = _connectedClientsInfo ?? new Dictionary<int, List<NamedPipeServerPeer>>();
             }
 
             // If a rule fails with an ArgumentException, the error is logged and the pipe is still
@@ -160,7 +164,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
         #endregion
 
         /// <summary>Wait for connections from NamedPipeClients on named pipe</summary>
-        private void WaitForConnections()
+        private void WaitForConnections(int pRetries = MAX_LISTENER_RETRIES)
         {
             try
             {
@@ -183,6 +187,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
                         _pipeSecurity);
                     pipePeer = new NamedPipeServerPeer(pipeStream, PipeName);
                     pipeStream.BeginWaitForConnection(WaitForConnectionCallBack, pipePeer);
+                    _isListening = true;
                 }
                 else
                 {
@@ -192,7 +197,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
             catch (System.IO.IOException ex)
             {
                 // An IOException is logged without retrying; any other error logs and then retries
-                // immediately.
+                // immediately, at most MAX_LISTENER_RETRIES times.
                 LOG.Error("Too many pipe instances: " + ex.Message);
             }
             catch (Exception ex)
@@ -200,7 +205,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
                 var message = "Error waiting for NamedPipe Connections: " + ex.Message; 
                 LOG.Error(message);
                 _logManager.LogWindowsEventError(message, Commons.Objects.WindowsEventCodes.NamedPipe_NamedPipeConnectionsError);
-                WaitForConnections();
+                if (pRetries > 0)
+                {
+                    WaitForConnections(pRetries - 1);
+                }
             }
         }
 
@@ -213,6 +221,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
             lock (_mutex)
             {
                 NamedPipeServerPeer serverPeer = null;
+                _isListening = false;
                 try
                 {
                     serverPeer = (NamedPipeServerPeer)pAsyncResult.AsyncState;
@@ -290,6 +299,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
                     if (serverPeer != null)
                     {
                         SendMessageAndDisconnectClient(serverPeer, "Error in WaitForConnectionCallBack");
+                    }
+                    // When the connection failed before OnConnected, no next listener was queued yet.
+                    if (!_isListening)
+                    {
+                        WaitForConnections();
                     }
                 }
                 finally
@@ -373,8 +387,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
                 namedPipeServerPeer.MessageReceived -= OnMessageReceived;
 
                 namedPipeServerPeer.Close();
-                // A new listener is queued once this peer's slot has been freed.
-                WaitForConnections();
+                // A new listener is queued once this peer's slot has been freed, unless one is
+                // still waiting, so listeners do not pile up on every disconnect.
+                if (!_isListening)
+                {
+                    WaitForConnections();
+                }
 
                 if (DisconnectedEvent != null)
                 {

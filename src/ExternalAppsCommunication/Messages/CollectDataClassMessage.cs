@@ -282,9 +282,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Mes
                 case "double":
 
                     double dpValue = 0;
-                    // Parses with the current culture, so whether "1,5" or "1.5" is accepted
-                    // depends on the machine's locale.
-                    return Double.TryParse(pValue, out dpValue);
+                    // Parses with the invariant culture, so "1.5" is accepted on every machine
+                    // whatever its locale.
+                    return Double.TryParse(pValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dpValue);
 
                 case "datetime":
 
@@ -355,12 +355,20 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Mes
 
                 string encryptedContent = CryptoUtils.EncryptString(_messagePayload);
 
-                // The quota is charged with the encrypted size before the write, so if the write
-                // fails the quota has already been counted.
+                // The quota is charged with the encrypted size before the write; if the write
+                // fails, the usage is counted again from the files on disk.
                 if (TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Management.ExternalAppQuotaManager.AddToQuota(ExternalAppId, encryptedContent))
                 {
-                    // write content to target location
-                    File.WriteAllText(Path.Combine(registrationTargetDir, pTransactionId + ".json"), encryptedContent);
+                    try
+                    {
+                        // write content to target location
+                        File.WriteAllText(Path.Combine(registrationTargetDir, pTransactionId + ".json"), encryptedContent);
+                    }
+                    catch
+                    {
+                        TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Management.ExternalAppQuotaManager.RecountQuotaUsage();
+                        throw;
+                    }
 
                     LOG.Debug(string.Format("Processing message {0}::{1}::{2}", ExternalAppId, ExternalAppsMessageTypeEnum.REGISTER_DATACLASS, _messagePayload));
 
