@@ -69,14 +69,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Battery
         {
             string _currentPowerStatus = GetCurrentPowerModeStatus();
             int _trigger = (int) EventTriggerStatus.TIME_SCHEDULE;
-            // Any state other than DC-then-AC is reported as AC_TO_DC, including a status change
-            // with no source switch.
+            // Only a switch of the source is reported as a transition; a status change with no
+            // switch, such as a battery percentage update, stays TIME_SCHEDULE.
             if (_currentPowerStatus.Equals(_AC) && _powerModeChangedLasted.Equals(_DC))
             {
                 _trigger = (int)EventTriggerStatus.DC_TO_AC;
                 _powerModeChangedLasted = _AC;
             }
-            else
+            else if (_currentPowerStatus.Equals(_DC) && _powerModeChangedLasted.Equals(_AC))
             {
                 _trigger = (int) EventTriggerStatus.AC_TO_DC;
                 _powerModeChangedLasted = _DC;
