@@ -96,9 +96,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
 
         public TimeSpan GetDeviceUpTime()
         {
-            // TickCount wraps to negative after about 24.9 days of uptime, so the uptime check
-            // would then see a negative value.
-            return TimeSpan.FromMilliseconds(Environment.TickCount);
+            // TickCount is the system tick count as a signed int; read as unsigned it stays
+            // positive for about 49.7 days of uptime instead of turning negative after 24.9.
+            return TimeSpan.FromMilliseconds((uint)Environment.TickCount);
         }
 
         /// <summary>
