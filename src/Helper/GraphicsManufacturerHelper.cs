@@ -129,8 +129,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                 }
                 else
                 {
-                    // A new vendor is added in memory only. It reaches the file on the next save.
+                    // A new vendor is saved at once, so a later reread of the file keeps it.
                     _storedManufacturersInfo.Add(manufacturerInfo);
+                    StoreSerializeString();
                 }
 
             }
