@@ -65,7 +65,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
         {
             try
             {
-                // Empties the file but leaves the in-memory list as it is.
+                // Empties the file and the in-memory list, so the next save does not write the
+                // old entries back.
+                _storedManufacturersInfo = new List<GraphicManufacturerInfo>();
                 return FileSystemUtils.WriteLine(ManufacturesFileFullName, string.Empty, false, false);
             }
             catch (Exception exc)
@@ -245,8 +247,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                     if (ManufacturesFileFullName.Exists)
                         ManufacturesFileFullName.Delete();
 
-                    // If no file is left, the read does not replace the in-memory list, so the
-                    // previous entries stay in memory after the delete.
+                    // The in-memory list goes with the file, so the next save does not write the
+                    // deleted entries back.
+                    _storedManufacturersInfo = new List<GraphicManufacturerInfo>();
                     ReadDeserializeObject();
 
                     return true;

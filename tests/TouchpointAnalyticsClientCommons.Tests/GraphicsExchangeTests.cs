@@ -73,6 +73,28 @@ namespace TouchpointAnalyticsClientCommons.Tests
         }
 
         [Fact]
+        public void AppendedVendorIsSavedAndADeletedFileStaysEmpty()
+        {
+            IGraphicsManufacturerHelper helper = _helper;
+            helper.SaveCurrentManufactureInfo(new List<GraphicManufacturerInfo>
+            {
+                new GraphicManufacturerInfo
+                {
+                    ManufacturerID = "8086", ManufacturerName = "Intel", DataUsingWMI = true,
+                    ManufacturerStatusInfo = new List<WorkingStatusInfo> { new WorkingStatusInfo { Name = "GraphicsCard", Status = true, RecordTime = DateTime.Now } }
+                }
+            });
+            var current = new List<GraphicManufacturerInfo>();
+            helper.AppendCurrentManufatureInfo(new GraphicManufacturerInfo { ManufacturerID = "10DE", ManufacturerName = "Nvidia" }, ref current);
+
+            Assert.Equal(new[] { "8086", "10DE" }, new GraphicsManufacturerHelper().GraphicManufacturers.Select(item => item.ManufacturerID));
+
+            ((IGraphicsManufactureFileInfo)_helper).DeleteFile();
+            Assert.True(helper.CheckWorkingStatusResposibility("GraphicsCard", "8086"));
+            Assert.False(_helper.ManufacturesFileFullName.Exists);
+        }
+
+        [Fact]
         public void SharedMemoryModelReadsBackInTheSameProcess()
         {
             var written = new List<GraphicsCardModel> { new GraphicsCardModel { ManufacturerId = "10DE", ChipName = "GraphicsExchangeTests", BusId = 3 } };
