@@ -14,9 +14,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
 
         /// <summary>
         /// The HH placeholder is a 24-hour clock, so 13:05 serializes as 13.
-        /// The Z is a literal character and is written without converting the time to UTC.
+        /// K writes Z for a UTC time, the form of the files already written, and the offset for a
+        /// local time, which then reads back as the same moment.
         /// </summary>
-        private const string DATE_FORMAT = "yyyyMMddTHHmmssZ";
+        private const string DATE_FORMAT = "yyyyMMddTHHmmssK";
 
         public static string GetJson<T>(T input)
         {
