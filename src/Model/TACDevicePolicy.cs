@@ -105,9 +105,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Model
         public override int GetHashCode()
         {
             // Combines fields with the common multiply by 397 then XOR pattern so each field
-            // shifts the result. It hashes AppName and all three dates, which Equals does not
-            // compare, so equal objects can hash differently when those differ.
-            return ((((((((((((Policy.GetHashCode() * 397 ^ Operation.GetHashCode()) * 397 ^ Action.GetHashCode()) * 397 ^ ActionStatus.GetHashCode()) * 397 ^ Method.GetHashCode()) * 397 ^ (AppName != null ? AppName.GetHashCode() : 0)) * 397 ^ (CurrentValue != null ? CurrentValue.GetHashCode() : 0)) * 397 ^ (PolicyValue != null ? PolicyValue.GetHashCode() : 0)) * 397 ^ PolicyStatus.GetHashCode()) * 397 ^ PolicyPreExpDate.GetHashCode()) * 397 ^ PolicyExpDate.GetHashCode()) * 397 ^ PolicyGraceExpDate.GetHashCode()) * 397 ^ PolicyErrorCode.GetHashCode()) * 397 ^ PolicyErrorMsg.GetHashCode();
+            // shifts the result. It hashes only the fields Equals compares, so equal objects hash
+            // alike.
+            return (((((((Policy.GetHashCode() * 397 ^ Action.GetHashCode()) * 397 ^ ActionStatus.GetHashCode()) * 397 ^ Method.GetHashCode()) * 397 ^ (CurrentValue != null ? CurrentValue.GetHashCode() : 0)) * 397 ^ (PolicyValue != null ? PolicyValue.GetHashCode() : 0)) * 397 ^ PolicyStatus.GetHashCode()) * 397 ^ PolicyErrorCode.GetHashCode()) * 397 ^ PolicyErrorMsg.GetHashCode();
         }
 
         /// <summary>

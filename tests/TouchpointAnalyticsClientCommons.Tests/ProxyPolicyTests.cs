@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Enums.DevicePolicyEnums;
@@ -30,6 +31,16 @@ namespace TouchpointAnalyticsClientCommons.Tests
             Assert.NotNull(saved);
             Assert.Equal(OperationEnum.Missing, saved.Operation);
             Assert.Equal(ActionStatusEnum.Success, saved.ActionStatus);
+        }
+
+        [Fact]
+        public void PoliciesEqualButForOperationAppNameOrDatesHashAlike()
+        {
+            var first = new TACDevicePolicy { Policy = PolicyEnum.ProxyStatic, Operation = OperationEnum.Added };
+            var second = new TACDevicePolicy { Policy = PolicyEnum.ProxyStatic, Operation = OperationEnum.Updated, AppName = "Other", PolicyExpDate = DateTime.Now };
+
+            Assert.Equal(first, second);
+            Assert.Single(new HashSet<TACDevicePolicy> { first, second });
         }
     }
 }
