@@ -387,11 +387,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                 }
                 else
                 {
-                    // First run with no saved record: only the direct and nothing-worked outcomes
-                    // set an Operation here; a working proxy leaves it unset.
+                    // First run with no saved record: a configured proxy is Added whatever the
+                    // recorded outcome, as it was absent before.
                     if (proxyOutputDecision.IsCurrentProxyPresent)
                     {
-                        if (proxyOutputDecision.HadDirectWorked || proxyOutputDecision.HadNothingWorked)
+                        if (proxyOutputDecision.HadDirectWorked || proxyOutputDecision.HadNothingWorked || proxyOutputDecision.HadProxyWorked)
                         {
                             currentResult.Operation = DevicePolicyEnums.OperationEnum.Added;
                         }

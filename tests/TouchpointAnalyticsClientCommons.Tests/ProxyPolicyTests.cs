@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Enums.DevicePolicyEnums;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Handler;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Model;
@@ -31,6 +32,25 @@ namespace TouchpointAnalyticsClientCommons.Tests
             Assert.NotNull(saved);
             Assert.Equal(OperationEnum.Missing, saved.Operation);
             Assert.Equal(ActionStatusEnum.Success, saved.ActionStatus);
+        }
+
+        [Fact]
+        public void FirstRunThroughAWorkingProxyIsRecordedAsAdded()
+        {
+            File.Delete(Path.Combine(TouchpointAnalyticsClientConstants.CommonDataFolderPath, "TACProxyOutput.json"));
+            using (var registry = new RegistrySeed())
+            using (var origin = new LocalHttpServer(request => new KeyValuePair<int, string>(200, "hello")))
+            using (var proxy = new LocalForwardingProxy())
+            {
+                registry.Set(TouchpointAnalyticsClientConstants.MellaDorPolicyRegistryPath + @"\IXVEVO Touchpoint Manager\GPO\ProxyPath", "StaticProxy", proxy.Url);
+                Assert.Equal("hello", HttpHandler.DownloadString("http://" + Dns.GetHostName() + ":" + origin.Port + "/file", "ProxyPolicyTestsFirstRun", 1, 1000, 1000));
+            }
+            File.Delete(Path.Combine(TouchpointAnalyticsClientConstants.MRUFolderPath, "ProxyPolicyTestsFirstRun"));
+
+            // A record kept from an earlier attempt that was not saved still carries its Operation.
+            new TACDevicePolicy { Policy = PolicyEnum.ProxyStatic, Method = MethodEnum.GPO, Operation = OperationEnum.Missing }.Save();
+
+            Assert.Equal(OperationEnum.Added, new TACDevicePolicy().Load().Operation);
         }
 
         [Fact]
