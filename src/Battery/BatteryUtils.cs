@@ -582,7 +582,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Battery
 
                 // Empty serials and those on the invalid list are both reported as null, so
                 // callers cannot tell them apart.
-                if (String.IsNullOrEmpty(value) || !GetBatteryIsValid(value))
+                if (String.IsNullOrEmpty(value) || !GetBatteryIsValid(value.Trim()))
                 {
                     value = null;
                 }
