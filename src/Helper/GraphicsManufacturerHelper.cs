@@ -89,14 +89,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
             if (manufacturerInfo != null)
             {
                 ReadDeserializeObject();
-                // The match here ignores case, and the argument's ManufacturerID must be non-null.
-                // The loop below compares case-sensitively, so an id that matches only when case
-                // is ignored leaves the list unchanged.
+                // The match here and in the loop below ignores case, and the argument's
+                // ManufacturerID must be non-null.
                 if (_storedManufacturersInfo.Any(item => item.ManufacturerID?.ToLower() == manufacturerInfo.ManufacturerID.ToLower()))
                 {
                     foreach (GraphicManufacturerInfo graphicManufacturerInfo in _storedManufacturersInfo)
                     {
-                        if (graphicManufacturerInfo.ManufacturerID == manufacturerInfo.ManufacturerID)
+                        if (graphicManufacturerInfo.ManufacturerID?.ToLower() == manufacturerInfo.ManufacturerID.ToLower())
                         {
                             // A changed entry is swapped for the new one, flagged BinaryUpdated,
                             // and all of its provider statuses are reset to true with the current
