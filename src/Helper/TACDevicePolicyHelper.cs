@@ -171,11 +171,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                 {
                     data = data.Distinct().ToList();
                     // Remove drops only the first null, which is enough after Distinct; if it
-                    // removed one, the remaining items are joined as they are, empty strings
-                    // included.
+                    // removed one, the remaining items are joined without the empty strings.
                     if (data.Remove(null))
                     {
-                        str = string.Join(separator, data);
+                        str = string.Join(separator, data.Where(item => !string.IsNullOrEmpty(item)));
                     }
                     else
                     {
