@@ -7,6 +7,7 @@ using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Model;
@@ -39,8 +40,10 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
 
         /// <summary>
         ///     Return null if device is not enrolled.
+        ///     Callers are served one at a time, as they share the pipe and the awaited token.
         /// </summary>
         /// <returns></returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public string GetAuthToken()
         {
             try
