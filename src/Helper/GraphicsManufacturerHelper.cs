@@ -65,7 +65,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
         {
             try
             {
-                // Empties the file but leaves the in-memory list as it is.
+                // Empties the file and the in-memory list, so the next save does not write the
+                // old entries back.
+                _storedManufacturersInfo = new List<GraphicManufacturerInfo>();
                 return FileSystemUtils.WriteLine(ManufacturesFileFullName, string.Empty, false, false);
             }
             catch (Exception exc)
@@ -87,14 +89,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
             if (manufacturerInfo != null)
             {
                 ReadDeserializeObject();
-                // The match here ignores case, and the argument's ManufacturerID must be non-null.
-                // The loop below compares case-sensitively, so an id that matches only when case
-                // is ignored leaves the list unchanged.
+                // The match here and in the loop below ignores case, and the argument's
+                // ManufacturerID must be non-null.
                 if (_storedManufacturersInfo.Any(item => item.ManufacturerID?.ToLower() == manufacturerInfo.ManufacturerID.ToLower()))
                 {
                     foreach (GraphicManufacturerInfo graphicManufacturerInfo in _storedManufacturersInfo)
                     {
-                        if (graphicManufacturerInfo.ManufacturerID == manufacturerInfo.ManufacturerID)
+                        if (graphicManufacturerInfo.ManufacturerID?.ToLower() == manufacturerInfo.ManufacturerID.ToLower())
                         {
                             // A changed entry is swapped for the new one, flagged BinaryUpdated,
                             // and all of its provider statuses are reset to true with the current
@@ -129,8 +130,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                 }
                 else
                 {
-                    // A new vendor is added in memory only. It reaches the file on the next save.
+                    // A new vendor is saved at once, so a later reread of the file keeps it.
                     _storedManufacturersInfo.Add(manufacturerInfo);
+                    StoreSerializeString();
                 }
 
             }
@@ -244,8 +246,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                     if (ManufacturesFileFullName.Exists)
                         ManufacturesFileFullName.Delete();
 
-                    // If no file is left, the read does not replace the in-memory list, so the
-                    // previous entries stay in memory after the delete.
+                    // The in-memory list goes with the file, so the next save does not write the
+                    // deleted entries back.
+                    _storedManufacturersInfo = new List<GraphicManufacturerInfo>();
                     ReadDeserializeObject();
 
                     return true;

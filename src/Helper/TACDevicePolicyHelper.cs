@@ -171,11 +171,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                 {
                     data = data.Distinct().ToList();
                     // Remove drops only the first null, which is enough after Distinct; if it
-                    // removed one, the remaining items are joined as they are, empty strings
-                    // included.
+                    // removed one, the remaining items are joined without the empty strings.
                     if (data.Remove(null))
                     {
-                        str = string.Join(separator, data);
+                        str = string.Join(separator, data.Where(item => !string.IsNullOrEmpty(item)));
                     }
                     else
                     {
@@ -387,11 +386,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                 }
                 else
                 {
-                    // First run with no saved record: only the direct and nothing-worked outcomes
-                    // set an Operation here; a working proxy leaves it unset.
+                    // First run with no saved record: a configured proxy is Added whatever the
+                    // recorded outcome, as it was absent before.
                     if (proxyOutputDecision.IsCurrentProxyPresent)
                     {
-                        if (proxyOutputDecision.HadDirectWorked || proxyOutputDecision.HadNothingWorked)
+                        if (proxyOutputDecision.HadDirectWorked || proxyOutputDecision.HadNothingWorked || proxyOutputDecision.HadProxyWorked)
                         {
                             currentResult.Operation = DevicePolicyEnums.OperationEnum.Added;
                         }
