@@ -22,16 +22,29 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Wrapper
         private static readonly ILog LOG = LogManager.GetLogger(typeof(EventLoggingWrapper));
         private static readonly bool _enableEventLogging;
         /// <summary>
-        /// Shared across all instances: once a provider wrapper is created, later type wrappers
-        /// reuse ProviderEventConfig until Dispose resets this flag.
+        /// Set on the wrapper made for a provider, so its own config is read as a provider config.
         /// </summary>
-        private static bool _providerType = false;
+        private bool _providerType = false;
         private static readonly Dictionary<string, AbstractLogConfig> _dicNonProviderConfig = new Dictionary<string, AbstractLogConfig>();
+        /// <summary>
+        /// Provider configs by provider name, kept from the provider's wrapper until that wrapper is
+        /// disposed, for the provider's own protected log methods.
+        /// </summary>
+        private static readonly Dictionary<string, AbstractLogConfig> _dicProviderConfig = new Dictionary<string, AbstractLogConfig>();
         private static readonly object _objlock = new object();
         #endregion
 
         #region properties
-        protected static AbstractLogConfig ProviderEventConfig { get; private set; }
+        protected AbstractLogConfig ProviderEventConfig
+        {
+            get
+            {
+                lock (_objlock)
+                {
+                    return _dicProviderConfig.TryGetValue($"providers.{Name}", out AbstractLogConfig config) ? config : null;
+                }
+            }
+        }
 
         public override Type DataClassType { get; }
 
@@ -61,17 +74,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Wrapper
                 return;
             }
 
-            if (!_providerType)
-            {
-                AbstractLogConfig eventLogConfig = null;
-                // Non-provider settings are read from the nonproviders.<namespace> key.
-                GetEventLogConfig($"nonproviders.{type.Namespace}", ref eventLogConfig);
-                EventLogConfig = eventLogConfig;
-            }
-            else
-            {
-                EventLogConfig = ProviderEventConfig;
-            }
+            AbstractLogConfig eventLogConfig = null;
+            // Non-provider settings are read from the nonproviders.<namespace> key.
+            GetEventLogConfig($"nonproviders.{type.Namespace}", ref eventLogConfig);
+            EventLogConfig = eventLogConfig;
 
             SourceName = type.Name;
         }
@@ -87,7 +93,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Wrapper
             _providerType = true;
             AbstractLogConfig eventLogConfig = null;
             GetEventLogConfig($"providers.{provider.Name}", ref eventLogConfig);
-            ProviderEventConfig = eventLogConfig;
+            EventLogConfig = eventLogConfig;
+            SourceName = provider.Name;
+            lock (_objlock)
+            {
+                _dicProviderConfig[$"providers.{provider.Name}"] = eventLogConfig;
+            }
         }
 
         #endregion
@@ -222,7 +233,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Wrapper
         {
             try
             {
-                // Locked because the static cache and the provider flag are shared across threads.
+                // Locked because the static cache is shared across threads.
                 System.Threading.Monitor.Enter(_objlock);
 
                 if (eventLogConfig == null)
@@ -318,8 +329,19 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Wrapper
 
         public void Dispose()
         {
-            // Clears static state shared by all wrappers, not only this instance's.
-            ProviderEventConfig = null;
+            // Only this wrapper and its provider lose their config; other wrappers keep theirs,
+            // a later wrapper for the same provider included.
+            if (_providerType)
+            {
+                lock (_objlock)
+                {
+                    if (_dicProviderConfig.TryGetValue($"providers.{SourceName}", out AbstractLogConfig config) && config == EventLogConfig)
+                    {
+                        _dicProviderConfig.Remove($"providers.{SourceName}");
+                    }
+                }
+                EventLogConfig = null;
+            }
             _providerType = false;
         }
         #endregion

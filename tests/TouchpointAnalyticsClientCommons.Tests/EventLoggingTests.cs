@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using IXVEVO.TouchpointAnalyticsClient.Commons;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.CriticalEvent;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Test;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
@@ -27,8 +29,38 @@ namespace TouchpointAnalyticsClientCommons.Tests.EventLoggingFiltered
     }
 }
 
+namespace TouchpointAnalyticsClientCommons.Tests.EventLoggingLate
+{
+    public class LateReporter
+    {
+    }
+}
+
 namespace TouchpointAnalyticsClientCommons.Tests
 {
+    /// <summary>
+    /// A caller's provider that reports through the protected event methods of its base.
+    /// </summary>
+    public class ReportingProvider : Provider
+    {
+        private readonly string _name;
+
+        public ReportingProvider(string name)
+        {
+            _name = name;
+        }
+
+        public override string Name => _name;
+        public override Type DataClassType => typeof(Device);
+        public override WindowsEventCodes DefaultErrorCode => WindowsEventCodes.ProviderAborted;
+
+        public override void CollectNewDataClasses(ProviderStateFile providerStateFile, IDataClassCollector dataClassColector)
+        {
+        }
+
+        public void Report(string message) => LogWindowsEventError(message, WindowsEventCodes.Casl);
+    }
+
     /// <summary>
     /// A wrapper reads the nonproviders.&lt;namespace&gt; filter of its type when it is constructed,
     /// and the first filter found for a namespace is kept for the process, so each test has a
@@ -82,6 +114,41 @@ namespace TouchpointAnalyticsClientCommons.Tests
             log.LogWindowsEventError(_text + " other code", WindowsEventCodes.GetSMART);
 
             Assert.Equal(new[] { "[FilteredReporter].[2] " + _text + " warning" }, Written().Select(e => e.Message));
+        }
+
+        [Fact]
+        public void EachProviderLogsWithItsOwnConfigUntilItsOwnWrapperIsDisposed()
+        {
+            // The second provider writes warnings only, so the first one's errors must not meet its config.
+            Configure("providers.EventLoggingFirst", @"{ ""eChannel"": ""HPTAClient"" }");
+            Configure("providers.EventLoggingSecond", @"{ ""eChannel"": ""HPTAClient"", ""eSeverity"": ""2"" }");
+            var first = new ReportingProvider("EventLoggingFirst");
+            using (IEventLog firstLog = EventLogManager.GetEventLogWrapper(first))
+            {
+                IEventLog secondLog = EventLogManager.GetEventLogWrapper(new ReportingProvider("EventLoggingSecond"));
+                first.Report(_text + " 1");
+                firstLog.LogWindowsEventError(_text + " 2", WindowsEventCodes.Casl);
+                secondLog.Dispose();
+                first.Report(_text + " 3");
+            }
+            first.Report(_text + " 4");
+
+            Assert.Equal(new[] { 1, 2, 3 }.Select(n => "[EventLoggingFirst].[1] " + _text + " " + n), Written().Select(e => e.Message));
+        }
+
+        [Fact]
+        public void ATypeWrapperMadeWhileAProviderWrapperLivesReadsItsOwnNamespace()
+        {
+            Configure("providers.EventLoggingFirst", @"{ ""eChannel"": ""HPTAClient"" }");
+            Configure("nonproviders.TouchpointAnalyticsClientCommons.Tests.EventLoggingLate", @"{ ""c"": ""HPTAClient"", ""s"": ""2"" }");
+            using (EventLogManager.GetEventLogWrapper(new ReportingProvider("EventLoggingFirst")))
+            {
+                IEventLog log = EventLogManager.GetEventLogWrapper(typeof(EventLoggingLate.LateReporter));
+                log.LogWindowsEventWarning(_text, WindowsEventCodes.Casl);
+                log.LogWindowsEventError(_text, WindowsEventCodes.Casl);
+            }
+
+            Assert.Equal(new[] { "[LateReporter].[2] " + _text }, Written().Select(e => e.Message));
         }
 
         [Fact]
