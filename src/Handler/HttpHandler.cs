@@ -27,7 +27,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
         private const Int32 MinDelayInMillis = 60 * 1000; // 1 min
         private const Int32 MaxDelayInMillis = 10 * 60 * 1000; // 10 min
         private const Int32 RequestTimeout = 30 * 1000; // 30 secs   
-        private const string TimeoutExceptionMessage = "The operation has timed out";
         private static readonly ILog LOG = LogManager.GetLogger(typeof(HttpHandler));
         private static readonly IEventLog _logManager = EventLogManager.GetEventLogWrapper(typeof(HttpHandler));
         private static readonly TaConfigurationFile _taFileInstance = TaConfigurationFile.Instance;
@@ -246,6 +245,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
                                         if (webException.Response != null)
                                         {
                                             checkIfProxyNeedAuth = Proxy.CheckValidNTMLAuthProxyProtocol(httpWebResp);
+                                            // Closed so the error response does not hold its connection.
+                                            webException.Response.Close();
                                         }
                                         LOG.Warn($"Web Exception when trying to retrieve remote content. Details: {webException.Message}");
                                     }
@@ -264,6 +265,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
                                                 if (webExcep.Response != null)
                                                 {
                                                     checkIfProxyNeedAuth = Proxy.CheckValidNTMLAuthProxyProtocol(httpWebResp);
+                                                    webExcep.Response.Close();
                                                 }
                                             }
 
@@ -335,6 +337,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
                                                                 }
                                                                 catch (WebException webException)
                                                                 {
+                                                                    webException.Response?.Close();
                                                                     LOG.Warn($"Web Exception when trying to retrieve remote content. Details: {webException.Message}");
                                                                 }
                                                                 catch (Exception exception)
@@ -398,6 +401,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
                                             }
                                             catch (WebException webException)
                                             {
+                                                webException.Response?.Close();
                                                 LOG.Warn($"Web Exception when trying to retrieve remote content. Details: {webException.Message}");
                                             }
                                             catch (Exception exception)
@@ -443,9 +447,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
             }
             catch (Exception exception)
             {
-                // A timeout is recognized by its message text and produces a null response instead
-                // of an exception. Anything else reaches the caller.
-                if (!exception.Message.Equals(TimeoutExceptionMessage))
+                // A timeout is recognized by its WebException status, whatever the language of its
+                // message, and produces a null response instead of an exception. Anything else
+                // reaches the caller.
+                if (!(exception is WebException webException && webException.Status == WebExceptionStatus.Timeout))
                     throw exception;
             }
 
@@ -479,7 +484,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
                 }
 
                 webRequest.Method = "Get";
-                // 30 seconds per request. The timeout is matched by message text in the catch
+                // 30 seconds per request. The timeout is recognized by its status in the catch
                 // below, and the method returns null rather than throwing.
                 webRequest.Timeout = RequestTimeout;
 
@@ -487,7 +492,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
             }
             catch (Exception exception)
             {
-                if (!exception.Message.Equals(TimeoutExceptionMessage))
+                if (!(exception is WebException webException && webException.Status == WebExceptionStatus.Timeout))
                     throw exception;
             }
             return webResponse;

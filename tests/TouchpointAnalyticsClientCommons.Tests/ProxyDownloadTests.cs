@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Enums.DevicePolicyEnums;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Handler;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
@@ -66,6 +67,36 @@ namespace TouchpointAnalyticsClientCommons.Tests
                 Assert.Single(refusing.Requests);
                 Assert.Equal(2, forwarding.Requests.Count);
                 Assert.Equal(forwarding.Url, new MRUXmlFileStore<ProxyList>(MruFile).Load().First.Value.ListOfProxy.Single());
+            }
+        }
+
+        [Fact]
+        public void ARequestThatTimesOutIsTriedAgain()
+        {
+            // The first connection is never answered; the second gets the file.
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            Task.Run(() =>
+            {
+                using (TcpClient unanswered = server.AcceptTcpClient())
+                using (TcpClient answered = server.AcceptTcpClient())
+                {
+                    var reader = new StreamReader(answered.GetStream(), Encoding.ASCII);
+                    while (!string.IsNullOrEmpty(reader.ReadLine()))
+                    {
+                    }
+                    byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 5\r\nConnection: close\r\n\r\nhello");
+                    answered.GetStream().Write(reply, 0, reply.Length);
+                }
+            });
+            try
+            {
+                string address = "http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/file";
+                Assert.Equal("hello", HttpHandler.DownloadString(address, _mruIdentity, 2, 1, 1));
+            }
+            finally
+            {
+                server.Stop();
             }
         }
 
