@@ -334,9 +334,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
                     using (var contentMemStream = new MemoryStream(content))
                     {
                         var jsonWithSignature = UncompressJsonContent(contentMemStream);
-                        // An invalid signature throws SecurityException, which the catch below
-                        // turns into a false result, so a rejected file never replaces the cached
-                        // one.
+                        // An invalid signature gives a false result, so a rejected file never
+                        // replaces the cached one.
                         fileProcessed = SaveConfigFileWithSignature(jsonWithSignature);
                         if (!fileProcessed)
                         {
@@ -363,7 +362,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
         /// </summary>
         /// <param name="jsonWithSignature">JSON string from the configuration file that includes
         /// the signature appended at the bottom.</param>
-        /// <returns>true if the signature was valid, false if the configuration file could not be saved.</returns>
+        /// <returns>true if the signature was valid and the file saved, false if the signature was
+        /// refused or the configuration file could not be saved.</returns>
         private bool SaveConfigFileWithSignature(string jsonWithSignature)
         {
             LOG.Debug("Starting signature validation algorithm for the received content");
@@ -373,7 +373,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
             // formatting change would alter the signed bytes.
             if (!CheckDownloadedFileSignature(jsonWithSignature, out validatedJson))
             {
-                throw new SecurityException("Config Signature is Invalid.");
+                return false;
             }
 
             // Stored re-indented, so the file on disk no longer carries the signature and is
@@ -626,7 +626,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
             {
                 // Adding to support one configuration file update mechanism
                 const int defaultUpdateIntervalMs = 12 * 60 * 60 * 1000; //12hours
-                var updateIntervalMs= ReadInt("configUpdateIntervalMs");
+                // With no JSON loaded yet ReadInt would throw and end the loop, so the default is used.
+                var updateIntervalMs = _jsonObject != null ? ReadInt("configUpdateIntervalMs") : null;
                 // A configured value replaces the 12-hour default; zero or a negative number
                 // passed to Thread.Sleep gives no pause or an exception that ends the loop.
                 var intervalMs = updateIntervalMs?? defaultUpdateIntervalMs;
@@ -669,19 +670,22 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
                 return default(T);
             }
 
-            // The job runs outside any try; if it throws, the mutex is not released here.
-            var ret = job();
-
+            // The mutex is released even when the job throws; the exception still reaches the caller.
             try
             {
-                fmutex.ReleaseMutex();
+                return job();
             }
-            catch (Exception e)
+            finally
             {
-                LOG.Warn("Unable to release mutex: " + e.Message);
+                try
+                {
+                    fmutex.ReleaseMutex();
+                }
+                catch (Exception e)
+                {
+                    LOG.Warn("Unable to release mutex: " + e.Message);
+                }
             }
-
-            return ret;
         }
 
         private void DeleteFile(FileInfo fileInfo)
