@@ -390,9 +390,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Properties
                      try
                      { 
                          sWindowsRunningAppsFileIOMutex = Mutex.OpenExisting(MONITOR_GROUP_RUNNING_APPS_FILE_IO_MUTEX);
-                         // The result of the wait is ignored, so after 15 seconds the caller goes
-                         // ahead without ownership while the field is still set.
-                         sWindowsRunningAppsFileIOMutex.WaitOne(TimeSpan.FromSeconds(15));
+                         // After 15 seconds the caller goes ahead without ownership; the field is
+                         // cleared then, so Release has nothing to throw on and the next call waits
+                         // again.
+                         if (!sWindowsRunningAppsFileIOMutex.WaitOne(TimeSpan.FromSeconds(15)))
+                         {
+                             sWindowsRunningAppsFileIOMutex = null;
+                         }
                      }
                      catch(Exception)
                      { 
@@ -415,9 +419,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Properties
                  { 
                      if(sWindowsRunningAppsFileIOMutex != null)
                      { 
-                        // ReleaseMutex throws if this thread does not own the mutex, for example
-                        // when the wait timed out or a different thread calls it. In that case the
-                        // catch returns with the field still set.
+                        // ReleaseMutex throws if this thread does not own the mutex, i.e. when a
+                        // thread other than the owner calls it. In that case the catch returns with
+                        // the field still set, for the owner's own release.
                         sWindowsRunningAppsFileIOMutex.ReleaseMutex();
                      }
                      sWindowsRunningAppsFileIOMutex = null;

@@ -1,7 +1,9 @@
 using System;
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Helper;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils;
 using Xunit;
 
@@ -51,6 +53,54 @@ namespace TouchpointAnalyticsClientCommons.Tests
             using (var later = new InstanceMutex(name))
             {
                 Assert.False(later.GetInstanceMutexOpenExisting());
+            }
+        }
+
+        [Fact]
+        public void RunningAppsMutexIsTakenAgainAfterAWaitThatTimedOut()
+        {
+            const string name = "RUNNINGAPPS13550CB6159945DC93E8B80BA630E9E5";
+            // Another holder keeps the mutex past the 15 s wait, then lets it go.
+            var held = new ManualResetEventSlim();
+            var done = new ManualResetEventSlim();
+            var holder = new Thread(() =>
+            {
+                using (var mutex = new Mutex(true, name))
+                {
+                    held.Set();
+                    done.Wait();
+                    mutex.ReleaseMutex();
+                }
+            });
+            holder.Start();
+            held.Wait();
+            TouchpointAnalyticsClientConstants.GetWindowsRunningAppsFileIOMutex();
+            done.Set();
+            holder.Join();
+            TouchpointAnalyticsClientConstants.ReleaseWindowsRunningAppsFileIOMutex();
+
+            TouchpointAnalyticsClientConstants.GetWindowsRunningAppsFileIOMutex();
+            try
+            {
+                bool free = true;
+                var other = new Thread(() =>
+                {
+                    using (var mutex = Mutex.OpenExisting(name))
+                    {
+                        free = mutex.WaitOne(0);
+                        if (free)
+                        {
+                            mutex.ReleaseMutex();
+                        }
+                    }
+                });
+                other.Start();
+                other.Join();
+                Assert.False(free);
+            }
+            finally
+            {
+                TouchpointAnalyticsClientConstants.ReleaseWindowsRunningAppsFileIOMutex();
             }
         }
 
