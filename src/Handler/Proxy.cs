@@ -266,7 +266,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
             {
                 // Failure is written to the console, not the log, and null is returned for the
                 // caller to handle.
-                Console.WriteLine("Error: {0}", Win32ProxyApi.GetLastError());
+                Console.WriteLine("Error: {0}", Marshal.GetLastWin32Error());
                 return null;
             }
         }
