@@ -130,6 +130,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects {
 
                 // Each load starts from a new list, so records held before the call are discarded.
                 this._deserealizedClasses = this.CreateListInstance();
+                // A list filtered or holding the history is not the current file alone, so an
+                // append reloads the file before rewriting it.
+                this._loadedWithCriteria = listingCriteria != null || loadCompressed;
                 IList temp;
                 //Load data from previous files
                 if (loadCompressed) {
@@ -171,6 +174,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects {
                 }
 
                 //Load data from the current file
+                this._file.Refresh();
                 if (this._file.Exists) {
                     string rawJson = File.ReadAllText(this._file.FullName);
 
@@ -181,10 +185,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects {
                         temp = (IList)JsonConvert.DeserializeObject(CryptoUtils.DecryptString(rawJson), this.GetItemListType());
 
                         if (temp != default(IList)) {
-                            // Set only when the current file held data; an empty or missing file
-                            // leaves the earlier value.
-                            this._loadedWithCriteria = (listingCriteria!=null)? true : false;
-
                             //Add to the data structure
                             foreach (object read in temp) {
                                 if (listingCriteria == null || listingCriteria.Invoke((DC)read)) {
@@ -200,6 +200,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects {
             }
             catch (Exception e) {
                 LOG.ErrorFormat("[{0}] Error while loading data from history file '{1}': {2}", this._identifier, this._file.FullName, e);
+                // A list that failed to load is not taken for the file's content.
+                this._deserealizedClasses = null;
             }
         }
 
@@ -213,6 +215,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects {
             // _tempFiles sharing provides for a given path.
             lock (_file) {
                 LOG.DebugFormat("[{0}] Appeding {1} new data classes", this._identifier, newData.Count);
+                this._file.Refresh();
 
                 if (_file.Exists) {
                     LOG.DebugFormat("[{0}] Appeding to a {1}kb file", this._identifier, this._file.Length/1024);
@@ -223,11 +226,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects {
                 // size before this append, so a file may grow past it by one batch.
                 if (_file.Exists && _file.Length > _maxFileSize) {
                     this.CompressToOldHistory();
+                    // The records now in the history are not written again into the fresh file.
+                    this._deserealizedClasses = null;
                 }
 
-                // A load made with a filter holds only part of the file; reloading without a
-                // filter first keeps the rewrite below from dropping the filtered-out records.
+                // A load made with a filter holds only part of the file, one with the history
+                // more than it; reloading the file alone first keeps the rewrite below from
+                // dropping the filtered-out records or copying the history.
                 if (this._deserealizedClasses == default(IList) || this._loadedWithCriteria) LoadFromFile(false);
+                if (this._deserealizedClasses == default(IList)) {
+                    throw new IOException(string.Format("[{0}] '{1}' could not be read, so it is not rewritten", this._identifier, this._file.FullName));
+                }
 
                 foreach (object d in newData) {
                     this._deserealizedClasses.Add(d);

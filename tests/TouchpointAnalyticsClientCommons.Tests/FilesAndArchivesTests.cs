@@ -1,14 +1,26 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Extensions;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using Xunit;
 
 namespace TouchpointAnalyticsClientCommons.Tests
 {
+    /// <summary>
+    /// A caller's cache of records in one encrypted file, named after the file.
+    /// </summary>
+    internal class DeviceCache : SerializedCache
+    {
+        public DeviceCache(string path, int maxFileSize) : base(path, typeof(Device), Path.GetFileName(path), maxFileSize)
+        {
+        }
+    }
+
     public class FilesAndArchivesTests : IDisposable
     {
         private readonly DirectoryInfo _dir = new DirectoryInfo(Path.Combine(Path.GetTempPath(), "FilesAndArchivesTests" + Guid.NewGuid().ToString("N")));
@@ -67,6 +79,49 @@ namespace TouchpointAnalyticsClientCommons.Tests
                 Assert.Equal(new[] { "keep.txt", @"sub\inner.txt" }, zip.Entries.Select(entry => entry.FullName).OrderBy(name => name));
             }
             Assert.Equal(15, FileSystemUtils.FolderSize(source));
+        }
+
+        private static List<Device> Devices(params string[] names) => names.Select(n => new Device(n)).ToList();
+
+        private static string[] Names(SerializedCache cache) => cache.DeserealizedList.Cast<Device>().Select(d => d.Name).ToArray();
+
+        private static string[] Stored(string path)
+        {
+            var cache = new DeviceCache(path, 0);
+            cache.LoadFromFile(false);
+            return Names(cache);
+        }
+
+        [Fact]
+        public void CacheKeepsEachRecordOnceAcrossCompressionAndHistoryLoads()
+        {
+            string path = Path.Combine(_dir.FullName, "devices.dat");
+            var cache = new DeviceCache(path, 1 << 20);
+            cache.AppendToFile(Devices("A"));
+            cache.LoadFromFile(false);
+            cache.AppendToFile(Devices("B"));
+            Assert.Equal(new[] { "A", "B" }, Stored(path));
+
+            var full = new DeviceCache(path, 1);
+            full.LoadFromFile(false);
+            full.AppendToFile(Devices("C"));
+            Assert.Equal(new[] { "C" }, Stored(path));
+
+            var withHistory = new DeviceCache(path, 1 << 20);
+            withHistory.LoadFromFile(true);
+            Assert.Equal(new[] { "A", "B", "C" }, Names(withHistory));
+            withHistory.AppendToFile(Devices("D"));
+            Assert.Equal(new[] { "C", "D" }, Stored(path));
+        }
+
+        [Fact]
+        public void CacheAppendLeavesAFileItCannotReadAsItIs()
+        {
+            string path = Path.Combine(_dir.FullName, "unreadable.dat");
+            File.WriteAllText(path, "not encrypted");
+
+            Assert.Throws<IOException>(() => new DeviceCache(path, 1 << 20).AppendToFile(Devices("A")));
+            Assert.Equal("not encrypted", File.ReadAllText(path));
         }
     }
 }
