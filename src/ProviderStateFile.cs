@@ -34,7 +34,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons
         /// </summary>
         public string ReadFile()
         {
-            if (_file.Exists)
+            // Asked of the disk each time, as another instance may have written or deleted the file.
+            if (File.Exists(_file.FullName))
             {
                 // decrypt the content
                 string _fileContent = CryptoUtils.DecryptString(File.ReadAllText(_file.FullName));

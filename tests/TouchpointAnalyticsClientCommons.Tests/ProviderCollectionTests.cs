@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using IXVEVO.TouchpointAnalyticsClient.Commons;
@@ -42,6 +43,19 @@ namespace TouchpointAnalyticsClientCommons.Tests
             Assert.Equal(new[] { "C:detected" }, Run(provider, state, "A", "B", "C"));
             Assert.Empty(Run(provider, state, "A", "B", "C"));
             state.Delete();
+        }
+
+        [Fact]
+        public void StateFileReadsWhatAnotherInstanceWroteOrDeletedSinceItsLastRead()
+        {
+            string name = "reread" + Guid.NewGuid().ToString("N");
+            var state = new ProviderStateFile(name);
+
+            Assert.Null(state.ReadFile());
+            new ProviderStateFile(name).WriteToFile("[]");
+            Assert.Equal("[]", state.ReadFile());
+            new ProviderStateFile(name).Delete();
+            Assert.Null(state.ReadFile());
         }
     }
 }
