@@ -7,13 +7,11 @@ using System.Diagnostics;
 namespace IXVEVO.TouchpointAnalyticsClient.Commons.Json
 {
     /// <summary>
-    /// Picks a value converter from the JSON property path, so it only works where the path is one
-    /// of eCode/e, eSeverity/s, allow/a or deny/d.
+    /// Picks a value converter from the JSON property name, one of eCode/e, eSeverity/s, allow/a
+    /// or deny/d; under any other name the property keeps its value.
     /// </summary>
     internal class WinEventConfigJsonConverter<T> : JsonConverter
     {
-        private IWinEventLogConfigConverter<T> _convertor;
-
         public WinEventConfigJsonConverter()
         {
         }
@@ -27,33 +25,34 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Json
         public override object ReadJson(JsonReader reader, System.Type objectType, object existingValue, JsonSerializer serializer)
         {
             object param2 = null;
+            // The converter is chosen for each call, as one instance serves every read.
+            IWinEventLogConfigConverter<T> _convertor = null;
 
-            // Path is compared whole, so the property must sit at the root of the document; a
-            // nested path matches none of these.
-            if (reader.Path=="eCode" || reader.Path == "e")
+            // The property's name is the last part of its path, wherever the object sits.
+            string name = reader.Path.Substring(reader.Path.LastIndexOf('.') + 1);
+            if (name == "eCode" || name == "e")
             {
                 _convertor = new WindowsEnumCodeConverter<T>();
             }
-            else if (reader.Path == "eSeverity" || reader.Path == "s")
+            else if (name == "eSeverity" || name == "s")
             {
                 _convertor = new WindowsEventSeverityConverter<T>();
                 // Second argument handed to the chosen converter: Error for severity, "*" for
                 // allow, an empty string for deny, null for codes.
                 param2 = EventLogEntryType.Error;
             }
-            else if (reader.Path == "allow" || reader.Path == "a")
+            else if (name == "allow" || name == "a")
             {
                 _convertor = new WindowsLogSourceNameConverter<T>();
                 param2 = "*";
             }
-            else if (reader.Path == "deny" || reader.Path == "d")
+            else if (name == "deny" || name == "d")
             {
                 _convertor = new WindowsLogSourceNameConverter<T>();
                 param2 = string.Empty;
             }
-            
-            // On any other path _convertor is left unset on a fresh instance and this line throws.
-            return _convertor.ProcessData(reader.Value, param2);
+
+            return _convertor != null ? _convertor.ProcessData(reader.Value, param2) : existingValue;
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Json;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Model;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using Newtonsoft.Json;
 using Xunit;
@@ -51,6 +53,16 @@ namespace TouchpointAnalyticsClientCommons.Tests
 
             Assert.Equal("{\"Ratio\":3.1416}", json);
             Assert.Equal(3.1416, JsonConvert.DeserializeObject<RatioRecord>(json).Ratio);
+        }
+
+        [Fact]
+        public void EventLogConfigFiltersAreReadWhereverTheConfigSits()
+        {
+            var configs = JsonConvert.DeserializeObject<Dictionary<string, ProviderLogConfig>>(
+                @"{""p"":{""eChannel"":""Application"",""eSeverity"":""1,2"",""deny"":""x""}}");
+
+            Assert.Equal(new[] { 1, 2 }, configs["p"].ESeverityLevel);
+            Assert.Equal(new[] { "x" }, configs["p"].Deny);
         }
     }
 }
