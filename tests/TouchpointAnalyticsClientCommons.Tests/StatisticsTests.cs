@@ -106,5 +106,23 @@ namespace TouchpointAnalyticsClientCommons.Tests
             Assert.Equal(new[] { "20261213T100000", "20261213T110000" }, summary.Evaluations.Select(g => g.TimeStamp["Timestamp"]));
             Assert.Equal(new object[] { 1.5, 6.5 }, summary.Evaluations.Select(g => Results(g, "Cpu")[0]));
         }
+
+        [Fact]
+        public void ASampleWithoutTheValueIsLeftOutOfItsStatistics()
+        {
+            var summary = Summary();
+            object[] packets =
+            {
+                @"{""Sample"":[{""App"":""a"",""Cpu"":1,""OnAC"":true,""Window"":""w1"",""DT"":""20261213T100500""},
+                               {""App"":""a"",""OnAC"":true,""Window"":""w1"",""DT"":""20261213T101000""},
+                               {""App"":""a"",""Cpu"":3,""OnAC"":false,""Window"":""w1"",""DT"":""20261213T101500""}]}"
+            };
+
+            Assert.True(summary.Process(packets, 2, "20261213T120000", 5, 100, 0));
+
+            var group = Assert.Single(summary.Evaluations);
+            Assert.Equal(new object[] { 2.0, 2.0, 1.0, 3.0, 900 }, Results(group, "Cpu"));
+            Assert.Equal(new object[] { 66.667 }, Results(group, "OnAC"));
+        }
     }
 }

@@ -20,6 +20,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic.Attribute
 
         public override object Calculate(List<JValue> elements, object value)
         {
+            // A sample without the value has a null entry, which is left out.
+            elements = elements.Where(element => element != null).ToList();
             switch (elements[0].Type)
             {
                 case JTokenType.Float:

@@ -13,6 +13,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic.Attribute
         public override string AttributeId { get { return string.Empty; } }
         public override object Calculate(List<JValue> elements, object value)
         {
+            // A sample without the value has a null entry, which is left out.
+            elements = elements.Where(element => element != null).ToList();
             return new List<object>(elements.Select(element => element.Value).ToList().Distinct());
         }
     }

@@ -19,6 +19,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic.Attribute
 
         public override object Calculate(List<JValue> elements, object value)
         {
+            // A sample without the value has a null entry, which is left out.
+            elements = elements.Where(element => element != null).ToList();
             // The first element's type decides the branch, so an empty list throws here.
             switch (elements[0].Type)
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic.Attribute
@@ -18,7 +19,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic.Attribute
 
         public override object Calculate(List<JValue> elements, object value)
         {
-            switch (elements[0].Type)
+            // Every sample counts, but the type is taken from one that has the value.
+            switch (elements.First(element => element != null).Type)
             {
                 case JTokenType.Float:
                 case JTokenType.Integer:
