@@ -44,7 +44,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
 						// Quotes are doubled before the wrap check, so a value holding a quote is
 						// always wrapped. For example, a"b becomes "a""b".
 						text = text.Replace("\"", "\"\"");
-						if (text.Contains(",") || text.Contains(Environment.NewLine) || text.Contains("\""))
+						if (text.Contains(",") || text.Contains("\n") || text.Contains("\r") || text.Contains("\""))
 						{
 							text = "\"" + text + "\"";
 						}
@@ -86,7 +86,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
 					if (value is DateTime)
 					{
 						dateTime = (DateTime)value;
-						return dateTime.ToString("yyyyMMddHHmmss");
+						return dateTime.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
 					}
 					// Any property type not handled above fails the whole line, which then returns
 					// null.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using Xunit;
@@ -65,6 +66,26 @@ namespace TouchpointAnalyticsClientCommons.Tests
             Assert.Equal(new[] { 6, 2, 4, 1.633, 66.667 }, new[] { summary.MaxLoad, summary.MinLoad, summary.AvgLoad, Math.Round(summary.StdDevLoad, 3), Math.Round(summary.PercTimeOnAC, 3) });
             Assert.Equal("a,b", summary.GroupedApp);
             Assert.Equal("20261213T101500,20261213T111500", summary.GroupedAt);
+        }
+
+        [Fact]
+        public void PackageReadsBackUnderAnotherCalendarAndWithALoneCarriageReturn()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            string csv;
+            try
+            {
+                csv = new LoadPackage { Load = 1.5, OnAC = true, App = "a\rb", At = At }.Serialize();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            var parsed = new LoadPackage(csv, out _);
+
+            Assert.Equal(new object[] { 1.5, true, "a\rb", At }, new object[] { parsed.Load, parsed.OnAC, parsed.App, parsed.At });
         }
     }
 }
