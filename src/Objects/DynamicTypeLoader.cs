@@ -168,9 +168,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
 								{
 									list.Add((T)Activator.CreateInstance(type));
 								}
-								if (blackListProviders != null && blackListProviders.Count > 0 && blackListProviders.Contains(value) && list.Contains((T)Activator.CreateInstance(type)))
+								// A blacklisted key drops the instance just added for this type.
+								if (blackListProviders != null && blackListProviders.Count > 0 && blackListProviders.Contains(value))
 								{
-									list.Remove((T)Activator.CreateInstance(type));
+									list.RemoveAll((T instance) => instance.GetType() == type);
 								}
 							}
 						}
