@@ -781,6 +781,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
 
                 if (eventInstance == null)
                 {
+                    _eventLogReader.Dispose();
                     return false;
                 }
 
@@ -805,7 +806,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
                 _currentEvent["WinEventID"] = this.GetPropertyValue<int>(eventInstance, "Id");
                 _currentEvent["DateTime"] = this.GetPropertyValue<DateTime>(eventInstance, "TimeCreated");
                 _currentEvent["OpcodeDisplayName"] = this.GetPropertyValue<string>(eventInstance, "OpcodeDisplayName");
-                string keywordDisplayName = this.GetPropertyValue<string>(eventInstance, "KeywordsDisplayNames");
+                // The names come as a list of strings, joined here with commas.
+                string keywordDisplayName = string.Join(",", this.GetPropertyValue<IEnumerable<string>>(eventInstance, "KeywordsDisplayNames") ?? Enumerable.Empty<string>());
 
                 if (string.IsNullOrEmpty(keywordDisplayName))
                 {
@@ -832,6 +834,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
                 // properties or the read fails.
                 _currentEvent["EventDataAtIndex0"] = GetEventRecordPropertiesValue(eventInstance, 0);
                 #endregion
+                eventInstance.Dispose();
                 return true;
             }
 
@@ -868,6 +871,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
 
                 if (eventInstance == null)
                 {
+                    _eventLogReader.Dispose();
                     return false;
                 }
                 // The event is read through its XML form so the named Data items can be looked up
@@ -950,6 +954,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
 
                 _currentEvent["IncidentTimeUtc"] = ReadIncidentTimeFromXml(dicEventData, eventInstance.Level);
                 _currentEvent["DPath"] = ReadPath(dicEventData, eventInstance.Id);
+                eventInstance.Dispose();
                 return true;
             }
             public object InvokeMethod(string methodName, string[] argList)
@@ -1082,6 +1087,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
                 {               
                     EventRecord eventInstance = _eventLogReader.ReadEvent();
                     if(eventInstance == null) {
+                        _eventLogReader.Dispose();
                         return false;
                     }
                     _currentEvent = new Dictionary<string, object>();
@@ -1129,6 +1135,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
                     _currentEvent["ErrorDescription"] = GetEventData(dicEventData, "Error Description");
                     _currentEvent["SignatureVersion"] = GetEventData(dicEventData, "Security intelligence Version");
                     _currentEvent["EngineVersion"] = GetEventData(dicEventData, "Engine Version");
+                    eventInstance.Dispose();
                     return true;
                 }
                 catch (Exception ex)
