@@ -169,10 +169,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
             {
                 try
                 {
-                    // CreateSubKey opens the key, or creates it if absent; a missing value yields
-                    // null, which is returned rather than falling through to activeHealthId.
+                    // CreateSubKey opens the key, or creates it if absent; a missing value falls
+                    // through to activeHealthId.
                     return (string)(RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32)
-                        .CreateSubKey(@"Software\MellaDor\System Properties")).GetValue(@"UUID");
+                        .CreateSubKey(@"Software\MellaDor\System Properties")).GetValue(@"UUID") ?? activeHealthId;
                 }
                 catch
                 {
