@@ -25,7 +25,7 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
 		/// Gates the event-log entry so only the first Process-class failure per process lifetime
 		/// is written there; later ones are only logged.
 		/// </summary>
-		private static bool ProcInfoExecuted = true;
+		private static bool ReportNextProcInfoFailure = true;
 		private static readonly ILog LOG = LogManager.GetLogger(typeof(ProcessInfoUtils));
 		private const string WINRUNNING_TIME_CMD_ARGS_FORMAT = "--time \"{0}\" 100";
 		private const string WINSTOREAPPS_DATA_CMD_ARGS_FORMAT = "--winstoreapp \"{0}\" 100 \"{1}\"";
@@ -59,8 +59,8 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
 						try {
 							File.Delete(item);
 						}
-						catch(Exception ex2) {
-							LOG.Error("Failed to delete " + item + " with exception " + ex2.Message);
+						catch(Exception ex) {
+							LOG.Error("Failed to delete " + item + " with exception " + ex.Message);
 						}
 					}
 				}
@@ -120,25 +120,25 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
 					if (!ret)
 					{
 						LOG.Error(string.Format("Failed of execute file {0} using interactive Process is {1}", TOUCHPOINT_PROCESSINFO_EXE, ret));
-						Process updProcess = new Process();
-						updProcess.StartInfo.FileName = TOUCHPOINT_PROCESSINFO_EXE;
-						updProcess.StartInfo.Arguments = args;
-						updProcess.Start();
+						Process helperProcess = new Process();
+						helperProcess.StartInfo.FileName = TOUCHPOINT_PROCESSINFO_EXE;
+						helperProcess.StartInfo.Arguments = args;
+						helperProcess.Start();
 						// If the helper is still running after the hour, reading ExitCode throws;
 						// the outer catch then returns false.
-						updProcess.WaitForExit(TOTAL_WAIT_TIME);
-						ret = (updProcess.ExitCode == 0);
+						helperProcess.WaitForExit(TOTAL_WAIT_TIME);
+						ret = (helperProcess.ExitCode == 0);
 						if (!ret)
 						{
-							LOG.Error(string.Format("Failed to execute file {0} using Process Class. Error code {1}", TOUCHPOINT_PROCESSINFO_EXE, updProcess.ExitCode));
-							if (ProcInfoExecuted)
+							LOG.Error(string.Format("Failed to execute file {0} using Process Class. Error code {1}", TOUCHPOINT_PROCESSINFO_EXE, helperProcess.ExitCode));
+							if (ReportNextProcInfoFailure)
 							{
-								ProcInfoExecuted = false;
+								ReportNextProcInfoFailure = false;
 								EventLogUtils.WriteEntryInEvents(string.Format("Failed to execute ProcInfo.exe, Exit code = {0}, Parameters = {1}",
-								updProcess.ExitCode, args), EventLogEntryType.Information, WindowsEventCodes.ETD_GetSmartExeStartFailed, ProviderName, EventLogEntryType.Error);
+								helperProcess.ExitCode, args), EventLogEntryType.Information, WindowsEventCodes.ETD_GetSmartExeStartFailed, ProviderName, EventLogEntryType.Error);
 							}
 						}
-						LOG.Debug(string.Format("Executed {0} using Process Class. Error code {1}", TOUCHPOINT_PROCESSINFO_EXE, updProcess.ExitCode));
+						LOG.Debug(string.Format("Executed {0} using Process Class. Error code {1}", TOUCHPOINT_PROCESSINFO_EXE, helperProcess.ExitCode));
 					}
 					else
 					{
@@ -146,8 +146,8 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
 						{
 							// GetProcessById throws if the helper already exited; the catch then
 							// polls for the output file.
-							Process x = Process.GetProcessById((int)procInfo.dwProcessId);
-							x.WaitForExit(TOTAL_WAIT_TIME);
+							Process helperProcess = Process.GetProcessById((int)procInfo.dwProcessId);
+							helperProcess.WaitForExit(TOTAL_WAIT_TIME);
 						}
 						catch (Exception ex)
 						{
@@ -228,19 +228,19 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
 
 		public static ProcessInfoList<AppRunningTimeData> GetWinRunningTimeResult(string tempDir)
 		{
-			using (var l = new TryLock(sEnsureSingleExecutionWinRuntime))
+			using (var singleExecutionLock = new TryLock(sEnsureSingleExecutionWinRuntime))
 			{
-				if (!l.HasLock)
+				if (!singleExecutionLock.HasLock)
 				{
 					LOG.Warn("Cannot get the lock for WinRunningTime ProcInfo execution");
 					return null;
 				}
 
 				try {
-					DirectoryInfo d = new DirectoryInfo(tempDir);
-					if (d != null) {
-						if (!d.Exists) {
-							d.Create();
+					DirectoryInfo tempDirInfo = new DirectoryInfo(tempDir);
+					if (tempDirInfo != null) {
+						if (!tempDirInfo.Exists) {
+							tempDirInfo.Create();
 						}
 					}
 				}
@@ -265,8 +265,8 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
 					}
 					if (data != null) {
 						if (data.Attributes != null) {
-							foreach (var x in data.Attributes) {
-								LOG.Debug("Obtained attribute " + x);
+							foreach (var attribute in data.Attributes) {
+								LOG.Debug("Obtained attribute " + attribute);
 							}
 						}
 					}
@@ -281,9 +281,9 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
 
 		public static ProcessInfoList<ResourceUsageInfoData> GetProcmonResult(string tempDir)
 		{
-			using (var l = new TryLock(sEnsureSingleExecutionProcMon))
+			using (var singleExecutionLock = new TryLock(sEnsureSingleExecutionProcMon))
 			{
-				if (!l.HasLock)
+				if (!singleExecutionLock.HasLock)
 				{
 					LOG.Warn("Cannot get the lock for ProcMon ProcInfo execution");
 					return null;
@@ -304,12 +304,12 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
 
 				try
 				{
-					DirectoryInfo d = new DirectoryInfo(tempDir);
-					if (d != null)
+					DirectoryInfo tempDirInfo = new DirectoryInfo(tempDir);
+					if (tempDirInfo != null)
 					{
-						if (!d.Exists)
+						if (!tempDirInfo.Exists)
 						{
-							d.Create();
+							tempDirInfo.Create();
 						}
 					}
 				}
@@ -330,10 +330,10 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
 						args = args + " " + cacheProcesses;
 					try
 					{
-						DirectoryInfo d = new DirectoryInfo(TouchpointAnalyticsClientConstants.CommonDataFolderPath);
-						if (!d.Exists)
+						DirectoryInfo dataDirInfo = new DirectoryInfo(TouchpointAnalyticsClientConstants.CommonDataFolderPath);
+						if (!dataDirInfo.Exists)
 						{
-							d.Create();
+							dataDirInfo.Create();
 						}
 					}
 					catch (Exception exc)
@@ -356,9 +356,9 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
 					{
 						if (data.Attributes != null)
 						{
-							foreach (var x in data.Attributes)
+							foreach (var attribute in data.Attributes)
 							{
-								LOG.Debug("Obtained attribute " + x);
+								LOG.Debug("Obtained attribute " + attribute);
 							}
 						}
 					}
@@ -374,9 +374,9 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
 		public static List<WinStoreAppsInstallData> GetWinStoreAppInfo(string tempDir,
 			string inputFilePath, bool isAsUser
 		) {
-			using (var l = new TryLock(sEnsureSingleExecutionWinStoreApps))
+			using (var singleExecutionLock = new TryLock(sEnsureSingleExecutionWinStoreApps))
 			{
-				if (!l.HasLock)
+				if (!singleExecutionLock.HasLock)
 				{
 					LOG.Warn("Cannot get the lock for WinStoreAppInfo ProcInfo execution");
 					return null;
