@@ -60,12 +60,12 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
             List<PowerOptimizationAttr> infoList = GetStoreInfo();
             // Sorting by time makes LastOrDefault return the latest resume, whatever order the
             // file holds.
-            var x = infoList?.OrderBy(Item => Item.RecoredTime);
-            if (x != null && x.Count() > 0)
+            var sortedInfo = infoList?.OrderBy(item => item.RecoredTime);
+            if (sortedInfo != null && sortedInfo.Count() > 0)
             {
-                var y = x.Where(item => item.PowerMode == PowerModes.Resume);
+                var resumeInfo = sortedInfo.Where(item => item.PowerMode == PowerModes.Resume);
                 // Stays null when the history holds no Resume entry.
-                LastDeviceResumeAttribute = y?.ToList().LastOrDefault();
+                LastDeviceResumeAttribute = resumeInfo?.ToList().LastOrDefault();
             }
         }
         #endregion
@@ -137,7 +137,7 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
                 List<PowerOptimizationAttr> infoList = GetStoreInfo();
                 var detailObj = new PowerOptimizationAttr
                 {
-                    ChargerConnected = powerLineStatus.Equals(PowerLineStatus.Online) ? true : false,
+                    ChargerConnected = powerLineStatus.Equals(PowerLineStatus.Online),
                     RecoredTime = DateTime.Now,
                     PowerMode = powerMode,
                 };
