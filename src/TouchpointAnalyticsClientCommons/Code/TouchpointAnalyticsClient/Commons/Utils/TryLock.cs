@@ -4,7 +4,7 @@ using System.Threading;
 namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils
 {
 	/// <summary>
-	/// Non-blocking lock for a using block: if another thread holds obj, HasLock stays false and
+	/// Non-blocking lock for a using block: if another thread holds lockObject, HasLock stays false and
 	/// callers skip the work instead of waiting.
 	/// </summary>
 	public class TryLock : IDisposable
@@ -12,14 +12,14 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
 		private object locked;
 		public bool HasLock { get; private set; }
 
-		public TryLock(object obj)
+		public TryLock(object lockObject)
 		{
 			try
 			{
-				if (Monitor.TryEnter(obj))
+				if (Monitor.TryEnter(lockObject))
 				{
 					HasLock = true;
-					locked = obj;
+					locked = lockObject;
 				}
 			}
 			catch { }
