@@ -24,7 +24,7 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
 				webProxy.Credentials = CredentialCache.DefaultCredentials;
 			}
 
-			WebRequest.DefaultWebProxy = webProxy as IWebProxy;
+			WebRequest.DefaultWebProxy = webProxy;
 			CurrentProxy = webProxy;
 		}
 
