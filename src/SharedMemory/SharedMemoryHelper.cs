@@ -36,19 +36,19 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.SharedMemory
         /// CreateOrOpen then throws ArgumentException and returns null, so writes do nothing and
         /// reads return "".
         /// </summary>
-        public SharedMemoryHelper(string Provider)
+        public SharedMemoryHelper(string provider)
         {
-            if (string.Equals(Provider, GraphicCardType, System.StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(provider, GraphicCardType, System.StringComparison.OrdinalIgnoreCase))
             {
                 _nonPersistedSHImageName = GRAPHICS_CARD_SH_IMAGE_NAME;
                 _mutexName = GRAPHICS_CARD_SH_MUTEX_NAME;
             }
-            else if (string.Equals(Provider, GraphicsSettingsType, System.StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(provider, GraphicsSettingsType, System.StringComparison.OrdinalIgnoreCase))
             {
                 _nonPersistedSHImageName = GRAPHICS_SETTINGS_SH_IMAGE_NAME;
                 _mutexName = GRAPHICS_SETTINGS_SH_MUTEX_NAME;
             }
-            else if (string.Equals(Provider, GraphicsTemperatureType, System.StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(provider, GraphicsTemperatureType, System.StringComparison.OrdinalIgnoreCase))
             {
                 _nonPersistedSHImageName = GRAPHICS_TEMPERATURE_SH_IMAGE_NAME;
                 _mutexName = GRAPHICS_TEMPERATURE_SH_MUTEX_NAME;
@@ -135,7 +135,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.SharedMemory
         /// The whole list is serialized to JSON and written length-prefixed at offset 0. It can be
         /// read back with CreateOrOpenViewStreamRead(0).
         /// </summary>
-        public void CreateOrOpenViewStream<T>(ref List<T> providerName)
+        public void CreateOrOpenViewStream<T>(ref List<T> items)
         {
             MemoryMappedFile memMapFile = CreateOrOpenSharedMemory();
             if (memMapFile != null)
@@ -162,7 +162,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.SharedMemory
                         if (viewStream != null)
                         {
                             var binaryWriter = new BinaryWriter(viewStream);
-                            var serializedData = JsonConverter.SerializeObject(providerName);
+                            var serializedData = JsonConverter.SerializeObject(items);
                             binaryWriter.Write(serializedData);
                         }
                     }
@@ -205,8 +205,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.SharedMemory
                         if (viewStream != null)
                         {
                             var binaryReader = new BinaryReader(viewStream);
-                            var dataRead = binaryReader.ReadString();
-                            return dataRead;
+                            return binaryReader.ReadString();
                         }
                     }
                     catch (Exception ex)
@@ -224,11 +223,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.SharedMemory
         }
 
         /// <summary>
-        /// Writes writeSH length-prefixed at the offset. Older bytes past the new end stay, but the
-        /// prefix limits what ReadString returns. A null writeSH throws inside the try and is only
+        /// Writes content length-prefixed at the offset. Older bytes past the new end stay, but the
+        /// prefix limits what ReadString returns. A null content throws inside the try and is only
         /// logged.
         /// </summary>
-        public void CreateOrOpenViewStreamWrite(string writeSH, int offset = 0)
+        public void CreateOrOpenViewStreamWrite(string content, int offset = 0)
         {
             MemoryMappedFile memMapFile = CreateOrOpenSharedMemory();
             if (memMapFile != null)
@@ -251,7 +250,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.SharedMemory
                         if (viewStream != null)
                         {
                             var binaryWriter = new BinaryWriter(viewStream);
-                            binaryWriter.Write(writeSH);
+                            binaryWriter.Write(content);
                         }
 
                     }
