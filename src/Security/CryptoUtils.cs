@@ -100,9 +100,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Security
         /// </summary>
         public static byte[] DecryptBytes(byte[] encryptedData)
         {
-            byte[] decryptedData = null;
-
-            decryptedData = CryptoUtils.DecryptBytesUsingPoliciesRegEntropy(encryptedData);
+            byte[] decryptedData = CryptoUtils.DecryptBytesUsingPoliciesRegEntropy(encryptedData);
             if (decryptedData != null && decryptedData.Length > 0)
             {
                 return decryptedData;
@@ -183,11 +181,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Security
             using (Rfc2898DeriveBytes deriveBytes = new Rfc2898DeriveBytes(password, salt, work))
             {
                 //-- This value should be kept private.
-                byte[] password_bytes = deriveBytes.GetBytes(2048);
+                byte[] passwordBytes = deriveBytes.GetBytes(2048);
 
-                string hash = Convert.ToBase64String(password_bytes);
-
-                return hash;
+                return Convert.ToBase64String(passwordBytes);
             }
         }
         //..................................................................................
@@ -212,16 +208,16 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Security
         {
             // This must be given the same key used to encode. Empty text splits into one empty
             // part, and uint.Parse throws FormatException on it.
-            var result = new List<uint>(text.Split(':').ToList().ConvertAll(s => uint.Parse(s)));
+            var codes = new List<uint>(text.Split(':').ToList().ConvertAll(s => uint.Parse(s)));
 
-            var b = new StringBuilder();
+            var decoded = new StringBuilder();
 
-            for (int i = 0; i < result.Count; i++)
+            for (int i = 0; i < codes.Count; i++)
             {
-                b.Append((char)(result[i] ^ key[i % key.Length]));
+                decoded.Append((char)(codes[i] ^ key[i % key.Length]));
             }
 
-            return b.ToString();
+            return decoded.ToString();
         }
 
         //..................................................................................
@@ -349,16 +345,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Security
         {
             // This uses UTF-8, unlike EncryptString's UTF-16. Base64Decode must use the same
             // encoding.
-            string encodedstr = Convert.ToBase64String(Encoding.UTF8.GetBytes(input));
-            return encodedstr;
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(input));
         }
 
         public static string Base64Decode(string encodedData)
         {
             // Invalid Base64 throws FormatException, which is not caught here.
             byte[] encodedDataAsBytes = Convert.FromBase64String(encodedData);
-            string returnValue = Encoding.UTF8.GetString(encodedDataAsBytes);
-            return returnValue;
+            return Encoding.UTF8.GetString(encodedDataAsBytes);
         }
 
         #region "Private Methods"
