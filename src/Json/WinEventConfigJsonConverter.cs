@@ -24,35 +24,35 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Json
 
         public override object ReadJson(JsonReader reader, System.Type objectType, object existingValue, JsonSerializer serializer)
         {
-            object param2 = null;
+            object defaultValue = null;
             // The converter is chosen for each call, as one instance serves every read.
-            IWinEventLogConfigConverter<T> _convertor = null;
+            IWinEventLogConfigConverter<T> converter = null;
 
             // The property's name is the last part of its path, wherever the object sits.
             string name = reader.Path.Substring(reader.Path.LastIndexOf('.') + 1);
             if (name == "eCode" || name == "e")
             {
-                _convertor = new WindowsEnumCodeConverter<T>();
+                converter = new WindowsEnumCodeConverter<T>();
             }
             else if (name == "eSeverity" || name == "s")
             {
-                _convertor = new WindowsEventSeverityConverter<T>();
+                converter = new WindowsEventSeverityConverter<T>();
                 // Second argument handed to the chosen converter: Error for severity, "*" for
                 // allow, an empty string for deny, null for codes.
-                param2 = EventLogEntryType.Error;
+                defaultValue = EventLogEntryType.Error;
             }
             else if (name == "allow" || name == "a")
             {
-                _convertor = new WindowsLogSourceNameConverter<T>();
-                param2 = "*";
+                converter = new WindowsLogSourceNameConverter<T>();
+                defaultValue = "*";
             }
             else if (name == "deny" || name == "d")
             {
-                _convertor = new WindowsLogSourceNameConverter<T>();
-                param2 = string.Empty;
+                converter = new WindowsLogSourceNameConverter<T>();
+                defaultValue = string.Empty;
             }
 
-            return _convertor != null ? _convertor.ProcessData(reader.Value, param2) : existingValue;
+            return converter != null ? converter.ProcessData(reader.Value, defaultValue) : existingValue;
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
