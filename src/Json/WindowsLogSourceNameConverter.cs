@@ -16,29 +16,29 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Json
         /// </summary>
         public List<T> ProcessData(object inputValue, object defaultValue)
         {
-            List<string> winEventSeverity = new List<string>();
+            List<string> sourceNames = new List<string>();
             try
             {
-                var sv = Convert.ToString(inputValue);
-                if (!string.IsNullOrEmpty(sv))
+                var input = Convert.ToString(inputValue);
+                if (!string.IsNullOrEmpty(input))
                 {
                     // Split never returns null, so this default branch is never taken.
-                    var severityStrings = sv.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries) ?? new[] { Convert.ToString(defaultValue) };
-                    foreach (var severityString in severityStrings)
+                    var names = input.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries) ?? new[] { Convert.ToString(defaultValue) };
+                    foreach (var name in names)
                     {
-                        winEventSeverity.Add(severityString.Trim());
+                        sourceNames.Add(name.Trim());
                     }
                 }
                 else
                 {
-                    winEventSeverity.Add(Convert.ToString(defaultValue));
+                    sourceNames.Add(Convert.ToString(defaultValue));
                 }
             }
             catch (Exception e)
             {
                 Log.Debug(e);
             }
-            return winEventSeverity.Cast<T>().ToList();
+            return sourceNames.Cast<T>().ToList();
         }
     }
 }
