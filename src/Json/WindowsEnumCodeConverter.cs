@@ -59,17 +59,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Json
 
             if (!string.IsNullOrEmpty(input))
             {
-                var winLogByte = input.Split("-".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                foreach (var eachWinByte in winLogByte ?? Enumerable.Empty<string>())
+                var ranges = input.Split("-".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                foreach (var range in ranges ?? Enumerable.Empty<string>())
                 {
                     var winCodeBitConvertor = new WinCodeBitConvertor();
-                    var code = eachWinByte.Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                    var parts = range.Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                     // A missing lower bound leaves -1 and the whole range is skipped; a
                     // non-numeric bound throws and triggers the fallback.
-                    winCodeBitConvertor.LowerBound = Convert.ToInt32(code?.ElementAtOrDefault(1) ?? "-1");
+                    winCodeBitConvertor.LowerBound = Convert.ToInt32(parts?.ElementAtOrDefault(1) ?? "-1");
                     if (winCodeBitConvertor.LowerBound != -1)
                     {
-                        var bytes = code?.ElementAtOrDefault(0)?.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                        var bytes = parts?.ElementAtOrDefault(0)?.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                         foreach (var eachByte in bytes ?? Enumerable.Empty<string>())
                         {
                             // BitArray takes the least significant bit first, so byte 5 with lower
