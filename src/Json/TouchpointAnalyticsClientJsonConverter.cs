@@ -27,12 +27,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Json
             {
                 jToken = JToken.Parse(configData);
 
-                var properyToRead = path.Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                foreach (var propery in properyToRead)
+                var segments = path.Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                foreach (var segment in segments)
                 {
                     // Reparses the current token from its string form each step; a segment that
                     // matches nothing makes the next step fail and the result null.
-                    jToken = JToken.Parse(Convert.ToString(jToken)).SelectToken(propery);
+                    jToken = JToken.Parse(Convert.ToString(jToken)).SelectToken(segment);
                 }
             }
             catch (Exception e)
