@@ -52,9 +52,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Json
         private string FindDataClassKey(DataClass dataClass)
         {
             // An instance-supplied key takes precedence over the class attribute.
-            if (dataClass is IDataClassKeyOverrider)
+            if (dataClass is IDataClassKeyOverrider keyOverrider)
             {
-                return (dataClass as IDataClassKeyOverrider).Key;
+                return keyOverrider.Key;
             }
             else
             {
