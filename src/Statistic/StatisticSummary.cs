@@ -62,8 +62,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic
                     // 29 fall back to the top of the hour.
                     if (timeStamp.Minute >= 30)
                     {
-                        int remaminerval = timeStamp.Minute - 30;
-                        convertedtimeStamp = timeStamp.Subtract(new TimeSpan(0, 0, remaminerval, timeStamp.Second, timeStamp.Millisecond));
+                        int minutesPastHalfHour = timeStamp.Minute - 30;
+                        convertedtimeStamp = timeStamp.Subtract(new TimeSpan(0, 0, minutesPastHalfHour, timeStamp.Second, timeStamp.Millisecond));
                     }
                     else
                     {
@@ -98,16 +98,16 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic
                 // Each packet must be JSON text with a "Sample" property; the children of that
                 // property become the individual samples, so one packet can contribute several
                 // rows.
-                List<JToken> jsons = packets.Select(item => JObject.Parse(Convert.ToString(item)).GetValue("Sample")).Children().ToList();
+                List<JToken> samples = packets.Select(item => JObject.Parse(Convert.ToString(item)).GetValue("Sample")).Children().ToList();
 
                 // Only the first configured group defines the grouping keys and statistics; any
                 // further entries in the list are not used here.
                 var groupKeys = groupMaster.GroupKeys.Keys;
                 // Samples with equal values in every key column form one group, with NTuple
                 // supplying the combined key equality.
-                var groupsTuple = jsons.GroupBy(r => new NTuple<object>(groupKeys.Select(column => r[column]))).ToList();
+                var keyGroups = samples.GroupBy(r => new NTuple<object>(groupKeys.Select(column => r[column]))).ToList();
 
-                foreach (var gSTuple in groupsTuple)
+                foreach (var keyGroup in keyGroups)
                 {
                     switch (aggType)
                     {
@@ -115,16 +115,16 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic
                              // Hourly mode splits each key group again by the clock hour of its
                              // "DT" field, for example "2024010110" for any time between 10:00 and
                              // 10:59.
-                             var grouped = gSTuple.ToList()
+                             var grouped = keyGroup.ToList()
                                                   .GroupBy(r => DateTime.ParseExact(r["DT"].ToString(), 
                                                                                     "yyyyMMddTHHmmss",
                                                                                     CultureInfo.InvariantCulture)
                                                                         .ToString("yyyyMMddHH"))
                                                   .ToDictionary(g => g.Key, g => g.ToList());
 
-                            foreach (var splitted in grouped)
+                            foreach (var hourBucket in grouped)
                             {
-                                var dateTimeObject = TouchpointAnalyticsClientJsonConverter.FindToken(splitted.Value[0].ToString(), "DT");
+                                var dateTimeObject = TouchpointAnalyticsClientJsonConverter.FindToken(hourBucket.Value[0].ToString(), "DT");
                                 // The timestamp comes from the first sample in the bucket, floored
                                 // to the hour, so it overrides the value passed to Process.
                                 Timestamp = SetStartSampleCollectionTime(aggType, dateTimeObject.ToString());
@@ -133,26 +133,26 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic
                                 // their original order; the surplus at the end is dropped. A
                                 // negative maximum would make RemoveRange throw, and the whole
                                 // call would then return false.
-                                if (splitted.Value.Count > maxAllowedSample)
+                                if (hourBucket.Value.Count > maxAllowedSample)
                                 {
-                                    splitted.Value.RemoveRange(maxAllowedSample, splitted.Value.Count - maxAllowedSample);
+                                    hourBucket.Value.RemoveRange(maxAllowedSample, hourBucket.Value.Count - maxAllowedSample);
                                 }
 
                                 // Regroups by the same key to get an IGrouping again; every sample
                                 // in the bucket shares the outer key, so the first group is the
                                 // only one.
-                                var groupstuples = splitted.Value.GroupBy(r => new NTuple<object>(groupKeys.Select(column => r[column])))
+                                var hourGroup = hourBucket.Value.GroupBy(r => new NTuple<object>(groupKeys.Select(column => r[column])))
                                                                  .ToList()[0];
                             
-                                ProcessContent(groupMaster, minSamplePoint, groupstuples, value, Timestamp, groupKeys);
+                                ProcessContent(groupMaster, minSamplePoint, hourGroup, value, Timestamp, groupKeys);
                                 
                             }
                             break;
                         case 0:
-                            ProcessContent(groupMaster, minSamplePoint, gSTuple, value, Timestamp, groupKeys);
+                            ProcessContent(groupMaster, minSamplePoint, keyGroup, value, Timestamp, groupKeys);
                             break;
                         case 2:
-                            ProcessContent(groupMaster, minSamplePoint, gSTuple, value, Timestamp, groupKeys);
+                            ProcessContent(groupMaster, minSamplePoint, keyGroup, value, Timestamp, groupKeys);
                             break;
                     }
                 }
@@ -172,11 +172,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic
         /// first statistic has seen at least minSamplePoint packets. Errors are logged and
         /// swallowed so the remaining groups still get processed.
         /// </summary>
-        private void ProcessContent(StatisticGroup baseGroup, int minSamplePoint, IGrouping<NTuple<object>, JToken> gSTuple, object value, object timeStamp, Dictionary<string, object>.KeyCollection groupKeys)
+        private void ProcessContent(StatisticGroup baseGroup, int minSamplePoint, IGrouping<NTuple<object>, JToken> keyGroup, object value, object timeStamp, Dictionary<string, object>.KeyCollection groupKeys)
         {
             try
             {
-                List<StatisticElement> statisticElements = ProcessGroupStats(baseGroup.Statistics, gSTuple,value);
+                List<StatisticElement> statisticElements = ProcessGroupStats(baseGroup.Statistics, keyGroup,value);
 
                 // A null result is only logged here; the next check then throws, and the catch
                 // below handles it.
@@ -188,7 +188,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic
                 if (statisticElements.FirstOrDefault() != null && statisticElements.FirstOrDefault().NrOfSampledPackets >= minSamplePoint)
                 {
                     // Create StatisticGroup
-                    var groupKeyValues = gSTuple.Key.Values; 
+                    var groupKeyValues = keyGroup.Key.Values; 
 
                     var newStatGroup = new StatisticGroup();
                     newStatGroup.SetGroupKeyValues(groupKeys.ToList(), groupKeyValues);
@@ -198,7 +198,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic
                     {
                         // The count recorded is the number of samples in the group, not a value of
                         // any single statistic.
-                        newStatGroup.SetSampleCountValues(Convert.ToString(baseGroup.SampleCountProperty.FirstOrDefault().Key), gSTuple.Count());
+                        newStatGroup.SetSampleCountValues(Convert.ToString(baseGroup.SampleCountProperty.FirstOrDefault().Key), keyGroup.Count());
                     }
                     newStatGroup.SetTimeStamp("Timestamp", timeStamp);
                     // Add StatisticGroup
