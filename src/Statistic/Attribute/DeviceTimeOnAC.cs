@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using WindowsEventUtils = IXVEVO.TouchpointAnalyticsClient.Commons.Utils.EventLogUtils;
 using PowerOptimizationUtils = TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils.PowerOptimizationUtils;
 using PowerOptimizationAttr = TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils.PowerOptimizationUtils.PowerOptimizationAttr;
 
@@ -36,14 +35,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic.Attribute
 
                 if (value != null)
                 {
-                    var recTime = (Dictionary<string, object>)value;
-                    if (recTime.ContainsKey("StartTime"))
+                    var timeWindow = (Dictionary<string, object>)value;
+                    if (timeWindow.ContainsKey("StartTime"))
                     {
-                        startDateTime = (DateTime)recTime["StartTime"];
+                        startDateTime = (DateTime)timeWindow["StartTime"];
                     }
-                    if (recTime.ContainsKey("EndTime"))
+                    if (timeWindow.ContainsKey("EndTime"))
                     {
-                        endDateTime = (DateTime)recTime["EndTime"];
+                        endDateTime = (DateTime)timeWindow["EndTime"];
                     }
 
                     // Charger state history is read from the power optimization file and sorted by
@@ -69,7 +68,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic.Attribute
                                 if (firstRecord != null)
                                 {
                                     bool connected = firstRecord.ChargerConnected;
-                                    DateTime duration = firstRecord.RecoredTime;
+                                    DateTime intervalStart = firstRecord.RecoredTime;
 
                                     // The loop walks the state changes and adds the time between
                                     // them to the result. A record at exactly the end time closes
@@ -80,17 +79,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic.Attribute
                                         {
                                             if (!connected)
                                             {
-                                                result += (record.RecoredTime - duration).TotalMinutes;
+                                                result += (record.RecoredTime - intervalStart).TotalMinutes;
                                             }
                                         }
-                                        else if (record.RecoredTime >= duration && connected == record.ChargerConnected)
+                                        else if (record.RecoredTime >= intervalStart && connected == record.ChargerConnected)
                                         {
                                             if (!record.ChargerConnected)
                                             {
-                                                result += (record.RecoredTime - duration).TotalMinutes;
+                                                result += (record.RecoredTime - intervalStart).TotalMinutes;
                                             }
                                             connected = !record.ChargerConnected;
-                                            duration = record.RecoredTime;
+                                            intervalStart = record.RecoredTime;
 
                                         }
 
@@ -127,12 +126,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic.Attribute
 
                     if (result < 0.0 || Double.IsNaN(result) || Double.IsInfinity(result) || Double.IsNegativeInfinity(result) || Double.IsPositiveInfinity(result))
                     {
-                        WindowsEventUtils.WriteEntryInEvents(string.Format("Start Time : '{0}'.\n End Time : '{1}'.\nDeviceOnCharger value : {2}", startDateTime, endDateTime, result), System.Diagnostics.EventLogEntryType.Information, WindowsEventCodes.SystemMonitor_Fetching_Zero_DeviceOnCharger_Error, ProviderName, System.Diagnostics.EventLogEntryType.Error);
+                        EventLogUtils.WriteEntryInEvents(string.Format("Start Time : '{0}'.\n End Time : '{1}'.\nDeviceOnCharger value : {2}", startDateTime, endDateTime, result), System.Diagnostics.EventLogEntryType.Information, WindowsEventCodes.SystemMonitor_Fetching_Zero_DeviceOnCharger_Error, ProviderName, System.Diagnostics.EventLogEntryType.Error);
                         return (0);
                     }
                     if (result > 100.0)
                     {
-                        WindowsEventUtils.WriteEntryInEvents(string.Format("Start Time : '{0}'.\n End Time : '{1}'.\nDeviceOnCharger value : {2}", startDateTime, endDateTime, result), System.Diagnostics.EventLogEntryType.Information, WindowsEventCodes.SystemMonitor_Fetching_MoreThan_100_DeviceOnCharger_Error, ProviderName, System.Diagnostics.EventLogEntryType.Error);
+                        EventLogUtils.WriteEntryInEvents(string.Format("Start Time : '{0}'.\n End Time : '{1}'.\nDeviceOnCharger value : {2}", startDateTime, endDateTime, result), System.Diagnostics.EventLogEntryType.Information, WindowsEventCodes.SystemMonitor_Fetching_MoreThan_100_DeviceOnCharger_Error, ProviderName, System.Diagnostics.EventLogEntryType.Error);
                         return (100);
 
                     }
@@ -147,8 +146,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic.Attribute
                 // state, and a device without one reports 100.
                 if (PowerOptimizationUtils.IsDeviceWithBattery)
                 {
-                    var sw = $"Error While Fetching 'DeviceTimeOnAC'.\n Ex: {ex}";
-                    LOG.Info(sw);
+                    LOG.Info($"Error While Fetching 'DeviceTimeOnAC'.\n Ex: {ex}");
                     return (GetDefaultDeviceTimeOnAC(null, null));
                 }
                 else
@@ -195,7 +193,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic.Attribute
             }
             catch (Exception ex)
             {
-                WindowsEventUtils.WriteEntryInEvents("Error while Appending EndTimeRecord in Filtered-List.\n Ex: " + ex, System.Diagnostics.EventLogEntryType.Information, WindowsEventCodes.SystemMonitor_Fetching_DeviceOnCharger_Error, ProviderName, System.Diagnostics.EventLogEntryType.Error);
+                EventLogUtils.WriteEntryInEvents("Error while Appending EndTimeRecord in Filtered-List.\n Ex: " + ex, System.Diagnostics.EventLogEntryType.Information, WindowsEventCodes.SystemMonitor_Fetching_DeviceOnCharger_Error, ProviderName, System.Diagnostics.EventLogEntryType.Error);
             }
 
         }
@@ -231,7 +229,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic.Attribute
             }
             catch (Exception ex)
             {
-                WindowsEventUtils.WriteEntryInEvents("Error while Appending StartTimeRecord in Filtered-List.\n Ex: " + ex, System.Diagnostics.EventLogEntryType.Information, WindowsEventCodes.SystemMonitor_Fetching_DeviceOnCharger_Error, ProviderName, System.Diagnostics.EventLogEntryType.Error);
+                EventLogUtils.WriteEntryInEvents("Error while Appending StartTimeRecord in Filtered-List.\n Ex: " + ex, System.Diagnostics.EventLogEntryType.Information, WindowsEventCodes.SystemMonitor_Fetching_DeviceOnCharger_Error, ProviderName, System.Diagnostics.EventLogEntryType.Error);
             }
         }
 
