@@ -25,13 +25,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic.Attribute
             switch (elements[0].Type)
             {
                 case JTokenType.String:
-                    var stCasted = elements.Select(element => Convert.ToString(element.Value)).ToList();
+                    var strings = elements.Select(element => Convert.ToString(element.Value)).ToList();
 
                     // Maps each distinct string to its share, unrounded. For example, "a", "a",
                     // "b" gives a = 66.666..., b = 33.333...
-                    return stCasted.GroupBy(s => s)
-                        .Select(g => new {AppName = g.Key, Count = g.Count()})
-                        .ToDictionary(item => item.AppName, item => 100.0 * item.Count / stCasted.Count);
+                    return strings.GroupBy(s => s)
+                        .Select(g => new {Value = g.Key, Count = g.Count()})
+                        .ToDictionary(item => item.Value, item => 100.0 * item.Count / strings.Count);
 
                 case JTokenType.Boolean:
                     var bools = elements.Select(element => Convert.ToBoolean(element.Value)).ToList();
