@@ -9,10 +9,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic
 {
     public class OperationProcessResult
     {
-        public OperationProcessResult(StatisticsAttribute attribute, Type propPropertyType)
+        public OperationProcessResult(StatisticsAttribute attribute, Type propertyType)
         {
             Operation = attribute;
-            Type = propPropertyType;
+            Type = propertyType;
         }
 
         public StatisticsAttribute Operation { get; }

@@ -20,13 +20,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Statistic
         /// <summary>
         /// One result holder is created per attribute, each given the property's type.
         /// </summary>
-        public StatisticElement(PropertyInfo prop, StatisticsAttribute[] operation)
+        public StatisticElement(PropertyInfo prop, StatisticsAttribute[] attributes)
         {
-            _attributes = operation;
+            _attributes = attributes;
             _propertyInfo = prop;
             Property = prop.Name;
 
-            foreach (StatisticsAttribute oper in operation)
+            foreach (StatisticsAttribute oper in attributes)
             {
                 Operation.Add(new OperationProcessResult(oper, prop.PropertyType));
             }
