@@ -51,8 +51,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.CriticalEvent
                         // the queued events stay for a later call.
                         if (_diagModel != null && _diagModel.Enable)
                         {
-                            CriticalEvents data = null;
-                            if (_eventQueue.TryDequeue(out data))
+                            if (_eventQueue.TryDequeue(out CriticalEvents data))
                             {
                                 if (data != null)
                                 {
