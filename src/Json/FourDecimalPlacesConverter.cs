@@ -10,7 +10,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Json
     {
         public override bool CanConvert(Type objectType)
         {
-            return objectType == typeof(double) || objectType == typeof(double) || objectType == typeof(float) || objectType == typeof(decimal);
+            return objectType == typeof(double) || objectType == typeof(float) || objectType == typeof(decimal);
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
