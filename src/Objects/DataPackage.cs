@@ -27,7 +27,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
 			{
 				// Reading depends on the same property order, because the constructor maps fields
 				// to properties by position.
-				List<string> list = GetType().GetProperties().ToList().Select(delegate(PropertyInfo prop)
+				List<string> fields = GetType().GetProperties().ToList().Select(delegate(PropertyInfo prop)
 				{
 					object value = prop.GetValue(this);
 					if (value == null)
@@ -44,7 +44,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
 						// Quotes are doubled before the wrap check, so a value holding a quote is
 						// always wrapped. For example, a"b becomes "a""b".
 						text = text.Replace("\"", "\"\"");
-						if (text.Contains(",") || text.Contains("\n") || text.Contains("\r") || text.Contains("\""))
+						if (text.Contains(SEPARATOR) || text.Contains("\n") || text.Contains("\r") || text.Contains("\""))
 						{
 							text = "\"" + text + "\"";
 						}
@@ -52,47 +52,35 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
 					}
 					// Numbers and booleans use the invariant culture so a comma decimal separator
 					// cannot split a field.
-					int num = 0;
-					if (value is int)
+					if (value is int intValue)
 					{
-						num = (int)value;
-						return num.ToString(CultureInfo.InvariantCulture);
+						return intValue.ToString(CultureInfo.InvariantCulture);
 					}
-					long num2 = 0L;
-					if (value is long)
+					if (value is long longValue)
 					{
-						num2 = (long)value;
-						return num2.ToString(CultureInfo.InvariantCulture);
+						return longValue.ToString(CultureInfo.InvariantCulture);
 					}
-					float num3 = 0f;
-					if (value is float)
+					if (value is float floatValue)
 					{
-						num3 = (float)value;
-						return num3.ToString(CultureInfo.InvariantCulture);
+						return floatValue.ToString(CultureInfo.InvariantCulture);
 					}
-					double num4 = 0.0;
-					if (value is double)
+					if (value is double doubleValue)
 					{
-						num4 = (double)value;
-						return num4.ToString(CultureInfo.InvariantCulture);
+						return doubleValue.ToString(CultureInfo.InvariantCulture);
 					}
-					bool flag = default(bool);
-					if (value is bool)
+					if (value is bool boolValue)
 					{
-						flag = (bool)value;
-						return flag.ToString(CultureInfo.InvariantCulture);
+						return boolValue.ToString(CultureInfo.InvariantCulture);
 					}
-					DateTime dateTime = default(DateTime);
-					if (value is DateTime)
+					if (value is DateTime dateTimeValue)
 					{
-						dateTime = (DateTime)value;
-						return dateTime.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+						return dateTimeValue.ToString(DATETIME_FORMAT, CultureInfo.InvariantCulture);
 					}
 					// Any property type not handled above fails the whole line, which then returns
 					// null.
 					throw new ArgumentException("Unknown property type for " + prop.Name);
 				}).ToList();
-				return string.Join(",", list) + Environment.NewLine;
+				return string.Join(SEPARATOR, fields) + Environment.NewLine;
 			}
 			catch (Exception exception)
 			{
@@ -116,20 +104,20 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
 			{
 				textFieldParser.TextFieldType = FieldType.Delimited;
 				textFieldParser.HasFieldsEnclosedInQuotes = true;
-				textFieldParser.Delimiters = new string[1] { "," };
+				textFieldParser.Delimiters = new[] { SEPARATOR };
 				while (!textFieldParser.EndOfData)
 				{
-					string[] array = textFieldParser.ReadFields();
+					string[] fields = textFieldParser.ReadFields();
 					PropertyInfo[] properties = GetType().GetProperties();
-					if (array.Length > properties.Length)
+					if (fields.Length > properties.Length)
 					{
 						skip = true;
 						break;
 					}
-					for (int i = 0; i < array.Length && properties.Length > i; i++)
+					for (int i = 0; i < fields.Length && properties.Length > i; i++)
 					{
 						PropertyInfo propertyInfo = properties[i];
-						string text = array[i];
+						string text = fields[i];
 						Type propertyType = propertyInfo.PropertyType;
 						// A field that fails to parse is logged and skipped, and the rest of the
 						// record still loads.
@@ -161,10 +149,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
 							}
 							else if (typeof(DateTime).IsAssignableFrom(propertyType))
 							{
-								DateTime result = default(DateTime);
+								DateTime result;
 								// Uses the same format as Serialize and reads the value as local
 								// time. An unparsable date leaves the property unchanged.
-								if (DateTime.TryParseExact(text, "yyyyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out result))
+								if (DateTime.TryParseExact(text, DATETIME_FORMAT, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out result))
 								{
 									propertyInfo.SetValue(this, result);
 								}
