@@ -61,16 +61,16 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
 			FileInfo fileInfo = new FileInfo(SearchDirectory);
 			try
 			{
-				List<string> list = new List<string>(Directory.GetFiles(fileInfo.FullName, "*.dll"));
+				List<string> dllFiles = new List<string>(Directory.GetFiles(fileInfo.FullName, "*.dll"));
 				// Only files that pass the signature check are loaded.
-				list.FindAll((string file) => 0 == (File.GetAttributes(file) & FileAttributes.Directory)).ForEach(delegate(string file)
+				dllFiles.FindAll((string file) => 0 == (File.GetAttributes(file) & FileAttributes.Directory)).ForEach(delegate(string file)
 				{
 					LOG.InfoFormat("Checking signature of file {0}", new FileInfo(file).Name);
 					if (VerifyFileSignature(file))
 					{
 						LOG.InfoFormat("Loading providers from file {0}", new FileInfo(file).Name);
-						List<T> list2 = ListInstancesFromFile(file, whiteListClasses, blackListClasses);
-						list2.ForEach(delegate(T instance)
+						List<T> fileInstances = ListInstancesFromFile(file, whiteListClasses, blackListClasses);
+						fileInstances.ForEach(delegate(T instance)
 						{
 							// Types are deduplicated by full name, so the first file found that
 							// holds a type wins.
@@ -113,15 +113,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
 
 		private List<T> ListInstancesFromFile(string fileName)
 		{
-			List<T> list = new List<T>();
+			List<T> instances = new List<T>();
 			try
 			{
-				List<Type> list2 = new List<Type>(Assembly.LoadFrom(fileName).GetExportedTypes());
-				foreach (Type type in list2)
+				List<Type> exportedTypes = new List<Type>(Assembly.LoadFrom(fileName).GetExportedTypes());
+				foreach (Type type in exportedTypes)
 				{
 					if (typeof(Provider).IsAssignableFrom(type) && (type.Attributes & TypeAttributes.Abstract) != TypeAttributes.Abstract && !IsTypeOfInterest(type) && !OwnerShipUtils.GetProviderHasConsent(DeployerConsent, type.Name))
 					{
-						list.Add((T)Activator.CreateInstance(type));
+						instances.Add((T)Activator.CreateInstance(type));
 					}
 				}
 			}
@@ -131,7 +131,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
 				LOG.ErrorFormat(text);
 				_logManager.LogWindowsEventError(text, WindowsEventCodes.UnableToLoadProvidersFromFile);
 			}
-			return list;
+			return instances;
 		}
 
 		/// <summary>
@@ -140,38 +140,38 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
 		/// </summary>
 		private List<T> ListInstancesFromFile(string fileName, List<string> whiteListProviders, List<string> blackListProviders)
 		{
-			List<T> list = new List<T>();
+			List<T> instances = new List<T>();
 			try
 			{
-				List<Type> list2 = new List<Type>(Assembly.LoadFrom(fileName).GetExportedTypes());
-				foreach (Type type in list2)
+				List<Type> exportedTypes = new List<Type>(Assembly.LoadFrom(fileName).GetExportedTypes());
+				foreach (Type type in exportedTypes)
 				{
 					if (typeof(T).IsAssignableFrom(type) && (type.Attributes & TypeAttributes.Abstract) != TypeAttributes.Abstract && !IsTypeOfInterest(type))
 					{
 						try
 						{
-							DataClassKey customAttribute = list2.FirstOrDefault((Type item) => item.Name.ToLower().Contains("dataclass")).GetCustomAttribute<DataClassKey>();
+							DataClassKey dataClassKey = exportedTypes.FirstOrDefault((Type item) => item.Name.ToLower().Contains("dataclass")).GetCustomAttribute<DataClassKey>();
 							// Types in an assembly with no keyed dataclass are never instantiated.
-							if (customAttribute != null)
+							if (dataClassKey != null)
 							{
-								string value = customAttribute.value;
+								string key = dataClassKey.value;
 								// A non-empty whitelist restricts loading to listed keys. An empty
 								// or null whitelist admits any type the consent allows.
 								if (whiteListProviders != null && whiteListProviders.Count > 0)
 								{
-									if (whiteListProviders.Contains(value) && OwnerShipUtils.GetProviderHasConsent(DeployerConsent, type.Name))
+									if (whiteListProviders.Contains(key) && OwnerShipUtils.GetProviderHasConsent(DeployerConsent, type.Name))
 									{
-										list.Add((T)Activator.CreateInstance(type));
+										instances.Add((T)Activator.CreateInstance(type));
 									}
 								}
 								else if (OwnerShipUtils.GetProviderHasConsent(DeployerConsent, type.Name))
 								{
-									list.Add((T)Activator.CreateInstance(type));
+									instances.Add((T)Activator.CreateInstance(type));
 								}
 								// A blacklisted key drops the instance just added for this type.
-								if (blackListProviders != null && blackListProviders.Count > 0 && blackListProviders.Contains(value))
+								if (blackListProviders != null && blackListProviders.Count > 0 && blackListProviders.Contains(key))
 								{
-									list.RemoveAll((T instance) => instance.GetType() == type);
+									instances.RemoveAll((T instance) => instance.GetType() == type);
 								}
 							}
 						}
@@ -187,7 +187,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
 				LOG.ErrorFormat(text);
 				_logManager.LogWindowsEventError(text, WindowsEventCodes.UnableToLoadProvidersFromFile);
 			}
-			return list;
+			return instances;
 		}
 
 		/// <summary>
