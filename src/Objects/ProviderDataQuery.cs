@@ -704,7 +704,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
                 throw new NotImplementedException();
             }
 
-            public object InvokeMethod (string p, object[] argList)
+            public object InvokeMethod (string methodName, object[] argList)
             {
                 throw new NotImplementedException();
             }
@@ -722,8 +722,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
             }
             public WindowsEventsLog(string channel, string xpathQuery)
             {
-                EventLogQuery eventLogQuery;
-                eventLogQuery = new EventLogQuery(channel, PathType.LogName, xpathQuery);
+                EventLogQuery eventLogQuery = new EventLogQuery(channel, PathType.LogName, xpathQuery);
 
                 _eventLogReader = new EventLogReader(eventLogQuery);
                 _channel = channel;
@@ -838,14 +837,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
                 return true;
             }
 
-            private string GetEventRecordPropertiesValue(EventRecord objEventRecord, int propertyIndex)
+            private string GetEventRecordPropertiesValue(EventRecord eventRecord, int propertyIndex)
             {
                 string eventRecordProperty = string.Empty;
                 try
                 {
-                    if (objEventRecord != null)
+                    if (eventRecord != null)
                     {
-                        var eventRecordProperties = objEventRecord.Properties;
+                        var eventRecordProperties = eventRecord.Properties;
                         if (eventRecordProperties != null && eventRecordProperties.Count > 0)
                         {
                             // ElementAtOrDefault returns null for an out-of-range index instead of
@@ -966,14 +965,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
 
             private string ReadIncidentTimeFromXml(Dictionary<string, string> dicEventData, byte? eventLevel)
             {
-                string sRetValue = null;
-                string sKey = String.Empty;
+                string incidentTime = null;
+                string key = String.Empty;
                 try
                 {
                     // The first key present wins, in the order StartTime, BootStartTime,
                     // ShutdownStartTime. When none is present the placeholder key is not in the
                     // dictionary, so the lookup below throws and null is returned.
-                    sKey = dicEventData.ContainsKey("StartTime") ? "StartTime" : (dicEventData.ContainsKey("BootStartTime") ? "BootStartTime" : (dicEventData.ContainsKey("ShutdownStartTime") ? "ShutdownStartTime" : "No-Key Found"));
+                    key = dicEventData.ContainsKey("StartTime") ? "StartTime" : (dicEventData.ContainsKey("BootStartTime") ? "BootStartTime" : (dicEventData.ContainsKey("ShutdownStartTime") ? "ShutdownStartTime" : "No-Key Found"));
                     // Only Critical, Error and Warning events carry an incident time. Any other
                     // level, including a null level, throws on purpose so the catch logs it, and
                     // the method returns null.
@@ -983,7 +982,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
                         case (byte)(StandardEventLevel.Error):
                         case (byte)(StandardEventLevel.Warning):
 
-                            sRetValue = Convert.ToString(dicEventData[sKey]).Trim();
+                            incidentTime = Convert.ToString(dicEventData[key]).Trim();
                             break;
                         default:
 
@@ -992,15 +991,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
                 }
                 catch (Exception ex)
                 {
-                    LOG.Error(string.Format("Unable to reading IncidentTime from XML.\nKey : '{0}'.\nException : {1}", sKey, ex.Message));
+                    LOG.Error(string.Format("Unable to reading IncidentTime from XML.\nKey : '{0}'.\nException : {1}", key, ex.Message));
 
                 }
-                return sRetValue;
+                return incidentTime;
             }
 
             protected virtual string ReadPath(Dictionary<string, string> eventData, int recordId)
             {
-                string sValue = string.Empty;
+                string path = string.Empty;
                 try
                 {
                     // Ids 100 to 500 never report a path and return an empty string. Every other
@@ -1018,7 +1017,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
                         case 500:
                             break;
                         default:
-                            sValue = (eventData.ContainsKey("Path") ? (string.IsNullOrWhiteSpace(eventData["Path"]) ? string.Empty : eventData["Path"]) : string.Empty);
+                            path = (eventData.ContainsKey("Path") ? (string.IsNullOrWhiteSpace(eventData["Path"]) ? string.Empty : eventData["Path"]) : string.Empty);
                             break;
                     }
                 }
@@ -1026,10 +1025,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
                 {
                     LOG.Info(string.Format("Unable to read path from event data.\nException : {0}", ex.Message));
                 }
-                return sValue;
+                return path;
             }
 
-            public object InvokeMethod(string p, object[] argList)
+            public object InvokeMethod(string methodName, object[] argList)
             {
                 throw new NotImplementedException();
             }
@@ -1048,8 +1047,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
             /// </summary>
             public WindowsDefenderEventsLog(string channel, string xpathQuery)
             {
-                EventLogQuery eventLogQuery;
-                eventLogQuery = new EventLogQuery(channel, PathType.LogName, xpathQuery);
+                EventLogQuery eventLogQuery = new EventLogQuery(channel, PathType.LogName, xpathQuery);
 
                 _eventLogReader = new EventLogReader(eventLogQuery);
                 _channel = channel;
@@ -1063,12 +1061,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
                 }
             }
 
-            public object InvokeMethod(string p, string[] argList)
+            public object InvokeMethod(string methodName, string[] argList)
             {
                 throw new NotImplementedException();
             }
 
-            public object InvokeMethod(string p, object[] argList)
+            public object InvokeMethod(string methodName, object[] argList)
             {
                 throw new NotImplementedException();
             }
@@ -1192,11 +1190,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
                     {
                         // Splitting on both '\r' and '\n' with RemoveEmptyEntries turns "\r\n"
                         // breaks into single lines without empty entries between them.
-                        char[] Splitter = "\r\n".ToCharArray();
-                        var newSTR = input.Split(Splitter, StringSplitOptions.RemoveEmptyEntries);
-                        foreach (string str in newSTR ?? Enumerable.Empty<string>())
+                        char[] separators = "\r\n".ToCharArray();
+                        var lines = input.Split(separators, StringSplitOptions.RemoveEmptyEntries);
+                        foreach (string line in lines ?? Enumerable.Empty<string>())
                         {
-                            KeyValuePair<string, string> valuePair = SplitIntoKeyValue(str);
+                            KeyValuePair<string, string> valuePair = SplitIntoKeyValue(line);
                             if (!string.IsNullOrEmpty(valuePair.Key))
                             {
                                 // A later line with the same key overwrites the earlier one, so
@@ -1253,9 +1251,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
 
             bool LoadNext();
 
-            object InvokeMethod(string p, string[] argList);
+            object InvokeMethod(string methodName, string[] argList);
 
-            object InvokeMethod(string p, object[] argList);
+            object InvokeMethod(string methodName, object[] argList);
         }
     } //End public class ProviderDataQuery
 }
