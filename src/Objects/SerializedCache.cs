@@ -133,7 +133,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects {
                 // A list filtered or holding the history is not the current file alone, so an
                 // append reloads the file before rewriting it.
                 this._loadedWithCriteria = listingCriteria != null || loadCompressed;
-                IList temp;
+                IList items;
                 //Load data from previous files
                 if (loadCompressed) {
                     try {
@@ -142,21 +142,21 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects {
                             // Only history files whose names start with the current file name and
                             // an underscore are read; each is gzip-decompressed, decrypted and
                             // deserialized as a list of the item type.
-                            foreach(FileInfo fi in compressedDir.GetFiles(string.Format("{0}_*", _file.Name))) {
-                                using (FileStream reader = fi.OpenRead()) {
+                            foreach(FileInfo historyFile in compressedDir.GetFiles(string.Format("{0}_*", _file.Name))) {
+                                using (FileStream reader = historyFile.OpenRead()) {
                                     using (GZipStream decompressionStream = new GZipStream(reader, CompressionMode.Decompress)) {
 
                                         using (StreamReader decompressionReader = new StreamReader(decompressionStream)) {
                                             //Deserialize items from previous files, if possible
-                                            JsonSerializer json = new JsonSerializer();
+                                            JsonSerializer serializer = new JsonSerializer();
                                             using (StringReader jsonReader = new StringReader(CryptoUtils.DecryptString(decompressionReader.ReadToEnd()))) {
-                                                temp = (IList)json.Deserialize(jsonReader, GetItemListType());
+                                                items = (IList)serializer.Deserialize(jsonReader, GetItemListType());
                                             }
 
                                             //Add to the data structure
-                                            foreach (object read in temp) {
-                                                if (listingCriteria == null || listingCriteria.Invoke((DC)read)) {
-                                                    _deserealizedClasses.Add(read);
+                                            foreach (object item in items) {
+                                                if (listingCriteria == null || listingCriteria.Invoke((DC)item)) {
+                                                    _deserealizedClasses.Add(item);
                                                 }
                                             }
                                         }
@@ -182,13 +182,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects {
 
                         // The whole file is one encrypted JSON array, so every append rewrites it
                         // in full rather than adding to its end.
-                        temp = (IList)JsonConvert.DeserializeObject(CryptoUtils.DecryptString(rawJson), this.GetItemListType());
+                        items = (IList)JsonConvert.DeserializeObject(CryptoUtils.DecryptString(rawJson), this.GetItemListType());
 
-                        if (temp != default(IList)) {
+                        if (items != null) {
                             //Add to the data structure
-                            foreach (object read in temp) {
-                                if (listingCriteria == null || listingCriteria.Invoke((DC)read)) {
-                                    _deserealizedClasses.Add(read);
+                            foreach (object item in items) {
+                                if (listingCriteria == null || listingCriteria.Invoke((DC)item)) {
+                                    _deserealizedClasses.Add(item);
                                 }
                             }
                         }
@@ -238,8 +238,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects {
                     throw new IOException(string.Format("[{0}] '{1}' could not be read, so it is not rewritten", this._identifier, this._file.FullName));
                 }
 
-                foreach (object d in newData) {
-                    this._deserealizedClasses.Add(d);
+                foreach (object item in newData) {
+                    this._deserealizedClasses.Add(item);
                 }
 
                 if (!this._file.Directory.Exists)
