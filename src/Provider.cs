@@ -57,8 +57,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons
         /// </summary>
         internal bool RefreshState()
         {
-            ProviderStateFile _providerState = new ProviderStateFile(GetType().FullName);
-            return _providerState.Delete();
+            ProviderStateFile providerState = new ProviderStateFile(GetType().FullName);
+            return providerState.Delete();
         }
 
         public string AdditionalDataFolder
@@ -243,7 +243,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons
             // place.
             foreach (T currentElement in currentState)
             {
-                if (dataclasses.FirstOrDefault(_o => _o.ID == currentElement.ID) == null)
+                if (dataclasses.FirstOrDefault(dataclass => dataclass.ID == currentElement.ID) == null)
                 {
                     currentElement.Detected = "missing";
                     currentElement.DateTime = DateTime.Now;

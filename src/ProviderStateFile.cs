@@ -38,11 +38,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons
             if (File.Exists(_file.FullName))
             {
                 // decrypt the content
-                string _fileContent = CryptoUtils.DecryptString(File.ReadAllText(_file.FullName));
+                string fileContent = CryptoUtils.DecryptString(File.ReadAllText(_file.FullName));
 
                 // Check if the file as something or if it is empty
-                if (!string.IsNullOrEmpty(_fileContent))
-                    return _fileContent;
+                if (!string.IsNullOrEmpty(fileContent))
+                    return fileContent;
                 else
                     return null;
             }
