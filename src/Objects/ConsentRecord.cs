@@ -188,13 +188,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
                 case 0:
                     {
                         // Command number 2 is passed to the endpoint's RegistrationService.
-                        uint num = 2u;
+                        uint commandId = 2u;
                         string error;
                         // Sends a freshly loaded record, not this instance. The UUID and hash in
                         // the log lines below are this instance's, so they can differ from what
                         // was sent.
                         string jsonMessage =Load().ToJson();
-                        execCommandResult = clientForEndpoint.ExecuteCommand("RegistrationService", num, jsonMessage, out error);
+                        execCommandResult = clientForEndpoint.ExecuteCommand("RegistrationService", commandId, jsonMessage, out error);
                         if (execCommandResult == 0)
                         {
                             LOG.Warn("Consent sent to NetworkCap. UUID: " + ConsentId + " hash: " + Hash);

@@ -225,7 +225,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
             }
 
             // Ref #3: Check for sequences of consecutive digits, ascending or descending
-            int N;
+            int repeatLength;
             {
                 const int sequence = 10;
                 // The bound is Length - sequence = 16 - 10 = 6, so start offsets 0 to 6 are
@@ -246,14 +246,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
             }
 
             // Ref #4: Check for repeating digits
-            N = 12;
+            repeatLength = 12;
 
             for (int i = 0; i < targetDigits.Length; i++)
             {
                 string snippet = "";
                 // Builds a run of twelve copies of one digit; a UUID with twelve identical
                 // characters in a row is rejected.
-                for (int j = 0; j < N; j++)
+                for (int j = 0; j < repeatLength; j++)
                 {
                     snippet += targetDigits[i];
                 }
