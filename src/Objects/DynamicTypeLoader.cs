@@ -200,8 +200,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
 			{
 				return false;
 			}
-			Type typeOFInterest = typeof(IServiceMonitorModule<>);
-			return typeOFInterest.IsAssignableFrom(type) || type.GetInterfaces().Any((Type i) => i.IsGenericType && i.GetGenericTypeDefinition() == typeOFInterest);
+			Type typeOfInterest = typeof(IServiceMonitorModule<>);
+			return typeOfInterest.IsAssignableFrom(type) || type.GetInterfaces().Any((Type i) => i.IsGenericType && i.GetGenericTypeDefinition() == typeOfInterest);
 		}
 
 		private static readonly ILog LOG = LogManager.GetLogger(typeof(DynamicTypeLoader<>));
