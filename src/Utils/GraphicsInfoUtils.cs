@@ -35,10 +35,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 
         private static ProviderDataQuery GetWmiQueryResult()
         {
-            ProviderDataQuery collector = null;
+            ProviderDataQuery query = null;
             try
             {
-                collector = new ProviderDataQuery("SELECT DeviceID FROM Win32_PnPSignedDriver WHERE DeviceClass = 'DISPLAY'");
+                query = new ProviderDataQuery("SELECT DeviceID FROM Win32_PnPSignedDriver WHERE DeviceClass = 'DISPLAY'");
                 
             }
             catch (Exception ex)
@@ -46,7 +46,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                 EventLogUtils.WriteEntryInEvents("Error while fetching values from WMI: " + ex.Message, EventLogEntryType.Warning, WindowsEventCodes.GraphicsCard);
                 throw ex;
             }
-            return collector;
+            return query;
         }
 
         /// <summary>
@@ -78,12 +78,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             {
                 while (queryResult.MoveNext())
                 {
-                    string ssManufacturerID = ParseDeviceId(queryResult.ReadString("DeviceID"));
+                    string manufacturerId = ParseDeviceId(queryResult.ReadString("DeviceID"));
                     // Empty IDs from non-PCI devices are skipped; the HashSet drops duplicates
                     // from several adapters of one vendor.
-                    if (!ssManufacturerID.Equals(string.Empty))
+                    if (!manufacturerId.Equals(string.Empty))
                     {
-                        _manufacturersList.Add(ssManufacturerID);
+                        _manufacturersList.Add(manufacturerId);
                     }
                 }
             }
@@ -105,25 +105,25 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         /// </summary>
         public static string SetArgument(string methodName, params string[] arguments)
         {
-            StringBuilder process = new StringBuilder();
-            string tmp = string.Empty;
+            StringBuilder commandLine = new StringBuilder();
+            string argument = string.Empty;
             if (arguments != null && arguments.Length > 0)
             {
-                process.Append("-m" + " \"" + EscapeArgument(methodName ?? string.Empty) + "\"");
-                tmp = arguments?.ElementAtOrDefault(0);
-                if (!String.IsNullOrEmpty(tmp))
+                commandLine.Append("-m" + " \"" + EscapeArgument(methodName ?? string.Empty) + "\"");
+                argument = arguments?.ElementAtOrDefault(0);
+                if (!String.IsNullOrEmpty(argument))
                 {
-                    process.Append(" -a" + " \"" + EscapeArgument(tmp) + "\"");
+                    commandLine.Append(" -a" + " \"" + EscapeArgument(argument) + "\"");
                 }
-                tmp = arguments?.ElementAtOrDefault(1);
-                if (!String.IsNullOrEmpty(tmp))
+                argument = arguments?.ElementAtOrDefault(1);
+                if (!String.IsNullOrEmpty(argument))
                 {
-                    process.Append(" -c" + " \"" + EscapeArgument(tmp) + "\"");
+                    commandLine.Append(" -c" + " \"" + EscapeArgument(argument) + "\"");
                 }
             }
             else
-                process.Append("-m" + " " + methodName);
-            return process.ToString();
+                commandLine.Append("-m" + " " + methodName);
+            return commandLine.ToString();
         }
 
         public static HashSet<string> GetManufacturerList()
