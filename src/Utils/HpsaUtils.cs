@@ -96,11 +96,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 		/// </summary>
 		private FileInfo FindAssemblyFile(string assemblyName)
 		{
-			DirectoryInfo gacInfo = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "assembly", "GAC_MSIL", assemblyName));
-			DirectoryInfo[] gacFolder = gacInfo.GetDirectories();
-			for (int counter = 0; counter < gacFolder.Length; counter++)
+			DirectoryInfo assemblyFolder = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "assembly", "GAC_MSIL", assemblyName));
+			DirectoryInfo[] versionFolders = assemblyFolder.GetDirectories();
+			for (int counter = 0; counter < versionFolders.Length; counter++)
 			{
-				return gacFolder[counter].GetFiles()[0];
+				return versionFolders[counter].GetFiles()[0];
 			}
 			return null;
 		}
@@ -176,8 +176,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 				}
 				// A call that fails returns an empty list rather than null, so null from this
 				// method only ever means not loaded.
-				var results = (IEnumerable<object>)methodInfo.Invoke(appUpdatesInstance, new object[] { });
-				return results;
+				return (IEnumerable<object>)methodInfo.Invoke(appUpdatesInstance, new object[] { });
 			}
 			catch (Exception e)
 			{
@@ -190,10 +189,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 
 		public static string GetProperty(Type type, string property, object obj)
 		{
-			var pck = type.GetProperty(property).GetValue(obj, null);
+			var value = type.GetProperty(property).GetValue(obj, null);
 			// A null property value becomes "", but a missing property throws because GetProperty
 			// returns null.
-			return pck == null ? "" : pck.ToString();
+			return value == null ? "" : value.ToString();
 		}
 
 		public static bool HpsaInstalled
