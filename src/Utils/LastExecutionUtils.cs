@@ -70,22 +70,22 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 
 		private void ValidateExecutionFileHash(string filePath)
 		{
-			HashStore.HashMatchingResult hashCopmarisonResult;
+			HashStore.HashMatchingResult hashComparisonResult;
 			try
 			{
-				hashCopmarisonResult = HashStore.Instance.Validate(filePath);
+				hashComparisonResult = HashStore.Instance.Validate(filePath);
 			}
 			catch (Exception exception)
 			{
 				LOG.Error("Unable to validate provider execution file. Reason: " + exception.Message);
 				LOG.Debug(exception.StackTrace);
 				// A failed validation counts as a mismatch, so the file is deleted.
-				hashCopmarisonResult = HashStore.HashMatchingResult.DOESNT_MATCH;
+				hashComparisonResult = HashStore.HashMatchingResult.DOESNT_MATCH;
 			}
 
 			try
 			{
-				if (hashCopmarisonResult == HashStore.HashMatchingResult.DOESNT_MATCH)
+				if (hashComparisonResult == HashStore.HashMatchingResult.DOESNT_MATCH)
 				{
 					LOG.Warn("Provider Executions file has been tampered with. Deleting it");
 					FileSystemUtils.DeleteFile(filePath);
