@@ -42,7 +42,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 		public static DateTime GetDateTimeForManufactureWeekCode(string weekCode)
 		{
 			// Week zero is Monday 3 January 2005, and it is also what invalid codes return.
-			DateTime firstWeek = new DateTime(2005, 1, 3, new System.Globalization.GregorianCalendar());
+			DateTime weekStart = new DateTime(2005, 1, 3, new System.Globalization.GregorianCalendar());
 			Regex twoDigitRegex = new Regex(@"\d\d", RegexOptions.IgnoreCase);
 			// Rejects any code with two digits, a code that is not two characters, a code with
 			// characters outside 0-9 and A-Z, and a code starting with lowercase "k".
@@ -50,38 +50,38 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 				|| weekCode.Length != 2 || !BASE_LIST.Contains(weekCode[0]) || !BASE_LIST.Contains(weekCode[1]))
 			{
 				LOG.Warn(string.Format("The week code {0} is not valid", weekCode));
-				return firstWeek;
+				return weekStart;
 			}
 
 			// "R7" is the first week. Each step to the next code, unless that code is ignored,
 			// adds 7 days, so "R8" gives 10 January 2005.
-			string cycleBase = "R7";
-			while (!cycleBase.Equals(weekCode))
+			string currentCode = "R7";
+			while (!currentCode.Equals(weekCode))
 			{
-				char x = cycleBase.ElementAt(0);
-				char y = cycleBase.ElementAt(1);
+				char firstChar = currentCode.ElementAt(0);
+				char secondChar = currentCode.ElementAt(1);
 
-				int indexX = BASE_LIST.IndexOf(x);
-				int indexY = BASE_LIST.IndexOf(y);
+				int firstIndex = BASE_LIST.IndexOf(firstChar);
+				int secondIndex = BASE_LIST.IndexOf(secondChar);
 
-				indexY += 1;
-				if (indexY >= BASE_LIST.Count())
+				secondIndex += 1;
+				if (secondIndex >= BASE_LIST.Count())
 				{
-					indexX = (indexX + 1) % BASE_LIST.Count();
+					firstIndex = (firstIndex + 1) % BASE_LIST.Count();
 					// A letter first character wraps the second back to '0', while a digit first
 					// character restarts at 'A'. This is why two-digit codes never come up.
-					indexY = indexX < 10 ? 10 : 0;
+					secondIndex = firstIndex < 10 ? 10 : 0;
 				}
 
-				cycleBase = string.Format("{0}{1}", BASE_LIST.ElementAt(indexX), BASE_LIST.ElementAt(indexY));
+				currentCode = string.Format("{0}{1}", BASE_LIST.ElementAt(firstIndex), BASE_LIST.ElementAt(secondIndex));
 
-				if (!IGNORED_SETS.Contains(cycleBase))
+				if (!IGNORED_SETS.Contains(currentCode))
 				{
-					firstWeek = firstWeek.AddDays(7);
+					weekStart = weekStart.AddDays(7);
 				}
 			}
 
-			return firstWeek;
+			return weekStart;
 		}
 	}
 }
