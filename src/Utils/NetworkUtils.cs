@@ -40,9 +40,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 			get
 			{
 				// Always true; no check is made.
-				var result = true;
-
-				return result;
+				return true;
 			}
 		}
 
