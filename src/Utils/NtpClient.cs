@@ -215,15 +215,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                     ulong milliseconds = (intPart * 1000) + ((fractPart * 1000) / 0x100000000L);
 
                     // **UTC** time
-                    var networkDateTimeOPT = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                    var ntpEpoch = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                     // Example: fractPart 0x80000000 adds 500 ms, because 0x80000000 × 1000 / 2^32
                     // = 500. intPart counts whole seconds since 1900-01-01 UTC.
-                    networkDateTime = networkDateTimeOPT.AddMilliseconds((long)milliseconds);
+                    networkDateTime = ntpEpoch.AddMilliseconds((long)milliseconds);
 
                     // The value already has Kind Utc, so this leaves it unchanged.
-                    networkDateTimeOPT = networkDateTime.ToUniversalTime();
-
-                    return networkDateTimeOPT;
+                    return networkDateTime.ToUniversalTime();
                 }
                 catch(Exception ex)
                 {
