@@ -15,7 +15,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 
         private static readonly Wrapper.IEventLog _logManager = Wrapper.EventLogManager.GetEventLogWrapper(typeof(OSHelper));
         
-        private static string RegistryKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
+        private static string CurrentVersionKeyPath = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
         public static int MajorVersion { get; private set; }
         public static int MinorVersion { get; private set; }
         public static string CurrentBuild { get; private set; }
@@ -25,16 +25,16 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         {
             try
             {
-                Microsoft.Win32.RegistryKey key = null;
+                RegistryKey key;
                 // Opens the view matching the OS bitness so a 32-bit process is not redirected to
                 // the WOW64 copy of the key.
                 if (Environment.Is64BitOperatingSystem)
                 {
-                    key = Microsoft.Win32.RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(RegistryKey, false);
+                    key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(CurrentVersionKeyPath, false);
                 }
                 else
                 {
-                    key = Microsoft.Win32.RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(RegistryKey, false);
+                    key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(CurrentVersionKeyPath, false);
                 }
 
                 if (key == null)
