@@ -39,14 +39,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                     {
                         // A token value that Convert.ToBoolean rejects throws into the catch,
                         // which then falls through to the configured default.
-                        bool _isBYODConfigurationAvailable =
+                        bool isDeviceByod =
                             Convert.ToBoolean(
                                 TouchpointAnalyticsClientJsonConverter.FindToken(File.ReadAllText(file.FullName), "byod"));
 
-                        string info = "BYOD setting of the device found and it is set to: " + _isBYODConfigurationAvailable;
-                        LOG.Info(info);
+                        LOG.Info("BYOD setting of the device found and it is set to: " + isDeviceByod);
 
-                        return _isBYODConfigurationAvailable;
+                        return isDeviceByod;
                     }
 
                     LOG.Info("'changedeviceownership.json' configuration file does not exist.");
@@ -76,14 +75,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                     FileInfo file = new FileInfo(Path.Combine(TouchpointAnalyticsClientConstants.CommonDataFolderPath, "changewebhistorypolicy.json"));
                     if (file.Exists)
                     {
-                        bool _isWebHistoryTrackingEnabled =
+                        bool isWebHistoryTrackingEnabled =
                             Convert.ToBoolean(
                                 TouchpointAnalyticsClientJsonConverter.FindToken(File.ReadAllText(file.FullName), "allow_web_history_tracking"));
 
-                        string info = "Allow Web History Data collection setting found and it is set to: " + _isWebHistoryTrackingEnabled;
-                        LOG.Info(info);
+                        LOG.Info("Allow Web History Data collection setting found and it is set to: " + isWebHistoryTrackingEnabled);
 
-                        return _isWebHistoryTrackingEnabled;
+                        return isWebHistoryTrackingEnabled;
                     }
 
                     LOG.Info("'changewebhistorypolicy.json' configuration file does not exist.");
@@ -107,8 +105,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         {
             get
             {
-                bool _defaultConsent = Convert.ToBoolean(ConfigurationFile.ReadBool("cccConfigDefaults.deviceHealth"));
-                return ConsentConfigurationFile.GetConsent("deviceHealth", _defaultConsent);
+                bool defaultConsent = Convert.ToBoolean(ConfigurationFile.ReadBool("cccConfigDefaults.deviceHealth"));
+                return ConsentConfigurationFile.GetConsent("deviceHealth", defaultConsent);
             }
         }
 
@@ -120,8 +118,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         {
             get
             {
-                bool _defaultConsent = Convert.ToBoolean(ConfigurationFile.ReadBool("cccConfigDefaults.swInventory"));
-                return ConsentConfigurationFile.GetConsent("softwareInventory", _defaultConsent);
+                bool defaultConsent = Convert.ToBoolean(ConfigurationFile.ReadBool("cccConfigDefaults.swInventory"));
+                return ConsentConfigurationFile.GetConsent("softwareInventory", defaultConsent);
             }
         }
 
@@ -143,10 +141,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         /// <returns>True/False</returns>
         static bool GetBlackListProviderHasConsent(string providerName)
         {
-            var _blackListArray = BlackListProviders;
+            var blackList = BlackListProviders;
             // Consent is granted when the list is null, empty or lacks the name. Matching is exact
             // and case-sensitive on the name after suffix stripping.
-            return !((_blackListArray != null && _blackListArray.Count > 0 && _blackListArray.Contains(providerName)));
+            return !((blackList != null && blackList.Count > 0 && blackList.Contains(providerName)));
         }
 
         /// <summary>
@@ -162,7 +160,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                 return ConsentEnum.DisableAllProvider;
             else if (HasSoftwareInventoryConsent == false)
                 return ConsentEnum.RestrictBlackListProvider;
-            else if (System.Convert.ToBoolean(IsDeviceBYOD))
+            else if (IsDeviceBYOD)
                 return ConsentEnum.RestrictBlackListProvider;
             else
                 return ConsentEnum.EnableAllProvider;
@@ -174,7 +172,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         /// <returns> consentEnum </returns>
         public static bool GetProviderHasConsent(ConsentEnum consentEnum, string providerName)
         {
-            bool _providerHasConsent = false;
+            bool providerHasConsent = false;
             // A null name becomes empty, so the EndsWith calls below cannot throw.
             if (string.IsNullOrEmpty(providerName)) providerName = string.Empty;
             // Replace removes every occurrence, not only the suffix. Examples: "BatteryProvider"
@@ -184,18 +182,18 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             switch (consentEnum)
             {
                 case ConsentEnum.RestrictBlackListProvider:
-                    _providerHasConsent = GetBlackListProviderHasConsent(providerName);
+                    providerHasConsent = GetBlackListProviderHasConsent(providerName);
                     break;
                 case ConsentEnum.EnableAllProvider:
-                    _providerHasConsent = true;
+                    providerHasConsent = true;
                     break;
                 case ConsentEnum.DisableAllProvider:
                 // Unknown values, including 0, deny consent.
                 default:
-                    _providerHasConsent = false;
+                    providerHasConsent = false;
                     break;
             }
-            return _providerHasConsent;
+            return providerHasConsent;
         }
 
         /// <summary>
@@ -204,11 +202,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         /// <returns>Bool 1/0</returns>
         public static bool GetProviderHasConsent(string providerName)
         {
-            bool _providerHasConsent = false;
+            bool providerHasConsent = false;
             try
             {
-                _providerHasConsent = GetProviderHasConsent(TaInstallerUtils.HasDeployerConsent, providerName);
-                LOG.Debug(string.Format("Provider [{0}] has Consent value : \"{1}\"", providerName, _providerHasConsent));
+                providerHasConsent = GetProviderHasConsent(TaInstallerUtils.HasDeployerConsent, providerName);
+                LOG.Debug(string.Format("Provider [{0}] has Consent value : \"{1}\"", providerName, providerHasConsent));
             }
             catch (Exception ex)
             {
@@ -216,7 +214,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                 // returned.
                 LOG.Error("Error while getting consent for Provider \"" + providerName + "\".\nEx: " + ex);
             }
-            return _providerHasConsent;
+            return providerHasConsent;
         }
 
         /// <summary>
