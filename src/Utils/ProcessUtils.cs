@@ -56,8 +56,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         /// <returns>All the information of parent process.</returns>
         public static Process GetParentProcess(IntPtr handle)
         {
-            ProcessUtils pbi;
-            pbi = new ProcessUtils();
+            ProcessUtils pbi = new ProcessUtils();
             int returnLength;
             // Class 0 is ProcessBasicInformation. A nonzero NTSTATUS means the query failed, and
             // null is returned.
