@@ -118,8 +118,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             {
                 // Executions are matched by Name, while the record is stored under the data class
                 // key.
-                var item = providerExecutions?.Where(execution => execution.Name == Name)?.FirstOrDefault();
-                _providerInfo = new ProviderInfo(_dataClassKey, dataClassCollected, item?.ExecutionDate, item?.RefreshDate);
+                var providerExecution = providerExecutions?.Where(execution => execution.Name == Name)?.FirstOrDefault();
+                _providerInfo = new ProviderInfo(_dataClassKey, dataClassCollected, providerExecution?.ExecutionDate, providerExecution?.RefreshDate);
                 // Adds to the shared list without taking the lock that ProvidersResultInfo holds.
                 if (_providerInfo != null)
                     _collectedProviders.Add(_providerInfo);
@@ -135,7 +135,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             try
             {
                 // A null list is counted as zero.
-                int dataClassCollected = (dataclasses != null) ? dataclasses.Count : new List<T>().Count;
+                int dataClassCollected = (dataclasses != null) ? dataclasses.Count : 0;
                 CreateProviderLogInfoInstance(dataClassCollected);
             }
             catch (Exception ex)
