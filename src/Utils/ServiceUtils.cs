@@ -15,11 +15,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             // The transacted installer rolls back every installer step if any step throws.
             var trans = new TransactedInstaller();
             trans.Installers.Add(serviceInstaller);
-            var aPath = serviceInstaller.GetType().Assembly.Location;
+            var assemblyPath = serviceInstaller.GetType().Assembly.Location;
             // The service executable path is passed as the assembly path so the installer
             // registers the assembly that defines the installer type.
-            var ctx = new InstallContext(null, new[] { $"/assemblypath={aPath}" });
-            trans.Context = ctx;
+            trans.Context = new InstallContext(null, new[] { $"/assemblypath={assemblyPath}" });
             trans.Install(new Hashtable());
         }
 
@@ -31,9 +30,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         {
             var trans = new TransactedInstaller();
             trans.Installers.Add(serviceInstaller);
-            var aPath = serviceInstaller.GetType().Assembly.Location;
-            var ctx = new InstallContext(null, new[] {$"/assemblypath={aPath}"});
-            trans.Context = ctx;
+            var assemblyPath = serviceInstaller.GetType().Assembly.Location;
+            trans.Context = new InstallContext(null, new[] {$"/assemblypath={assemblyPath}"});
             // Uninstall takes a null saved state; the state from install is not kept.
             trans.Uninstall(null);
         }
