@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Model;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using log4net;
@@ -47,11 +48,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                 // IsBadSerialNumber runs.
                 badSerialList = TaConfigurationFile.Instance.ReadList<string>("badSerialInfo.badSerials");
                 badSerialStartWithList = TaConfigurationFile.Instance.ReadList<string>("badSerialInfo.badSerialsStartWith");
-                var identityKey =RegistryUtils.ReadValue(Registry.LocalMachine, TouchpointAnalyticsClientConstants.VelvitoCalmelixPolicyRegPath64 + "\\IXVEVO Touchpoint Manager", "Identity");
+                var identity =RegistryUtils.ReadValue(Registry.LocalMachine, TouchpointAnalyticsClientConstants.VelvitoCalmelixPolicyRegPath64 + "\\IXVEVO Touchpoint Manager", "Identity");
                 // A registry Identity is taken as is, without the bad-serial filter.
-                if (!string.IsNullOrEmpty(identityKey))
+                if (!string.IsNullOrEmpty(identity))
                 {
-                    serialValue = identityKey;
+                    serialValue = identity;
                 }
                 else
                 {
@@ -64,7 +65,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                     {
                         var smBiosData = new SMBIOSdata();
                         // SMBIOS structure type 1 at offset 7, read through SMBIOSdata.
-                        serialValue = smBiosData.GetSMBIOSPropertyInfo(1, 7);
+                        serialValue = smBiosData.GetSMBIOSPropertyInfo((int)SMBIOSRawTable.SystemInformation, (int)SystemInformation.SerialNumber);
                     }
                     if (IsBadSerialNumber(serialValue))
                     {
