@@ -56,18 +56,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                     "EndTimeStamp", RegistryValueKind.Binary);
 
                 var year = new byte[] { regEntry[0], regEntry[1] };
-                // Bytes 2 and 3 hold the month, despite the variable name; bytes 4 and 5, the day
-                // of week, are skipped.
-                var second = new byte[] { regEntry[2], regEntry[3] };
+                // Bytes 2 and 3 hold the month; bytes 4 and 5, the day of week, are skipped.
+                var month = new byte[] { regEntry[2], regEntry[3] };
                 var day = new byte[] { regEntry[6], regEntry[7] };
 
                 var bodDay = BitConverter.ToUInt16(day, 0);
-                var bodSecond = BitConverter.ToUInt16(second, 0);
+                var bodMonth = BitConverter.ToUInt16(month, 0);
                 var bodYear = BitConverter.ToUInt16(year, 0);
 
                 // A missing or short value, or an out-of-range date, is swallowed and null is
                 // returned.
-                bodDateTime = new DateTime(bodYear, bodSecond, bodDay); 
+                bodDateTime = new DateTime(bodYear, bodMonth, bodDay); 
             }
             catch (Exception e)
             {
