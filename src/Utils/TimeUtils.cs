@@ -39,26 +39,26 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             Match match = serialNumberRegex.Match(serialNumber);
             if (match.Success)
             {
-                int l = int.Parse(match.Groups[1].ToString());
-                int ss = int.Parse(match.Groups[2].ToString());
+                int yearDigit = int.Parse(match.Groups[1].ToString());
+                int week = int.Parse(match.Groups[2].ToString());
                 // Week numbers above 52 are rejected; week 00 is not, and it lands one week before
                 // the first Wednesday.
-                if (ss > 52) return null;
+                if (week > 52) return null;
                 DateTime utcNow = DateTime.UtcNow;
-                int m = (int) Math.Floor(utcNow.Year/10.0);
+                int decade = (int) Math.Floor(utcNow.Year/10.0);
                 // The single year digit is placed in the current decade, or the one before if that
                 // would be a future year. Example: in 2024 digit 7 gives 2017 and digit 3 gives
                 // 2023.
-                int y = ((m - ((m*10 + l) > utcNow.Year ? 1 : 0))*10) + l;
-                DateTime w = new DateTime(y, 1, 1);
+                int year = ((decade - ((decade*10 + yearDigit) > utcNow.Year ? 1 : 0))*10) + yearDigit;
+                DateTime weekDate = new DateTime(year, 1, 1);
                 // A year starting on Thursday uses 1 January minus one day, so the loop moves
                 // forward to the next Wednesday instead of stopping on 1 January.
-                if (w.DayOfWeek == DayOfWeek.Thursday) w = w.AddDays(-1);
-                while (w.DayOfWeek != DayOfWeek.Wednesday) w = w.AddDays(+1);
+                if (weekDate.DayOfWeek == DayOfWeek.Thursday) weekDate = weekDate.AddDays(-1);
+                while (weekDate.DayOfWeek != DayOfWeek.Wednesday) weekDate = weekDate.AddDays(+1);
                 // Week 01 is that first Wednesday itself and each further week adds seven days.
-                w = w.AddDays((ss - 1)*7);
+                weekDate = weekDate.AddDays((week - 1)*7);
 
-                return w;
+                return weekDate;
             }
             else
             {
@@ -81,14 +81,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             {
                 IFormatProvider culture = new CultureInfo("en-US", true);
                 // Takes the text after the first space, or the whole string if there is no space.
-                var getDateIndex = serialNumber.Substring(serialNumber.IndexOf(" ") + 1);
+                var dateText = serialNumber.Substring(serialNumber.IndexOf(" ") + 1);
                 DateTime? batteryMdate;
                 // The slash position picks the format: index 4 means year first, index 2 means
                 // month first.
-                if (getDateIndex.IndexOf("/") == 4)
-                    batteryMdate = DateTime.ParseExact(getDateIndex, "yyyy/MM/dd", culture);
-                else if (getDateIndex.IndexOf("/") == 2)
-                    batteryMdate = DateTime.ParseExact(getDateIndex, "MM/dd/yyyy", culture);
+                if (dateText.IndexOf("/") == 4)
+                    batteryMdate = DateTime.ParseExact(dateText, "yyyy/MM/dd", culture);
+                else if (dateText.IndexOf("/") == 2)
+                    batteryMdate = DateTime.ParseExact(dateText, "MM/dd/yyyy", culture);
                 else
                     batteryMdate = new DateTime();
 
