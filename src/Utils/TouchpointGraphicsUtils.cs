@@ -75,7 +75,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 
         public bool ExecuteGpuProcessMethod(MethodNameEnum methodName, string manufactureId)
         {
-            bool bReturn;
+            bool result;
             // added 10 seconds delay to give ' DataUploadProvider ' more priority in getting names pipe before ' ThermalMonitor ' 
             // It runs before the shared lock is taken, so the other providers are not held up by it.
             if (methodName == MethodNameEnum.ConnectNamePipe && CanExecuteGpuProcess)
@@ -92,13 +92,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                         if (CanExecuteGpuProcess)
                         {
                             var graphicArguments = GraphicsInfoUtils.SetArgument(methodName.ToString(), new[] { manufactureId, _callerName });
-                            var processHanlder = _processHandler?.GPUProcessInfo;
+                            var gpuProcessInfo = _processHandler?.GPUProcessInfo;
                             // Starts the process only if it is not running. Otherwise the pipe is
                             // pinged and the result comes from the reply, which must parse as a
                             // bool or Convert throws.
-                            if (processHanlder != null && !processHanlder.TouchpointGPUProcessisRunning())
+                            if (gpuProcessInfo != null && !gpuProcessInfo.TouchpointGPUProcessisRunning())
                             {
-                                bReturn = processHanlder.StartGpuProcess(graphicArguments);
+                                result = gpuProcessInfo.StartGpuProcess(graphicArguments);
                             }
                             else
                             {
@@ -108,16 +108,16 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                                 if (ReConnectClientRequired(response))
                                 {
                                     LOG.Info("Response for request 'GpuPing' is '" + response + "' for provider '" + _callerName + "'");
-                                    bReturn = Convert.ToBoolean(response);
+                                    result = Convert.ToBoolean(response);
                                 }
                                 else
                                 {
                                     LOG.Info($"Unable to get response of GpuPing via mesthod '{methodName}' for provider '{_callerName}'.Stoping GPU process.");
-                                    bReturn = false;
+                                    result = false;
                                 }
                             }
                         }
-                        else { bReturn = false; }
+                        else { result = false; }
 
                         break;
                     }
@@ -129,7 +129,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                         if (!ReConnectClientRequired(response))
                         {
                             LOG.Info($"Unable to get response of GpuPing via '{methodName}'.Stoping GPU process for provider '{_callerName}' & id '{manufactureId}' .");
-                            bReturn = false;
+                            result = false;
                             break;
                         }
 
@@ -141,13 +141,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                         }
                         LOG.Info($"Data collection status for provider '{_callerName}' and id '{manufactureId}' is '{isServiceResposible}'");
 
-                        bReturn = isServiceResposible;
+                        result = isServiceResposible;
 
                         break;
                     }
                     default:
                     {
-                        bReturn = false;
+                        result = false;
                         break;
                     }
                 }
@@ -164,7 +164,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                 Monitor.Exit(_gpuCommandMutex);
             }
 
-            return bReturn;
+            return result;
         }
 
         public void StopGpuProcess()
@@ -180,9 +180,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         /// </summary>
         public bool UpdateExecuteGpuProcess(string manufacturerId)
         {
-            bool isAvailable = ManufacturerHelper.CheckWorkingStatusResposibility(_callerName, manufacturerId);
-
-            return isAvailable;
+            return ManufacturerHelper.CheckWorkingStatusResposibility(_callerName, manufacturerId);
         }
 
         public void InitiateTouchpointGraphic()
@@ -197,14 +195,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                     {
                         if (_processHandler.GetNamePipeClientConnected())
                         {
-                            var manuFacId = string.Join(",", _manufacturersList);
-                            string argument = GraphicsInfoUtils.SetArgument(MethodNameEnum.CreateInstance.ToString(), new[] { manuFacId, _callerName });
+                            var manufacturerIds = string.Join(",", _manufacturersList);
+                            string argument = GraphicsInfoUtils.SetArgument(MethodNameEnum.CreateInstance.ToString(), new[] { manufacturerIds, _callerName });
                             _processHandler.SendMessage(argument);
-                            var pReturn = _processHandler.GetPMessage();
+                            var reply = _processHandler.GetPMessage();
                             // An empty reply counts as not created. Any other text must parse as a
                             // bool.
-                            bool isCreated = !string.IsNullOrEmpty(pReturn) && Convert.ToBoolean(pReturn);
-                            string status = $"'{manuFacId}' delegate creation status : '{isCreated}' for provider '{_callerName}'";
+                            bool isCreated = !string.IsNullOrEmpty(reply) && Convert.ToBoolean(reply);
+                            string status = $"'{manufacturerIds}' delegate creation status : '{isCreated}' for provider '{_callerName}'";
                             LOG.Debug(status);
                         }
                         else
@@ -259,14 +257,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                                 _processHandler.GPUProcessInfo.RequestedHardwareId = manufacturerId;
                                 _processHandler.GPUProcessInfo.RequestedProviderName = _callerName;
 
-                                string samples = GraphicsInfoUtils.SetArgument(MethodNameEnum.CollectData.ToString(), new[] { manufacturerId, _callerName });
+                                string collectDataArgument = GraphicsInfoUtils.SetArgument(MethodNameEnum.CollectData.ToString(), new[] { manufacturerId, _callerName });
 
-                                _processHandler.SendMessage(samples);
+                                _processHandler.SendMessage(collectDataArgument);
 
-                                var pReturn = _processHandler.GetPMessage();
-                                if (!string.IsNullOrEmpty(pReturn))
+                                var reply = _processHandler.GetPMessage();
+                                if (!string.IsNullOrEmpty(reply))
                                 {
-                                    graphicsDataSamples.Add(pReturn);
+                                    graphicsDataSamples.Add(reply);
                                 }
                             }
                             else
@@ -305,9 +303,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             LOG.Info("Send Ping from provider :: '" + _callerName + "'");
             _processHandler.SendMessage(messageArgument);
 
-            var response = _processHandler.GetPMessage();
-
-            return response;
+            return _processHandler.GetPMessage();
         }
 
         private void Delay()
