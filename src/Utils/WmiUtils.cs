@@ -14,20 +14,20 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         /// </summary>
         public static T GetSingleWmiValue<T>(string managementClassPath, string property)
         {
-            using (ManagementClass classInst = new ManagementClass(managementClassPath))
+            using (ManagementClass managementClass = new ManagementClass(managementClassPath))
             {
                 try
                 {
-                    using (ManagementObjectCollection collection = classInst.GetInstances())
+                    using (ManagementObjectCollection collection = managementClass.GetInstances())
                     {
                         // An empty collection falls through to the path-not-found exception below.
                         if (collection.Count != 0)
                         {
-                            foreach (ManagementObject obj in collection)
+                            foreach (ManagementObject instance in collection)
                             {
                                 try
                                 {
-                                    return (T)Convert.ChangeType(obj[property], typeof(T));
+                                    return (T)Convert.ChangeType(instance[property], typeof(T));
                                 }
                                 catch (Exception)
                                 {
@@ -60,8 +60,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 
             try
             {
-                var objectResult = GetManagementObject<T>(searcher.Get(), property);
-                return objectResult;
+                return GetManagementObject<T>(searcher.Get(), property);
             }
             catch (Exception)
             {
@@ -83,9 +82,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             {
                 if (managementCollection.Count > 0)
                 {
-                    foreach (ManagementObject wmiHd in managementCollection)
+                    foreach (ManagementObject managementObject in managementCollection)
                     {
-                        return (T)Convert.ChangeType(wmiHd[property], typeof(T));
+                        return (T)Convert.ChangeType(managementObject[property], typeof(T));
                     }
                 }
             }
