@@ -134,14 +134,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                         }
 
                         // Get the collect required status from service
-                        bool isServiceResposible = ManufacturerHelper.CheckWorkingStatusResposibility(_callerName, manufactureId);
-                        if (!isServiceResposible)
+                        bool isServiceResponsible = ManufacturerHelper.CheckWorkingStatusResposibility(_callerName, manufactureId);
+                        if (!isServiceResponsible)
                         {
-                            isServiceResposible = ManufacturerHelper.GetCollectDataRequired(manufactureId);
+                            isServiceResponsible = ManufacturerHelper.GetCollectDataRequired(manufactureId);
                         }
-                        LOG.Info($"Data collection status for provider '{_callerName}' and id '{manufactureId}' is '{isServiceResposible}'");
+                        LOG.Info($"Data collection status for provider '{_callerName}' and id '{manufactureId}' is '{isServiceResponsible}'");
 
-                        result = isServiceResposible;
+                        result = isServiceResponsible;
 
                         break;
                     }
