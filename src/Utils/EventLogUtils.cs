@@ -18,7 +18,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 
         private static readonly log4net.ILog LOG = log4net.LogManager.GetLogger(typeof(EventLogUtils));
 
-        private static Dictionary<string, EventLog> keyValues = new Dictionary<string, EventLog>();
+        private static Dictionary<string, EventLog> eventLogsBySource = new Dictionary<string, EventLog>();
 
         private class Log
         {
@@ -69,7 +69,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                 eventLog.Source = log.SourceName;
                 eventLog.Log = log.LogName;
 
-                keyValues.Add(eventLog.Source, eventLog);
+                eventLogsBySource.Add(eventLog.Source, eventLog);
             }
         }
 
@@ -82,9 +82,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             //Check if the source already exists.
             if (EventLog.SourceExists(source))
             {
-                string logExists = EventLog.LogNameFromSourceName(source, ".");
+                string existingLogName = EventLog.LogNameFromSourceName(source, ".");
 
-                if (!logName.Equals(logExists))
+                if (!logName.Equals(existingLogName))
                 {
                     try
                     {
@@ -102,8 +102,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 
             if (EventLog.SourceExists(logName))
             {
-                string logExists = EventLog.LogNameFromSourceName(logName, ".");
-                if (!logName.Equals(logExists))
+                string existingLogName = EventLog.LogNameFromSourceName(logName, ".");
+                if (!logName.Equals(existingLogName))
                 {
                     try
                     {
@@ -127,7 +127,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 
         private static EventLog GetEventLogObject(string sourceName, string logName = HPAnalyticsLogName)
         {
-            if (!keyValues.TryGetValue(sourceName, out EventLog log))
+            if (!eventLogsBySource.TryGetValue(sourceName, out EventLog log))
             {
                 CreateEventLog(sourceName, logName);
 
@@ -135,7 +135,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                 log.Source = sourceName;
                 log.Log = logName;
 
-                keyValues[sourceName] = log;
+                eventLogsBySource[sourceName] = log;
             }
             return log;
         }
