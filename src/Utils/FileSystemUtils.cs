@@ -166,22 +166,22 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         public static void AddPermissionToAdminUser(string path)
         {
             SecurityIdentifier builtinAdmin = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-            SecurityIdentifier current = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-            FileSystemAccessRule builtinAdminInstance = new FileSystemAccessRule(builtinAdmin, FileSystemRights.FullControl, AccessControlType.Allow);
-            FileSystemAccessRule currentInstance = new FileSystemAccessRule(current, FileSystemRights.FullControl, AccessControlType.Allow);
+            SecurityIdentifier localSystem = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+            FileSystemAccessRule builtinAdminRule = new FileSystemAccessRule(builtinAdmin, FileSystemRights.FullControl, AccessControlType.Allow);
+            FileSystemAccessRule localSystemRule = new FileSystemAccessRule(localSystem, FileSystemRights.FullControl, AccessControlType.Allow);
 
             if (File.Exists(path))
             {
                 FileSecurity fileSecurity = File.GetAccessControl(path);
-                fileSecurity.AddAccessRule(builtinAdminInstance);
-                fileSecurity.AddAccessRule(currentInstance);
+                fileSecurity.AddAccessRule(builtinAdminRule);
+                fileSecurity.AddAccessRule(localSystemRule);
                 File.SetAccessControl(path, fileSecurity);
             }
             else if (Directory.Exists(path))
             {
                 DirectorySecurity dirSecurity = Directory.GetAccessControl(path);
-                dirSecurity.AddAccessRule(builtinAdminInstance);
-                dirSecurity.AddAccessRule(currentInstance);
+                dirSecurity.AddAccessRule(builtinAdminRule);
+                dirSecurity.AddAccessRule(localSystemRule);
                 Directory.SetAccessControl(path, dirSecurity);
 
                 foreach (var item in Directory.EnumerateFileSystemEntries(path))
