@@ -89,20 +89,20 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         /// </summary>
         private static long LoadProbeWaitingTime()
         {
-            string propertyPath = $"providers.DiskSelfTest.diskProbingWaitTime";
+            string propertyPath = "providers.DiskSelfTest.diskProbingWaitTime";
             try
             {
                 // The multiplication is done in int, so a minute value above about 35791 overflows
                 // before the value is widened to long.
-                var msecs = TaConfigurationFile.Instance.ReadInt($"{propertyPath}") * 1000 * 60; // Convert minutes to msecs
+                var msecs = TaConfigurationFile.Instance.ReadInt(propertyPath) * 1000 * 60; // Convert minutes to msecs
                 return long.Parse(msecs.ToString());
             }
             catch (Exception)
             {
-                string doDebugWithThisMessagelogErrorMsg = $"Configuration property [{propertyPath}] could not be read. Using default value instead.";
-                LOG.Warn(doDebugWithThisMessagelogErrorMsg);
+                string logErrorMsg = $"Configuration property [{propertyPath}] could not be read. Using default value instead.";
+                LOG.Warn(logErrorMsg);
 
-                _logManager.LogWindowsEventWarning(doDebugWithThisMessagelogErrorMsg, WindowsEventCodes.DiskSelfTest_ConfigurationDiskProbeWaitTimeMissing);
+                _logManager.LogWindowsEventWarning(logErrorMsg, WindowsEventCodes.DiskSelfTest_ConfigurationDiskProbeWaitTimeMissing);
 
                 return DEFAULT_PROBE_WAIT;
             }
@@ -145,7 +145,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             var outputFile = new FileInfo(Path.Combine(dataFolder, DATA_FILE_NAME));
             FileInfo getSmartPath = new FileInfo(Path.Combine(executableFolder, EXE_FILE_NAME));
 
-            HashSet<DiskSelfTestAttributes> etdSmartCmd = new HashSet<DiskSelfTestAttributes>();
+            HashSet<DiskSelfTestAttributes> selfTestResults = new HashSet<DiskSelfTestAttributes>();
 
             if (!outputFile.Directory.Exists)
             {
@@ -181,10 +181,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             {
                 Execute(getSmartPath, outputFile, LOGSECTOR_ARG);
 
-                etdSmartCmd = ParseGetSmartOutputFile(outputFile);
+                selfTestResults = ParseGetSmartOutputFile(outputFile);
             }
 
-            return etdSmartCmd;
+            return selfTestResults;
         }
 
         /// <summary>
@@ -211,7 +211,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                 {
                     process.Kill();
 
-                    string windowsEventLogErrorMessage = string.Format($"ETD_SmartCMD utility didn't finish in able time.");
+                    string windowsEventLogErrorMessage = "ETD_SmartCMD utility didn't finish in able time.";
                     LOG.Warn(windowsEventLogErrorMessage);
 
                     _logManager.LogWindowsEventWarning(windowsEventLogErrorMessage, WindowsEventCodes.ETD_GetSmartCmdFailed);
@@ -256,14 +256,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         // <returns>A list of floats containing the progress values found.</returns>
         private static List<float> ExtractDiskProbingProgress(FileInfo dataFile)
         {
-            var qryLines = File.ReadAllLines(dataFile.FullName);
+            var dataLines = File.ReadAllLines(dataFile.FullName);
             int lineNumber = 0;
 
             List<float> progresses = new List<float>();
             
-            LOG.DebugFormat("lines: {0}", qryLines.Length);
+            LOG.DebugFormat("lines: {0}", dataLines.Length);
 
-            foreach (var line in qryLines)
+            foreach (var line in dataLines)
             {
                 lineNumber += 1;
                 bool oddLine = lineNumber % 2 != 0;
@@ -279,7 +279,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                             .ToList()
                             .ConvertAll(str => str.Trim('"', ' '));
 
-                        if (fields.Count > 6 && fields[4].ToString().ToUpper().Equals("PERC"))
+                        if (fields.Count > 6 && fields[4].ToUpper().Equals("PERC"))
                         {
                             // Get Percent Value from Hex-Notated-String to Int32
                             int percentageWhole = Convert.ToInt32(fields[5], 16);
@@ -299,8 +299,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                 }
                 catch (Exception e)
                 {
-                    string logErrorMsg = $"Unable to parse line output from ETD_GetSMART.exe";
-                    LOG.Warn($"{logErrorMsg}");
+                    string logErrorMsg = "Unable to parse line output from ETD_GetSMART.exe";
+                    LOG.Warn(logErrorMsg);
 
                     _logManager.LogWindowsEventWarning(logErrorMsg, WindowsEventCodes.GetSMART);
                 }
@@ -321,7 +321,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                 return new HashSet<DiskSelfTestAttributes>();
             }
 
-            HashSet<DiskSelfTestAttributes> etdSmartCmd = new HashSet<DiskSelfTestAttributes>();
+            HashSet<DiskSelfTestAttributes> selfTestResults = new HashSet<DiskSelfTestAttributes>();
 
             int lineNumber = 0;
 
@@ -333,11 +333,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 
             bool skipNextLine = false;
 
-            var qryLines = File.ReadAllLines(dataFile.FullName);
-            LOG.DebugFormat("lines: {0}", qryLines.Length);
+            var dataLines = File.ReadAllLines(dataFile.FullName);
+            LOG.DebugFormat("lines: {0}", dataLines.Length);
 
 
-            foreach (var line in qryLines)
+            foreach (var line in dataLines)
             {
                 lineNumber += 1;
 
@@ -353,7 +353,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                 {
                     if (oddLine)
                     {
-                        var fieldsLine1 = line
+                        var driveFields = line
                             .Split(',')
                             .ToList()
                             .ConvertAll(str => str.Trim('"', ' '));
@@ -361,19 +361,19 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                         // These values carry over to the next even line. If the next odd line
                         // fails to parse, its partner line is skipped so its tests are not given
                         // to the wrong drive.
-                        driveIndex = Int32.Parse(fieldsLine1[0]);
-                        driveSerialNumber = fieldsLine1[1];
-                        driveModel = fieldsLine1[2];
-                        driveFirmware = fieldsLine1[3];
-                        driveType = fieldsLine1[4];
+                        driveIndex = Int32.Parse(driveFields[0]);
+                        driveSerialNumber = driveFields[1];
+                        driveModel = driveFields[2];
+                        driveFirmware = driveFields[3];
+                        driveType = driveFields[4];
                     }
                     else
                     {
-                        var fieldsLine2 = line
+                        var testEntries = line
                             .Split(';')
                             .ToList();
 
-                        foreach (var singleTestInfo in fieldsLine2)
+                        foreach (var singleTestInfo in testEntries)
                         {
                             var singleTestInfoFields = singleTestInfo
                                .Split(',')
@@ -400,14 +400,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                             diskSelfTestAttributes.Percent = Int32.Parse(singleTestInfoFields[5]);
                             diskSelfTestAttributes.StatusDescription = singleTestInfoFields[6];
 
-                            etdSmartCmd.Add(diskSelfTestAttributes);
+                            selfTestResults.Add(diskSelfTestAttributes);
                         }
                     }
                 }
                 catch (Exception e)
                 {
-                    string logErrorMsg = $"Unable to parse line output from ETD_GetSMART.exe";
-                    LOG.Warn($"{logErrorMsg}");
+                    string logErrorMsg = "Unable to parse line output from ETD_GetSMART.exe";
+                    LOG.Warn(logErrorMsg);
 
                     _logManager.LogWindowsEventWarning(logErrorMsg, WindowsEventCodes.GetSMART);
 
@@ -420,9 +420,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                 }
             }
 
-            LOG.DebugFormat("extractedData: {0}", etdSmartCmd.Count);
+            LOG.DebugFormat("extractedData: {0}", selfTestResults.Count);
 
-            return etdSmartCmd;
+            return selfTestResults;
         } // ParseGetSmartOutputFile
 
     }
