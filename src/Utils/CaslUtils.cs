@@ -221,24 +221,24 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 
                 _caslCommand = Activator.CreateInstance(_caslCommandType);
                 // Each Supported*Commands method returns its list through an out parameter, which
-                // reflection writes back into p[0]. The same array is reused for all three reads.
-                object[] p = new object[1];
+                // reflection writes back into outArgs[0]. The same array is reused for all three reads.
+                object[] outArgs = new object[1];
 
 
                 LOG.Debug("Reading supported GET commands");
-                _caslCommandType.GetMethod("SupportedGetCommands").Invoke(_caslCommand, p);
-                string[] s = (string[])p[0];
-                _supportedGetCommands.AddRange(s);
+                _caslCommandType.GetMethod("SupportedGetCommands").Invoke(_caslCommand, outArgs);
+                string[] commands = (string[])outArgs[0];
+                _supportedGetCommands.AddRange(commands);
 
                 LOG.Debug("Reading supported SET commands");
-                _caslCommandType.GetMethod("SupportedSetCommands").Invoke(_caslCommand, p);
-                s = (string[])p[0];
-                _supportedSetCommands.AddRange(s);
+                _caslCommandType.GetMethod("SupportedSetCommands").Invoke(_caslCommand, outArgs);
+                commands = (string[])outArgs[0];
+                _supportedSetCommands.AddRange(commands);
 
                 LOG.Debug("Reading supported EXECUTE commands");
-                _caslCommandType.GetMethod("SupportedExecuteCommands").Invoke(_caslCommand, p);
-                s = (string[])p[0];
-                _supportedExecuteCommands.AddRange(s);
+                _caslCommandType.GetMethod("SupportedExecuteCommands").Invoke(_caslCommand, outArgs);
+                commands = (string[])outArgs[0];
+                _supportedExecuteCommands.AddRange(commands);
 
                 _initialized = true;
 
@@ -261,17 +261,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         {
             get
             {
-                var ret = false;
+                var ignoreCheck = false;
 
                 var config = TaConfigurationFile.Instance;
                 if (config != null)
                 {
-                    var tmp = config.ReadBool("tools.procInfo.batteryTest.ignoreCaslCheck");
-                    if (tmp != null)
-                        ret = Convert.ToBoolean(tmp);
+                    var configValue = config.ReadBool("tools.procInfo.batteryTest.ignoreCaslCheck");
+                    if (configValue != null)
+                        ignoreCheck = Convert.ToBoolean(configValue);
                 }
 
-                return ret;
+                return ignoreCheck;
             }
         }
 
@@ -285,7 +285,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         {
             // The GET command name is matched ignoring case and outer spaces, but the SET and
             // EXECUTE names must match exactly.
-            T r;
+            T result;
 
             lock (_mutexLock)
             {
@@ -295,12 +295,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                         throw new Exception("CASL wasn't properly initialized");
 
                     // Ignore case
-                    string command = _supportedGetCommands.Where(delegate (string command1)
+                    string command = _supportedGetCommands.Where(delegate (string supportedCommand)
                     {
                         // A null or empty constant is compared as an empty string, so it matches
                         // nothing unless the library lists a blank command and otherwise ends up
                         // at the "not supported" exception.
-                        return command1.Trim().ToLower().Equals(string.IsNullOrEmpty(caslConstant) ? string.Empty : caslConstant.Trim().ToLower());
+                        return supportedCommand.Trim().ToLower().Equals(string.IsNullOrEmpty(caslConstant) ? string.Empty : caslConstant.Trim().ToLower());
                     }).FirstOrDefault();
 
                     LOG.DebugFormat("Running a CASL GET '{0}'", caslConstant);
@@ -314,19 +314,19 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                     // The library's real name is passed, not caslConstant, so the letter case sent
                     // is always the one the library reported.
                     _caslCommandType.GetMethod("Get").Invoke(_caslCommand, parameters);
-                    object o = parameters[1];
+                    object returnedValue = parameters[1];
 
                     LOG.DebugFormat("CASL GET '{0}' returned", caslConstant);
 
                     // A type mismatch is only logged here. The cast that follows still throws, and
                     // the general catch below then returns default(T).
-                    if (o.GetType() != typeof(T))
+                    if (returnedValue.GetType() != typeof(T))
                     {
-                        string msg = "Different return type for CASL GET than expected. Returned: " + o.GetType().FullName + " | Expected: " + typeof(T).FullName;
+                        string msg = "Different return type for CASL GET than expected. Returned: " + returnedValue.GetType().FullName + " | Expected: " + typeof(T).FullName;
                         LOG.Warn(msg);
                         _logManager.LogWindowsEventWarning(msg, WindowsEventCodes.CaslWrongType);
                     }
-                    r = (T)o;
+                    result = (T)returnedValue;
                 }
                 catch (COMException ex)
                 {
@@ -334,22 +334,22 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                     // keys, for example -2147483647 becomes 0x80000001. Unknown codes are reported
                     // in hex.
                     uint winErrorCode = unchecked((uint)ex.HResult);
-                    string c = CASL_ERROR_CODES.ContainsKey(winErrorCode) ? CASL_ERROR_CODES[winErrorCode] : "[NON CASL ESPECIFIC = 0x" + winErrorCode.ToString("X") + "]";
-                    string msg = string.Format("COM Exception running a CASL GET {0} command = {1}", caslConstant, c);
+                    string errorDescription = CASL_ERROR_CODES.ContainsKey(winErrorCode) ? CASL_ERROR_CODES[winErrorCode] : "[NON CASL ESPECIFIC = 0x" + winErrorCode.ToString("X") + "]";
+                    string msg = string.Format("COM Exception running a CASL GET {0} command = {1}", caslConstant, errorDescription);
                     LOG.Warn(msg, ex);
                     _logManager.LogWindowsEventWarning(msg, WindowsEventCodes.Casl);
-                    r = default(T);
+                    result = default(T);
                 }
                 catch (Exception ex)
                 {
                     string msg = string.Format("Error running a CASL GET {0} command", caslConstant);
                     LOG.Warn(msg, ex);
                     _logManager.LogWindowsEventWarning(msg, WindowsEventCodes.Casl);
-                    r = default(T);
+                    result = default(T);
                 }                
             }
 
-            return r;
+            return result;
         }
 
         /// <summary>
@@ -383,22 +383,22 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 
                     LOG.DebugFormat("CASL EXECUTE '{0}' returned", caslCommand);
 
-                    object o = parameters[2];
+                    object returnedValue = parameters[2];
 
-                    if (o.GetType() != typeof(T))
+                    if (returnedValue.GetType() != typeof(T))
                     {
-                        string msg = "Different return type for CASL EXECUTE than expected. Returned: " + o.GetType().FullName + " | Expected: " + typeof(T).FullName;
+                        string msg = "Different return type for CASL EXECUTE than expected. Returned: " + returnedValue.GetType().FullName + " | Expected: " + typeof(T).FullName;
                         LOG.Warn(msg);
                         _logManager.LogWindowsEventWarning(msg, WindowsEventCodes.CaslWrongType);
                     }
 
-                    return (T)o;
+                    return (T)returnedValue;
                 }
                 catch (COMException ex)
                 {
                     uint winErrorCode = unchecked((uint)ex.HResult);
-                    string c = CASL_ERROR_CODES.ContainsKey(winErrorCode) ? CASL_ERROR_CODES[winErrorCode] : "[NON CASL ESPECIFIC = 0x" + winErrorCode.ToString("X") + "]";
-                    string msg = string.Format("COM Exception running a CASL EXECUTE {0} command = {1}", caslCommand, c);
+                    string errorDescription = CASL_ERROR_CODES.ContainsKey(winErrorCode) ? CASL_ERROR_CODES[winErrorCode] : "[NON CASL ESPECIFIC = 0x" + winErrorCode.ToString("X") + "]";
+                    string msg = string.Format("COM Exception running a CASL EXECUTE {0} command = {1}", caslCommand, errorDescription);
                     LOG.Warn(msg, ex);
                     _logManager.LogWindowsEventWarning(msg, WindowsEventCodes.Casl);
                     return default(T);
@@ -444,9 +444,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                 catch (COMException ex)
                 {
                     uint winErrorCode = unchecked((uint)ex.HResult);
-                    string c = CASL_ERROR_CODES.ContainsKey(winErrorCode) ? CASL_ERROR_CODES[winErrorCode] : "[NON CASL ESPECIFIC = 0x" + winErrorCode.ToString("X") + "]";
+                    string errorDescription = CASL_ERROR_CODES.ContainsKey(winErrorCode) ? CASL_ERROR_CODES[winErrorCode] : "[NON CASL ESPECIFIC = 0x" + winErrorCode.ToString("X") + "]";
             
-                    string msg = string.Format("COM Exception running a CASL SET {0} command = {1}", caslConstant, c);
+                    string msg = string.Format("COM Exception running a CASL SET {0} command = {1}", caslConstant, errorDescription);
                     LOG.Warn(msg, ex);
                     _logManager.LogWindowsEventWarning(msg, WindowsEventCodes.Casl);
                 }
@@ -506,7 +506,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                 version = FileSystemUtils.MsiGetFileVersion(CASL_VER_EXE_PATH);
                 if (string.IsNullOrEmpty(version))
                 {
-                    string msg = string.Format("No CASL-Version found from EXE.");
+                    string msg = "No CASL-Version found from EXE.";
                     LOG.Error(msg);
                     _logManager.LogWindowsEventError(msg, WindowsEventCodes.CaslUtils_CASLVersionNotFoundError);
 
