@@ -30,7 +30,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 
         public bool ApplyACLToFolder()
         {
-            bool isACLChanged = false;
+            bool isACLApplied = false;
             bool isOwnerChanged = false;
             try
             {
@@ -77,7 +77,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                 }
                 // Set true even when the UI path finds nothing to change, so true means no error
                 // rather than a change.
-                isACLChanged = true;
+                isACLApplied = true;
             }
             catch (System.IO.FileNotFoundException ioFEx)
             {
@@ -91,7 +91,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             {
                 LOG.Warn(string.Format("Error while Apply ACL on File/Folder.\nException : {0}", ex));
             }
-            return isACLChanged;
+            return isACLApplied;
         }
 
         private void AddACLtoFolder(FileSecurity fileACL, DirectoryInfo directoryInfo)
