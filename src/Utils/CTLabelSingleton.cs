@@ -88,11 +88,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                     return;
                 }
 
-                string a;
+                string commodityType;
                 // TryGetValue leaves a null for unknown codes, which is why the fallback text
                 // names the code it could not map.
-                COMMODITY_CODES.TryGetValue(ctLabel.Substring(0, 1), out a);
-                this.CommodityType = a ?? ("Invalid commodity code -> " + ctLabel.Substring(0, 1));
+                COMMODITY_CODES.TryGetValue(ctLabel.Substring(0, 1), out commodityType);
+                this.CommodityType = commodityType ?? ("Invalid commodity code -> " + ctLabel.Substring(0, 1));
 
                 // Substring never returns null, so these fallbacks never apply. Length is already
                 // guaranteed by the check above.
