@@ -136,9 +136,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             {
                 // Checks the return list so an ID that already came from newEntries is not added
                 // twice.
-                T alreadyOoutputedEntry = result.ToReturn.FindLast(r => r.ID == rtEntry.ID);
+                T alreadyOutputEntry = result.ToReturn.FindLast(r => r.ID == rtEntry.ID);
                 T oldEntry = oldEntries.FindLast(o => o.ID == rtEntry.ID);
-                if (alreadyOoutputedEntry == null)
+                if (alreadyOutputEntry == null)
                 {
                     result.ToReturn.Add(rtEntry);
                     result.ToWrite.Add(rtEntry);
@@ -305,13 +305,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                         }
                         case bool _:
                         {
-                            var percTimes = dataPackages.Select(package => (bool) prop.GetValue(package))
+                            var trueCount = dataPackages.Select(package => (bool) prop.GetValue(package))
                                 .Where(value => value).Count();
                             // Gives the percentage of packages where the flag was true. Example: 3
                             // true out of 4 gives 75.
-                            var avg = 100.0 * percTimes / valuesPresentPackages;
+                            var percTime = 100.0 * trueCount / valuesPresentPackages;
 
-                            result.GetType().GetProperty("PercTime"+propName).SetValue(result, avg);
+                            result.GetType().GetProperty("PercTime"+propName).SetValue(result, percTime);
                             break;
                         }
                         case string _:
