@@ -160,7 +160,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
             var dataLines = File.ReadAllLines(dataFile.FullName);
             LOG.DebugFormat("lines: {0}", dataLines.Length);
 
-            foreach (var itr in dataLines)
+            foreach (var dataLine in dataLines)
             {
                 lineNumber++;
 
@@ -181,7 +181,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                     {
                         // Splitting on a bare comma means a quoted field that contains a comma
                         // shifts the later columns.
-                        var hardwareDataLine = itr.Split(',').ToList().ConvertAll(str => str.Trim(new[] { '"', ' ' }));
+                        var hardwareDataLine = dataLine.Split(',').ToList().ConvertAll(str => str.Trim(new[] { '"', ' ' }));
                         index = int.Parse(hardwareDataLine[0]);
                         driveSerialNumber = hardwareDataLine[1];
                         driveModel = hardwareDataLine[2];
@@ -193,7 +193,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                     {
                         // A trailing ';' gives an empty segment. That segment throws on parsing,
                         // and the throw drops the attributes not yet added from that line.
-                        var smartDataLines = itr.Split(';').ToList();
+                        var smartDataLines = dataLine.Split(';').ToList();
                         List<string> smartDataLine = null;
 
                         foreach (var line in smartDataLines)
