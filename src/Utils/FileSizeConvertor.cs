@@ -60,15 +60,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         /// <summary>
         /// Method to Convert Bytes to KiloByte
         /// </summary>
-        /// <param name="valueInKB">Value which is to be converted</param>
+        /// <param name="valueInBytes">Value which is to be converted</param>
         /// <returns>double</returns>
-        public static double ConvertByteToKB(double valueInKB)
+        public static double ConvertByteToKB(double valueInBytes)
         {
             double returnValue = 0;
 
             try
             {
-                returnValue = SizeConvertor(valueInKB, FileSizeEnum.Bytes, FileSizeEnum.Kilobyte);
+                returnValue = SizeConvertor(valueInBytes, FileSizeEnum.Bytes, FileSizeEnum.Kilobyte);
             }
             catch (Exception ex)
             {
@@ -104,15 +104,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         /// <summary>
         /// Method to Convert MegaByte to GigaByte
         /// </summary>
-        /// <param name="valueInKB">Value which is to be converted</param>
+        /// <param name="valueInMB">Value which is to be converted</param>
         /// <returns>double</returns>
-        public static double ConvertMBToGB(double valueInKB)
+        public static double ConvertMBToGB(double valueInMB)
         {
             double returnValue = 0;
 
             try
             {
-                returnValue = SizeConvertor(valueInKB, FileSizeEnum.Megabyte, FileSizeEnum.Gigabyte);
+                returnValue = SizeConvertor(valueInMB, FileSizeEnum.Megabyte, FileSizeEnum.Gigabyte);
             }
             catch (Exception ex)
             {
