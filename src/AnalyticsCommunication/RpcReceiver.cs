@@ -16,7 +16,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsCommunication {
 
         private Task _listenerTask;
         private Dictionary<int, RPCServicePeer> _connectionsDictionary;
-        private int _clientContenxCounter;
+        private int _clientContextCounter;
         private string _rpcEndPoint = string.Empty;
         private string _customCapabilityName = string.Empty;
 
@@ -29,32 +29,29 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsCommunication {
             _rpcEndPoint = pRPCEndPoint;
             _customCapabilityName = pCustomCapabilityName;
             _connectionsDictionary = new Dictionary<int, RPCServicePeer>();
-            Random r = new Random();
             // A random starting point, so context ids are unlikely to repeat across restarts. The
             // increment can wrap past int.MaxValue into negative values.
-            _clientContenxCounter = r.Next();
+            _clientContextCounter = new Random().Next();
         }
 
         public override bool Start() {
-            bool ret = true;
-            FusionManagedWorker esWorker = FusionManagedWorker.Instance();
-            esWorker.Start(_rpcEndPoint, _customCapabilityName, OnConnectedCallback, OnMessageReceivedCallback, OnDisconnectedCallback);
+            FusionManagedWorker worker = FusionManagedWorker.Instance();
+            worker.Start(_rpcEndPoint, _customCapabilityName, OnConnectedCallback, OnMessageReceivedCallback, OnDisconnectedCallback);
             // Listen runs on a thread-pool task; Start returns without waiting for it.
-            _listenerTask = Task.Run(() => esWorker.Listen());
-            return ret;
+            _listenerTask = Task.Run(() => worker.Listen());
+            return true;
         }
 
         public override bool Stop() {
-            bool ret = false;
-            FusionManagedWorker esWorker = FusionManagedWorker.Instance();
-            esWorker.Stop();
+            FusionManagedWorker worker = FusionManagedWorker.Instance();
+            worker.Stop();
             // Peers are disposed only after the worker is stopped, so no callback can add new ones
             // during the loop.
             foreach(RPCServicePeer conn in _connectionsDictionary.Values) {
                 conn.Dispose();
             }
             _connectionsDictionary.Clear();
-            return ret;
+            return false;
         }
 
 
@@ -63,18 +60,18 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsCommunication {
         /// context id. The block is freed in OnDisconnectedCallback.
         /// </summary>
         private void OnConnectedCallback(IntPtr pBinding, string pClientId, int pSize, ref string pServerInfo, ref IntPtr pClientContext) {
-            _clientContenxCounter++;
+            _clientContextCounter++;
             Marshal.WriteIntPtr(pClientContext, Marshal.AllocHGlobal(IntPtr.Size));
-            Marshal.WriteInt32((IntPtr)Marshal.PtrToStructure(pClientContext, typeof(IntPtr)), _clientContenxCounter);
+            Marshal.WriteInt32((IntPtr)Marshal.PtrToStructure(pClientContext, typeof(IntPtr)), _clientContextCounter);
 
-            RPCServicePeer ttt = new RPCServicePeer(_clientContenxCounter, pBinding, pClientId, pSize);
-            pServerInfo = ttt.ServerInfo;
+            RPCServicePeer peer = new RPCServicePeer(_clientContextCounter, pBinding, pClientId, pSize);
+            pServerInfo = peer.ServerInfo;
             // Add throws on a duplicate key, which can only happen once the counter wraps back to
             // a live id.
-            _connectionsDictionary.Add(ttt.ClientContext, ttt);
+            _connectionsDictionary.Add(peer.ClientContext, peer);
 
             if (ConnectedEvent != null) {
-                ConnectedEvent(ttt);
+                ConnectedEvent(peer);
             }
         }
 
