@@ -67,8 +67,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
             else
             {
                 var pipeStreamState = _PipeStream == null ? "null" : "valid";
-                var streamConnectend = _PipeStream == null ? bool.FalseString : _PipeStream.IsConnected.ToString();
-                LOG.Error("PipeStreamState: '"+ pipeStreamState +"'. PipeStreamConnected: '"+ streamConnectend +"'. Unable to send message to client: " + message);
+                var streamConnected = _PipeStream == null ? bool.FalseString : _PipeStream.IsConnected.ToString();
+                LOG.Error("PipeStreamState: '"+ pipeStreamState +"'. PipeStreamConnected: '"+ streamConnected +"'. Unable to send message to client: " + message);
             }
             return true;
         }

@@ -168,7 +168,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
         {
             try
             {
-                var pipePeer = null as NamedPipeServerPeer;        
                 // No new listener is created once the limit is reached; the next disconnect calls
                 // this method again and creates one.
                 if (_connectedClients.Count < _maxNumberOfClients)
@@ -185,7 +184,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.AnalyticsNamedPipesLib
                         1024, 
                         1024, 
                         _pipeSecurity);
-                    pipePeer = new NamedPipeServerPeer(pipeStream, PipeName);
+                    NamedPipeServerPeer pipePeer = new NamedPipeServerPeer(pipeStream, PipeName);
                     pipeStream.BeginWaitForConnection(WaitForConnectionCallBack, pipePeer);
                     _isListening = true;
                 }
