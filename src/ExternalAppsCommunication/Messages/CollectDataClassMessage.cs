@@ -10,6 +10,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Management;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Messages
 {
@@ -78,7 +79,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Mes
         /// </summary>
         private AbstractExternaAppMessage CollectContent(string pTransactionId, ExternalAppsDataclassJson data)
         {
-            int total_dataclass_count = 0;
+            int totalDataclassCount = 0;
 
             foreach (EventEntryJson eventEntry in data.events)
             {
@@ -88,7 +89,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Mes
                 {
                     foreach (string key in items.Keys)
                     {
-                        total_dataclass_count++;
+                        totalDataclassCount++;
 
                         // Dots in the key become underscores in the file name, so key "app.screen"
                         // is looked up as "app_screen.json" under the app's metadata folder.
@@ -245,7 +246,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Mes
                 }
             }
 
-            return SaveEvent(pTransactionId, total_dataclass_count);
+            return SaveEvent(pTransactionId, totalDataclassCount);
         }
 
         /// <summary>
@@ -271,20 +272,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Mes
             {
                 case "long":
 
-                    long lpValue = 0;
-                    return Int64.TryParse(pValue, out lpValue);
+                    return Int64.TryParse(pValue, out _);
 
                 case "integer":
 
-                    int ipValue = 0;
-                    return Int32.TryParse(pValue, out ipValue);
+                    return Int32.TryParse(pValue, out _);
 
                 case "double":
 
-                    double dpValue = 0;
                     // Parses with the invariant culture, so "1.5" is accepted on every machine
                     // whatever its locale.
-                    return Double.TryParse(pValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dpValue);
+                    return Double.TryParse(pValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _);
 
                 case "datetime":
 
@@ -357,7 +355,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Mes
 
                 // The quota is charged with the encrypted size before the write; if the write
                 // fails, the usage is counted again from the files on disk.
-                if (TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Management.ExternalAppQuotaManager.AddToQuota(ExternalAppId, encryptedContent))
+                if (ExternalAppQuotaManager.AddToQuota(ExternalAppId, encryptedContent))
                 {
                     try
                     {
@@ -366,7 +364,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Mes
                     }
                     catch
                     {
-                        TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Management.ExternalAppQuotaManager.RecountQuotaUsage();
+                        ExternalAppQuotaManager.RecountQuotaUsage();
                         throw;
                     }
 
