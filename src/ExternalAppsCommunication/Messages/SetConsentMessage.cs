@@ -62,11 +62,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Mes
                     // these catch blocks; they only catch failures in starting it.
                     Task.Run<int>(() => consentRecord.SendNotificationToNetworkCapService());
                 }
-                catch (AggregateException age)
+                catch (AggregateException aggregateEx)
                 {
-                    foreach (var agex in age.Flatten().InnerExceptions)
+                    foreach (var innerEx in aggregateEx.Flatten().InnerExceptions)
                     {
-                        LOG.Error("Could not Send notification to' NetworkCap: " + agex.Message);
+                        LOG.Error("Could not Send notification to' NetworkCap: " + innerEx.Message);
                     }
                 }
                 catch (Exception ex)
