@@ -40,7 +40,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Mes
 
             dynamic oResultPayload = new Newtonsoft.Json.Linq.JObject();
 
-            oResultPayload.Results = new Newtonsoft.Json.Linq.JArray((object[])messages.ToArray());
+            oResultPayload.Results = new Newtonsoft.Json.Linq.JArray(messages.ToArray());
 
             return oResultPayload.ToString();
         }
