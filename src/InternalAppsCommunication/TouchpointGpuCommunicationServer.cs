@@ -50,7 +50,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.InternalAppsCommunication
 
         protected void SetPMessage(string pMessage)
         {
-            PMessage = string.Empty;
             PMessage = pMessage;
         }
 
@@ -107,10 +106,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.InternalAppsCommunication
             LOG.Info($"Message WaitOne EventHanle Status : {waitResult}");
             LOG.Info("Message received :: '" + PMessage + "' ");
 
-            var pMessage = PMessage;
+            var reply = PMessage;
             // Cleared after reading so the next request cannot return this reply a second time.
             SetPMessage(string.Empty);
-            return pMessage;
+            return reply;
         }
 
         public void FlushToServer()
