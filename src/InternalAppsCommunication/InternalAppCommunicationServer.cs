@@ -29,7 +29,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.InternalAppsCommunication
             {
                 try
                 {
-                    int numberOfAcceptConnections = IXVEVO.TouchpointAnalyticsClient.Commons.Configuration.TaConfigurationFile.Instance
+                    int numberOfAcceptConnections = TaConfigurationFile.Instance
                         .ReadInt("internalApps.maxNumberOfConnectedClients") ?? DEFAULT_NR_PIPE_CLIENTS;
                     LOG.DebugFormat("Internal Communication framework will accept a maximum of [{0}] connected clients.", numberOfAcceptConnections);
 
@@ -53,7 +53,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.InternalAppsCommunication
             {
                 try
                 {
-                    string strConfiguredChannelName = IXVEVO.TouchpointAnalyticsClient.Commons.Configuration.TaConfigurationFile.Instance.ReadString("internalApps.channelName");
+                    string strConfiguredChannelName = TaConfigurationFile.Instance.ReadString("internalApps.channelName");
                     if (string.IsNullOrEmpty(strConfiguredChannelName))
                     {
                         strConfiguredChannelName = NamePipeId;
