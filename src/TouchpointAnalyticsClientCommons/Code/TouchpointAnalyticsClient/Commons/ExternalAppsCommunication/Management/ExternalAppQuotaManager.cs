@@ -36,7 +36,7 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
         //loads the size limits from the config file in bytes
         private static Dictionary<string, long> GetQuotaLimits()
         {
-            Dictionary<string, long> _sizeLimits = new Dictionary<string, long>();
+            Dictionary<string, long> sizeLimits = new Dictionary<string, long>();
 
             try
             {
@@ -47,7 +47,7 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
                 foreach (ConfigurationUtils.AppConfig appConfig in appConfigs)
                 {
                     //value in config is in kilobytes, convert to bytes for ease of comparison
-                    _sizeLimits[appConfig.Name] = appConfig.MaxCollectionSize * 1024;
+                    sizeLimits[appConfig.Name] = appConfig.MaxCollectionSize * 1024;
                 }
             }
             catch (Exception e)
@@ -55,34 +55,34 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
                 LOG.Error("Unable to gather external app quota limit information: " + e.Message);
             }
 
-            return _sizeLimits;
+            return sizeLimits;
         }
 
         //returns the number of bytes that have been written for each external app. If there's no file or the file is empty the result will be 0
         private static ConcurrentDictionary<string, long> GetCurrentQuotaUsage()
         {
-            ConcurrentDictionary<string, long> _diskUse = new ConcurrentDictionary<string, long>();
+            ConcurrentDictionary<string, long> diskUse = new ConcurrentDictionary<string, long>();
 
             try
             {
-                DirectoryInfo _dataclassFolder = new DirectoryInfo(ExternalAppsConstants.DATACLASS_BASE_FOLDER);
+                DirectoryInfo dataclassFolder = new DirectoryInfo(ExternalAppsConstants.DATACLASS_BASE_FOLDER);
 
-                if (_dataclassFolder.Exists)
+                if (dataclassFolder.Exists)
                 {
                     // Each subdirectory name is taken as an app name, and only its *.json files
                     // are counted.
-                    foreach (DirectoryInfo _appDir in _dataclassFolder.EnumerateDirectories())
+                    foreach (DirectoryInfo appDir in dataclassFolder.EnumerateDirectories())
                     {
-                        long _appFolderLength = 0;
+                        long appFolderLength = 0;
 
                         //list the files and calculate the total sum of the filesizes
-                        foreach (FileInfo _file in _appDir.EnumerateFiles("*.json"))
+                        foreach (FileInfo file in appDir.EnumerateFiles("*.json"))
                         {
-                            _appFolderLength += _file.Length;
+                            appFolderLength += file.Length;
                         }
 
                         //save the accumulated size for this app's CDIPP dir
-                        _diskUse[_appDir.Name] = _appFolderLength;
+                        diskUse[appDir.Name] = appFolderLength;
                     }
                 }
             }
@@ -91,7 +91,7 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
                 LOG.Error("Unable to gather external app quota usage information: " + e.Message);
             }
 
-            return _diskUse;
+            return diskUse;
         }
 
         //adds the input message onto the quota usage in SIZE CHARS, equivalent to size bytes. Returns whether the message will exceed it's quota
@@ -126,9 +126,9 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
         public static void ResetQuotaUsage()
         {
             //reset all counts to 0
-            foreach (var _quota in QuotaUsage)
+            foreach (var quota in QuotaUsage)
             {
-                QuotaUsage[_quota.Key] = 0;
+                QuotaUsage[quota.Key] = 0;
             }
         }
 
