@@ -18,13 +18,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Wrapper
     public class EventLoggingWrapper : ProviderLogInfoUtils, IEventLog, IDisposable
     {
         #region members
-        private static readonly TaConfigurationFile _instance;
+        private static readonly TaConfigurationFile _taConfiguration;
         private static readonly ILog LOG = LogManager.GetLogger(typeof(EventLoggingWrapper));
         private static readonly bool _enableEventLogging;
         /// <summary>
         /// Set on the wrapper made for a provider, so its own config is read as a provider config.
         /// </summary>
-        private bool _providerType = false;
+        private bool _isProviderWrapper = false;
         private static readonly Dictionary<string, AbstractLogConfig> _dicNonProviderConfig = new Dictionary<string, AbstractLogConfig>();
         /// <summary>
         /// Provider configs by provider name, kept from the provider's wrapper until that wrapper is
@@ -56,7 +56,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Wrapper
         #region ctor
         static EventLoggingWrapper()
         {
-            _instance = TaConfigurationFile.Instance;
+            _taConfiguration = TaConfigurationFile.Instance;
             // Read once per process, so a change to eventLogging.enable takes effect only after a
             // restart.
             _enableEventLogging = TaConfigurationFile.Instance.ReadBool("eventLogging.enable") ?? false;
@@ -90,7 +90,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Wrapper
                 return;
             }
 
-            _providerType = true;
+            _isProviderWrapper = true;
             AbstractLogConfig eventLogConfig = null;
             GetEventLogConfig($"providers.{provider.Name}", ref eventLogConfig);
             EventLogConfig = eventLogConfig;
@@ -140,7 +140,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Wrapper
         {
             try
             {
-                if (_providerType && eventLogConfig == null)
+                if (_isProviderWrapper && eventLogConfig == null)
                 {
                     eventLogConfig = ProviderEventConfig;
                 }
@@ -164,7 +164,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Wrapper
                 // Source, severity and event code must all pass before anything is written.
                 if (WhitelistedType(eventLogConfig)
                     && WhiteListedEventSeverity(eventLevel, eventLogConfig)
-                    && IsEventCodeisValid(eventLogConfig.EWindowsCode, code.GetHashCode()))
+                    && IsEventCodeValid(eventLogConfig.EWindowsCode, (int)code))
                 {
                     EventLogUtils.WriteEntryInEvents(message, entryType, code, eventLogConfig.Name, eventLevel, eventChannel);
                 }
@@ -192,12 +192,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Wrapper
             return false;
         }
 
-        private bool WhiteListedEventSeverity(EventLogEntryType eSeverityLevel, AbstractLogConfig eventLogConfig)
+        private bool WhiteListedEventSeverity(EventLogEntryType severityLevel, AbstractLogConfig eventLogConfig)
         {
             if (eventLogConfig != null)
             {
                 // Severity levels are compared as the integer values of EventLogEntryType.
-                if (eventLogConfig.ESeverityLevel != null && eventLogConfig.ESeverityLevel.ToList().IndexOf(eSeverityLevel.GetHashCode()) > -1)
+                if (eventLogConfig.ESeverityLevel != null && eventLogConfig.ESeverityLevel.IndexOf((int)severityLevel) > -1)
                     return true;
             }
 
@@ -208,18 +208,18 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Wrapper
         /// A list that starts at 0 and ends at Int32.MaxValue means all codes; otherwise only codes
         /// listed exactly are accepted, and an empty list accepts none.
         /// </summary>
-        private bool IsEventCodeisValid(List<int> eCodeArr, int eventCode)
+        private bool IsEventCodeValid(List<int> eventCodes, int eventCode)
         {
             try
             {
-                var firstEventLogId = eCodeArr.ElementAtOrDefault(0);
-                var lastEventLogId = eCodeArr.ElementAtOrDefault(eCodeArr.Count - 1);
+                var firstEventLogId = eventCodes.ElementAtOrDefault(0);
+                var lastEventLogId = eventCodes.ElementAtOrDefault(eventCodes.Count - 1);
 
-                if (eCodeArr.Count == 0) return false;
+                if (eventCodes.Count == 0) return false;
 
                 if (firstEventLogId == 0 && lastEventLogId == Int32.MaxValue)
                     return true;
-                else if (eCodeArr.ToList().FindIndex(item => Convert.ToInt32(item) == eventCode) > -1)
+                else if (eventCodes.FindIndex(item => item == eventCode) > -1)
                     return true;
             }
             catch (Exception ex)
@@ -238,11 +238,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Wrapper
 
                 if (eventLogConfig == null)
                 {
-                    var value = Convert.ToString(_instance.ReadObject(token)) ?? string.Empty;
+                    var value = Convert.ToString(_taConfiguration.ReadObject(token)) ?? string.Empty;
 
                     if (!string.IsNullOrEmpty(value))
                     {
-                        if (!_providerType)
+                        if (!_isProviderWrapper)
                         {
                             // Non-provider configs are cached by key, including a null entry for
                             // an invalid config, so each key is parsed only once.
@@ -270,13 +270,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Wrapper
 
                             if (eventLogConfig != null)
                             {
-                                var tag = token.Replace($"providers.", "").Trim();
+                                var tag = token.Replace("providers.", "").Trim();
                                 // to allow spacific provider event if it is not present already
                                 if (!eventLogConfig.Allow.Contains("*") && !eventLogConfig.Deny.Contains(tag))
                                 {
                                     // A provider is allowed by default unless "*" already covers
                                     // it or Deny names it.
-                                    eventLogConfig.Allow.Add(token.Replace($"providers.", ""));
+                                    eventLogConfig.Allow.Add(token.Replace("providers.", ""));
                                 }
                             }
                         }
@@ -331,7 +331,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Wrapper
         {
             // Only this wrapper and its provider lose their config; other wrappers keep theirs,
             // a later wrapper for the same provider included.
-            if (_providerType)
+            if (_isProviderWrapper)
             {
                 lock (_objlock)
                 {
@@ -342,7 +342,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Wrapper
                 }
                 EventLogConfig = null;
             }
-            _providerType = false;
+            _isProviderWrapper = false;
         }
         #endregion
     }
