@@ -123,7 +123,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
         
         private bool isTestConfig;
 
-        private bool IsConfigEncrypted => TestingProperties.Instance.TestMode && TestingProperties.Instance.AlreadyDecrypted;
+        private bool IsConfigAlreadyDecrypted => TestingProperties.Instance.TestMode && TestingProperties.Instance.AlreadyDecrypted;
 
         public bool DownloadConfigFromCloud()
         {
@@ -439,26 +439,26 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
              * Adding logging within mutual exclusion blocks will slow down the application's performance and 
              * could starve the resource limits on machine. 
              */
-            var test = TestingProperties.Instance.ConfigurationOverrides.FirstOrDefault(conf => conf.Configuration == jsonPath);
+            var configurationOverride = TestingProperties.Instance.ConfigurationOverrides.FirstOrDefault(conf => conf.Configuration == jsonPath);
             // Lookup priority: test overrides, then the local override file when enabled, then the
             // cloud JSON.
-            if (test == null && TaLocalConfiguration.Instance().LocalConfigurationEnabled)
+            if (configurationOverride == null && TaLocalConfiguration.Instance().LocalConfigurationEnabled)
             {
-                test = TaLocalConfiguration.Instance().GetConfiguration(jsonPath);
+                configurationOverride = TaLocalConfiguration.Instance().GetConfiguration(jsonPath);
             }
-            if (test != null)
+            if (configurationOverride != null)
             {
                 // Log this info because should only be used for dev/diagnostic. Want to know right away if on in production.
-                LOG.InfoFormat("Using overridden configuration {0} = {1}", test.Configuration, test.Value);
-                if (test.Value is JToken)
+                LOG.InfoFormat("Using overridden configuration {0} = {1}", configurationOverride.Configuration, configurationOverride.Value);
+                if (configurationOverride.Value is JToken token)
                 {
-                    return (JToken) test.Value;
+                    return token;
                 }
 
                 // Plain values are wrapped in a JValue, so the typed readers below still check the
                 // JSON type; e.g. an override stored as long 5 reads as Integer, but a string "5"
                 // does not.
-                return new JValue(test.Value);
+                return new JValue(configurationOverride.Value);
             }
             /* End of NOTE */
             
@@ -519,7 +519,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
         public object ReadObject(string jsonPath)
         {
             var result = FindToken(jsonPath);
-            return result != null ? result : null;
+            return result;
         }
 
         public List<T> ReadList<T>(string jsonPath)
@@ -541,9 +541,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
                 return "";
             }
             var gzipDecompresor = new GZipStream(response.GetResponseStream(), CompressionMode.Decompress);
-            var responseStream = new StreamReader(gzipDecompresor).ReadToEnd();
+            var responseJson = new StreamReader(gzipDecompresor).ReadToEnd();
             response.Dispose();
-            return JsonConvert.SerializeObject(JsonConvert.DeserializeObject(responseStream), Formatting.Indented);
+            return JsonConvert.SerializeObject(JsonConvert.DeserializeObject(responseJson), Formatting.Indented);
         }
 
         private HttpWebRequest CreateRequest(string url)
