@@ -264,10 +264,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
                 if (!CheckConsentConfigPresent)
                 {
                     // The server path has the MD5 hash of the serial, not the serial itself.
-                    string converedToMD5 = CryptoUtils.HashWithMD5(ConsentConfigurationFile.DeviceSerialNumber);
+                    string serialHash = CryptoUtils.HashWithMD5(ConsentConfigurationFile.DeviceSerialNumber);
                     string endPoint = string.Format("{0}{1}{2}/config", ConsentConfigurationFile.EndPointUrl,
                         ConsentConfigurationFile.ConsentConfigApi,
-                        converedToMD5);
+                        serialHash);
                     try
                     {
                         string jsonData = HttpHandler.DownloadString(endPoint, TouchpointAnalyticsClientConstants.ConsentConfigurationMRUFile, 2, 60000, 60000);
@@ -283,10 +283,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
                                 // These values are only for the log line; a missing key falls back
                                 // to the configured default in the message.
                                 string deviceHealth = HasValue(jsonData, DEVICEHEALTH);
-                                string SWInv = HasValue(jsonData, SOFTWAREINVENTORY);
+                                string softwareInventory = HasValue(jsonData, SOFTWAREINVENTORY);
                                 string info = string.Format("Using Downloaded CC-Config \"DeviceHealth : {0}, SoftwareInventory : {1}\"",
                                     string.IsNullOrEmpty(deviceHealth) ? TaConfigurationFile.Instance.ReadBool("cccConfigDefaults.deviceHealth") : Convert.ToBoolean(deviceHealth),
-                                    string.IsNullOrEmpty(SWInv) ? TaConfigurationFile.Instance.ReadBool("cccConfigDefaults.swInventory") : Convert.ToBoolean(SWInv));
+                                    string.IsNullOrEmpty(softwareInventory) ? TaConfigurationFile.Instance.ReadBool("cccConfigDefaults.swInventory") : Convert.ToBoolean(softwareInventory));
                                 LOG.Info(info + ", validated and saved with success.");
                             }
                             else
@@ -378,11 +378,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
         {
             try
             {
-                JToken obj = TouchpointAnalyticsClientJsonConverter.FindToken(downloadData, propertyName);
+                JToken token = TouchpointAnalyticsClientJsonConverter.FindToken(downloadData, propertyName);
 
-                if (obj != null)
+                if (token != null)
                 {
-                    return Convert.ToString(obj);
+                    return Convert.ToString(token);
                 }
                 else
                 {
