@@ -37,10 +37,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration.LocalConfigurat
             {
                 if (File.Exists(localConfigurationFile))
                 {
-                    var file = CryptoUtils.DecryptString(File.ReadAllText(localConfigurationFile));
+                    var json = CryptoUtils.DecryptString(File.ReadAllText(localConfigurationFile));
                     // Deserialising "null" or empty text leaves the properties null, and every
                     // member below would then throw.
-                    localConfigurationProperties = JsonConvert.DeserializeObject<LocalConfigurationProperties>(file);
+                    localConfigurationProperties = JsonConvert.DeserializeObject<LocalConfigurationProperties>(json);
                     LOG.Info("Custom Client properties file loaded");
                 }
                 else
@@ -51,9 +51,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration.LocalConfigurat
             }
             catch (Exception ex)
             {
-                var exception = "Error loading " + localConfigurationFile + " file. Message: " + ex.Message;
-                LOG.Error(exception);
-                throw new Exception(exception, ex);
+                var message = "Error loading " + localConfigurationFile + " file. Message: " + ex.Message;
+                LOG.Error(message);
+                throw new Exception(message, ex);
             }
         }
 
@@ -71,17 +71,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration.LocalConfigurat
                 using (var file = File.CreateText(localConfigurationFile))
                 {
                     file.AutoFlush = true;
-                    var sensorFilterJson = JsonConvert.SerializeObject(localConfigurationProperties);
-                    sensorFilterJson = CryptoUtils.EncryptString(sensorFilterJson);
-                    file.Write(sensorFilterJson);
+                    var json = JsonConvert.SerializeObject(localConfigurationProperties);
+                    json = CryptoUtils.EncryptString(json);
+                    file.Write(json);
                     file.Close();
                 }
             }
             catch (Exception ex)
             {
-                var exception = "Error saving " + localConfigurationFile + " file. Message: " + ex.Message;
-                LOG.Error(exception);
-                throw new Exception(exception, ex);
+                var message = "Error saving " + localConfigurationFile + " file. Message: " + ex.Message;
+                LOG.Error(message);
+                throw new Exception(message, ex);
             }
         }
 
