@@ -74,9 +74,9 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
                         // Polls once a second for up to 10 minutes (600000 ms). The TickCount
                         // difference stays correct across its wrap because int subtraction is
                         // unchecked.
-                        int _timeout = (int) TimeSpan.FromMinutes(10).TotalMilliseconds;
-                        int _tickCount = Environment.TickCount;
-                        while (Environment.TickCount - _tickCount < _timeout && AuthToken == null)
+                        int timeoutMs = (int) TimeSpan.FromMinutes(10).TotalMilliseconds;
+                        int startTickCount = Environment.TickCount;
+                        while (Environment.TickCount - startTickCount < timeoutMs && AuthToken == null)
                         {
                             Thread.Sleep(1000);
                         }
