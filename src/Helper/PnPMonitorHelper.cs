@@ -100,11 +100,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                         }
                         else
                         {
-                            var temp = files[0];
+                            var currentFile = files[0];
                             // The newline goes before the entry, so the file never ends with a
                             // trailing empty line.
-                            File.AppendAllText(temp, Environment.NewLine);
-                            File.AppendAllText(temp, encodedString);
+                            File.AppendAllText(currentFile, Environment.NewLine);
+                            File.AppendAllText(currentFile, encodedString);
                         }
                     }
                 }
@@ -134,14 +134,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                 var subDirectories = Directory.EnumerateDirectories(BaseFolder);
                 if (subDirectories != null && subDirectories.Count() > 0)
                 {
-                    foreach (var directories in subDirectories)
+                    foreach (var directoryPath in subDirectories)
                     {
-                        DirectoryInfo directoryInfo = new DirectoryInfo(directories);
+                        DirectoryInfo directoryInfo = new DirectoryInfo(directoryPath);
 
-                        var allFiles = Directory.GetFiles(directories, "*" + FILE_EXTENSION);
+                        var allFiles = Directory.GetFiles(directoryPath, "*" + FILE_EXTENSION);
                         if (allFiles.Length == 0) // No file found , an empty directory hence delete the directory
                         {
-                            var msg = $@"No sample file found for {directories}. Folder will be deleted.";
+                            var msg = $@"No sample file found for {directoryPath}. Folder will be deleted.";
                             LOG.Info(msg);
                             if (deleteFiles)
                             {
@@ -158,12 +158,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                             var file = allFiles[0];
                             try
                             {
-                                LOG.Debug($"{directories} [getting entries]");
+                                LOG.Debug($"{directoryPath} [getting entries]");
                                 entries.AddRange(File.ReadAllLines(file));
                             }
                             catch (Exception e)
                             {
-                                var msg = $"File Read Exception for {directories} : {e.Message}; deleting folder";
+                                var msg = $"File Read Exception for {directoryPath} : {e.Message}; deleting folder";
                                 LOG.WarnFormat(msg);
                                 if (deleteFiles)
                                 {
@@ -198,7 +198,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
         private List<string> GetEntriesForToday(string currentFile, bool useTemp)
         { // Called only from get entry
             LOG.Info("Getting entries for today");
-            var theList = new List<string>();
+            var entries = new List<string>();
             var directoryName = Path.GetDirectoryName(currentFile);
 
             String nextTempName = Guid.NewGuid() + TEMP_FILE_EXTENSION;
@@ -217,7 +217,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                     catch (Exception e)
                     {
                         LOG.Warn("Exception renaming file : " + e.Message);
-                        return theList;
+                        return entries;
                     }
                 }
             }
@@ -225,7 +225,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
 
             try
             {
-                theList.AddRange(FileSystemUtils.ReadLines(useTemp ? tempFileName : currentFile));
+                entries.AddRange(FileSystemUtils.ReadLines(useTemp ? tempFileName : currentFile));
                 if (useTemp) // Delete temp only if used temp
                 {
                     LOG.Info("Deleting temp file ... ");
@@ -237,7 +237,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                 LOG.Info("Unable to add get events for today : " + e.Message);
             }
 
-            return theList;
+            return entries;
         }
 
         /// <summary>
@@ -316,10 +316,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
             var decodedList = new List<string>();
             foreach (var entry in entries ?? Enumerable.Empty<string>())
             {
-                String s = GetDecodedString(entry);
-                if (!string.IsNullOrEmpty(s))
+                String decoded = GetDecodedString(entry);
+                if (!string.IsNullOrEmpty(decoded))
                 {
-                    decodedList.Add(s);
+                    decodedList.Add(decoded);
                 }
             }
             return decodedList;
