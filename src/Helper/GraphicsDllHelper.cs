@@ -46,9 +46,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
         private static string GetDxgiPath()
         {
             const string dllName = "dxgi";
-            var processFolder = Environment.GetFolderPath(Environment.SpecialFolder.System);
+            var systemFolder = Environment.GetFolderPath(Environment.SpecialFolder.System);
             // The ?? has no effect here because Path.Combine does not return null.
-            var dllPaths = new List<string> { Path.Combine(processFolder, $"{dllName}.dll") ?? "" };
+            var dllPaths = new List<string> { Path.Combine(systemFolder, $"{dllName}.dll") ?? "" };
             dllPaths.AddRange(FallbackDllPaths(dllName));
             return SearchDll(dllPaths);
         }
@@ -64,9 +64,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
         private static string GetNvmlPath()
         { 
             const string dllName = "nvml";
-            var processFolder = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            var programFilesFolder = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
             // The NVSMI folder under Program Files is tried before the system folder.
-            var dllPaths = new List<string> { Path.Combine(processFolder, "NVIDIA Corporation", "NVSMI", $"{dllName}.dll") };
+            var dllPaths = new List<string> { Path.Combine(programFilesFolder, "NVIDIA Corporation", "NVSMI", $"{dllName}.dll") };
             var systemFolder = Environment.GetFolderPath(Environment.SpecialFolder.System);
             dllPaths.Add(Path.Combine(systemFolder, $"{dllName}.dll"));
             dllPaths.AddRange(FallbackDllPaths(dllName));
@@ -97,26 +97,26 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
         /// </summary>
         private static string GetAtiaDllPath(string name)
         {
-            var processFolder = Environment.GetFolderPath(Environment.SpecialFolder.System) ?? "";
+            var dllPath = Environment.GetFolderPath(Environment.SpecialFolder.System) ?? "";
             switch (Environment.OSVersion.Platform)
             {
                 case LegacyMonoUnixPlatform:
                 case PlatformID.Unix:
-                    processFolder = Path.Combine(processFolder, name + ".so");
+                    dllPath = Path.Combine(dllPath, name + ".so");
                     break;
                 default:
-                    processFolder = Path.Combine(processFolder, name + ".dll");
+                    dllPath = Path.Combine(dllPath, name + ".dll");
                     break;
             }
-            return processFolder;
+            return dllPath;
         }
 
         private static string GetNvapiDllVersion()
         {
-            var processFolder = Environment.GetFolderPath(Environment.SpecialFolder.System) ?? "";
+            var systemFolder = Environment.GetFolderPath(Environment.SpecialFolder.System) ?? "";
             // A 4-byte IntPtr means a 32-bit process, which needs nvapi.dll; 64-bit processes need
             // nvapi64.dll.
-            return IntPtr.Size == 4 ? Path.Combine(processFolder, "nvapi.dll") : Path.Combine(processFolder, "nvapi64.dll");
+            return IntPtr.Size == 4 ? Path.Combine(systemFolder, "nvapi.dll") : Path.Combine(systemFolder, "nvapi64.dll");
         }
 
         /// <summary>
@@ -125,9 +125,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
         /// </summary>
         private static List<string> FallbackDllPaths(string dllName)
         {
-            var searchDllpath = $"GraphicsInfoProcss.AdditionalPathsexited.{dllName}";
-            var additionalDllPath = TaConfigurationFile.Instance.ReadList<string>(searchDllpath);
-            return additionalDllPath ?? new List<string>();
+            var configKey = $"GraphicsInfoProcss.AdditionalPathsexited.{dllName}";
+            var additionalDllPaths = TaConfigurationFile.Instance.ReadList<string>(configKey);
+            return additionalDllPaths ?? new List<string>();
         }
 
         /// <summary>
