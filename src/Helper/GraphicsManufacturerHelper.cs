@@ -291,17 +291,16 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                     // An empty list is never written, so the file keeps its older content.
                     if (_storedManufacturersInfo != null && _storedManufacturersInfo.Count > 0)
                     {
-                        string sData = JsonConvert.SerializeObject(_storedManufacturersInfo, Formatting.Indented);
+                        string json = JsonConvert.SerializeObject(_storedManufacturersInfo, Formatting.Indented);
 
                         LOG.Info($"Writing to file : {_storedManufacturersInfo.ToString()}");
-                        if (!string.IsNullOrEmpty(sData))
+                        if (!string.IsNullOrEmpty(json))
                         {
-                            string encrytedData = string.Empty;
                             // The file holds the indented JSON as a single Base64 line.
-                            encrytedData = CryptoUtils.Base64Encode(sData);
+                            string encodedData = CryptoUtils.Base64Encode(json);
 
-                            if (!string.IsNullOrEmpty(encrytedData))
-                                return FileSystemUtils.WriteLine(ManufacturesFileFullName, encrytedData, false, false);
+                            if (!string.IsNullOrEmpty(encodedData))
+                                return FileSystemUtils.WriteLine(ManufacturesFileFullName, encodedData, false, false);
                         }
 
                     }
@@ -318,11 +317,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
         {
             try
             {
-                FileVersionInfo fileVersionInfo = null;
-
                 // A missing file or a file without version data yields an empty string. Every
                 // exception is swallowed for the same result.
-                fileVersionInfo = FileVersionInfo.GetVersionInfo(filePath);
+                FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(filePath);
                 if (fileVersionInfo != null && !string.IsNullOrEmpty(fileVersionInfo.ProductVersion))
                 {
                     return fileVersionInfo.ProductVersion;
@@ -344,18 +341,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                     ManufacturesFileFullName.Refresh();
                     if (ManufacturesFileFullName.Exists)
                     {
-                        string encryptedData = FileSystemUtils.ReadLineWithPermission(ManufacturesFileFullName);
+                        string encodedData = FileSystemUtils.ReadLineWithPermission(ManufacturesFileFullName);
 
-                        if (!string.IsNullOrEmpty(encryptedData))
+                        if (!string.IsNullOrEmpty(encodedData))
                         {
-                            string sData = string.Empty;
-                            sData = CryptoUtils.Base64Decode(encryptedData);
+                            string json = CryptoUtils.Base64Decode(encodedData);
 
-                            if (!string.IsNullOrEmpty(sData))
+                            if (!string.IsNullOrEmpty(json))
                             {
                                 // Replaces the shared list only when the file decodes to non-empty
                                 // JSON. An empty file leaves the current list in place.
-                                _storedManufacturersInfo = JsonConvert.DeserializeObject<List<GraphicManufacturerInfo>>(sData);
+                                _storedManufacturersInfo = JsonConvert.DeserializeObject<List<GraphicManufacturerInfo>>(json);
                                 if (_storedManufacturersInfo != null && _storedManufacturersInfo.Count > 0)
                                 {
                                     // Remove drops only the first null entry.
@@ -397,8 +393,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                     {
                         // WorkingStatusResponsibility decides, using the retry period in days,
                         // whether this provider should run again.
-                        var resposibilityObj = new WorkingStatusResponsibility(graphicsProviderName, providerStatusInformation, _maxTimeInDays);
-                        status = resposibilityObj.ProcessInformation();
+                        var responsibility = new WorkingStatusResponsibility(graphicsProviderName, providerStatusInformation, _maxTimeInDays);
+                        status = responsibility.ProcessInformation();
 
                         if (status)
                         {
