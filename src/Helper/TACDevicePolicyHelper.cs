@@ -220,9 +220,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                 {
                     data = data.Where(item => enabledType.Contains(item?.ProxyType?.Trim())).ToList();
                     List<String> resultList = new List<String>();
-                    foreach (List<String> item in data.Select(item => item.ListOfProxy) ?? Enumerable.Empty<List<String>>())
+                    foreach (List<String> proxies in data.Select(item => item.ListOfProxy) ?? Enumerable.Empty<List<String>>())
                     {
-                        resultList.AddRange(item);
+                        resultList.AddRange(proxies);
                     }
                     return ConvertListToString(resultList, separator, defaultValue);
 
@@ -332,17 +332,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
 
                 if (prevPolicy != null)
                 {
-                    proxyOutputDecision.IsPrevOperationAdded = (prevPolicy.Operation == DevicePolicyEnums.OperationEnum.Added) ? true : false;
+                    proxyOutputDecision.IsPrevOperationAdded = prevPolicy.Operation == DevicePolicyEnums.OperationEnum.Added;
                     proxyOutputDecision.IsPrevOperationMissing =
-                        (prevPolicy.Operation == DevicePolicyEnums.OperationEnum.Missing) ? true : false;
+                        prevPolicy.Operation == DevicePolicyEnums.OperationEnum.Missing;
                     proxyOutputDecision.IsPrevOperationRemoved =
-                        (prevPolicy.Operation == DevicePolicyEnums.OperationEnum.Removed) ? true : false;
+                        prevPolicy.Operation == DevicePolicyEnums.OperationEnum.Removed;
                     proxyOutputDecision.IsPrevOperationUpdated =
-                        (prevPolicy.Operation == DevicePolicyEnums.OperationEnum.Updated) ? true : false;
+                        prevPolicy.Operation == DevicePolicyEnums.OperationEnum.Updated;
                     proxyOutputDecision.IsPrevProxyPresent = prevPolicy.Policy == DevicePolicyEnums.PolicyEnum.ProxyDynamic || prevPolicy.Policy == DevicePolicyEnums.PolicyEnum.ProxyStatic;
                     // Equals here is object.Equals, so diff depends on how TACDevicePolicy defines
                     // equality.
-                    diff = Equals(prevPolicy, currentResult) ? false : true;
+                    diff = !Equals(prevPolicy, currentResult);
                     // A working proxy that was absent last time counts as newly added.
                     if (proxyOutputDecision.IsCurrentProxyPresent && proxyOutputDecision.HadProxyWorked && !proxyOutputDecision.IsPrevProxyPresent)
                     {
