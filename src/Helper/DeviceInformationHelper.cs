@@ -14,12 +14,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
         private static readonly ILog LOG = LogManager.GetLogger(typeof(DeviceInformationHelper));
 
         private static readonly TaConfigurationFile _taConfiguration = null;
-        private static readonly string _classType = null;
+        private static readonly string _className = null;
         private static readonly DataCollectorConfiguration _dataCollectorConfig = null;
 
         static DeviceInformationHelper()
         {
-            _classType = typeof(DeviceInformationHelper).Name;
+            _className = typeof(DeviceInformationHelper).Name;
             _taConfiguration = TaConfigurationFile.Instance;
 
             // A missing or empty dataCollector section gives default settings instead of null.
@@ -61,7 +61,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
             }
             catch(Exception ex)
             {
-                LOG.Debug($"Error while fetching {_classType}::CanCollectDataAfterWakeUp. Exception : {ex.Message}");
+                LOG.Debug($"Error while fetching {_className}::CanCollectDataAfterWakeUp. Exception : {ex.Message}");
             }
 
             return true;
@@ -78,18 +78,18 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                     var currentTime = DateTime.Now;
                     // Example: a resume at 10:00 with ElapsedTime of 5 minutes blocks collection
                     // until 10:05.
-                    var lastAttemptedTime = lastResumeState.RecoredTime.Add(_dataCollectorConfig.ElapsedTime);
+                    var nextCollectionTime = lastResumeState.RecoredTime.Add(_dataCollectorConfig.ElapsedTime);
 
-                    if (currentTime < lastAttemptedTime)
+                    if (currentTime < nextCollectionTime)
                     {
-                        LOG.Debug($"Device is resume at '{lastResumeState.RecoredTime}' next data will collect after '{lastAttemptedTime}'");
+                        LOG.Debug($"Device is resume at '{lastResumeState.RecoredTime}' next data will collect after '{nextCollectionTime}'");
                         return false;
                     }
                 }
             }
             catch(Exception ex)
             {
-                LOG.Debug($"Error while fetching {_classType}::CanCollectDataAfterWakeUp. Exception : {ex.Message}");
+                LOG.Debug($"Error while fetching {_className}::CanCollectDataAfterWakeUp. Exception : {ex.Message}");
             }
             return true;
         }
