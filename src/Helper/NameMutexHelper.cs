@@ -43,14 +43,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
         /// <returns>True if an existing mutex was found.</returns>
         public virtual bool GetInstanceMutexOpenExisting()
         {
-            bool Rtn = true;
+            bool mutexExisted = true;
             try
             {
                 if(!Mutex.TryOpenExisting(this.Name, out this.mGlobalInstanceMutex))
                 {
                     Log.Info("Creating new Global Mutex for '" + this.CallerName + "'");
                     this.mGlobalInstanceMutex = new Mutex(false, this.Name);
-                    Rtn = false;
+                    mutexExisted = false;
                 }
                 // This is also logged after a new mutex has just been created.
                 Log.Info("Global mutex already exist for '" + this.CallerName + "'");
@@ -58,12 +58,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
             catch ( Exception )
             {
                 this.mGlobalInstanceMutex = new Mutex(false, this.Name);
-                Rtn = false;
+                mutexExisted = false;
                 Log.Info("Global new mutex created");
 
             }
 
-            return Rtn;
+            return mutexExisted;
         }
         
         /// <summary>Releases the instance mutex.</summary>
