@@ -162,8 +162,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                 var lcid = WmiUtils.GetSingleWmiValue<string>(@"root\cimv2:Win32_OperatingSystem", "Locale");
                 // Win32_OperatingSystem.Locale is a hex LCID string, for example "0409" is 1033.
                 // RegionInfo can throw for a neutral LCID, and the catch turns that into "__".
-                if (int.TryParse(lcid, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int res))
-                    countryISO = new RegionInfo(res).TwoLetterISORegionName;
+                if (int.TryParse(lcid, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int lcidNumber))
+                    countryISO = new RegionInfo(lcidNumber).TwoLetterISORegionName;
                 else
                     countryISO = "__";
             }
