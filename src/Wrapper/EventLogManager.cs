@@ -15,9 +15,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Wrapper
             return new EventLoggingWrapper(type);
         }
 
-        internal static IEventLog GetEventLogWrapper(Provider type)
+        internal static IEventLog GetEventLogWrapper(Provider provider)
         {
-            return new EventLoggingWrapper(type);
+            return new EventLoggingWrapper(provider);
         }
 
     }
