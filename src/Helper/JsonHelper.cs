@@ -45,13 +45,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
         public static T GetObject<T>(string input) where T : class
         {
             var serializer = new DataContractJsonSerializer(typeof(T), new DataContractJsonSerializerSettings { DateTimeFormat = new DateTimeFormat(DATE_FORMAT)});
-            object obj = null;
+            object result = null;
 
             using (var memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(input)))
             {
                 try
                 {
-                    obj = serializer.ReadObject(memoryStream);
+                    result = serializer.ReadObject(memoryStream);
                 }
                 catch (Exception e)
                 {
@@ -59,7 +59,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                 }
             }
 
-            return obj as T;
+            return result as T;
         }
     }
 }
