@@ -164,7 +164,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
         /// </summary>
         private String ConvertListToString(List<string> data, String separator, String defaultValue)
         {
-            String str;
+            String joined;
             try
             {
                 if (data != null && data.Count > 0)
@@ -174,7 +174,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                     // removed one, the remaining items are joined without the empty strings.
                     if (data.Remove(null))
                     {
-                        str = string.Join(separator, data.Where(item => !string.IsNullOrEmpty(item)));
+                        joined = string.Join(separator, data.Where(item => !string.IsNullOrEmpty(item)));
                     }
                     else
                     {
@@ -194,9 +194,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
                                 stringBuilder.Append(item);
                             }
                         }
-                        str = Convert.ToString(stringBuilder);
+                        joined = Convert.ToString(stringBuilder);
                     }
-                    return str;
+                    return joined;
                 }
             }
             catch { }
