@@ -128,7 +128,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
         {
             get
             {
-                bool rtnVal;
+                bool isPresent;
                 try
                 {
 
@@ -139,16 +139,16 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
                         // With no file a download happens anyway, so the one forced refresh is
                         // used up here.
                         RefreshConfig = false; // False if file does not exist then no need to refresh it
-                        rtnVal = false;
+                        isPresent = false;
                     }
                     else if (DateTime.Now.Ticks >= ConsentConfigFileInfo.LastWriteTime.AddHours(ConfigFileRefreshHr).Ticks || RefreshConfig)
                     {
                         RefreshConfig = false; // False after 1st download
-                        rtnVal = false;
+                        isPresent = false;
                     }
                     else
                     {
-                        rtnVal = true;
+                        isPresent = true;
                     }
                 }
                 catch (Exception e)
@@ -159,7 +159,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
                 }
 
 
-                return rtnVal;
+                return isPresent;
             }
         }
 
