@@ -128,7 +128,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
         {
             get
             {
-                bool rtnVal;
+                bool isPresent;
                 try
                 {
 
@@ -139,16 +139,16 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
                         // With no file a download happens anyway, so the one forced refresh is
                         // used up here.
                         RefreshConfig = false; // False if file does not exist then no need to refresh it
-                        rtnVal = false;
+                        isPresent = false;
                     }
                     else if (DateTime.Now.Ticks >= ConsentConfigFileInfo.LastWriteTime.AddHours(ConfigFileRefreshHr).Ticks || RefreshConfig)
                     {
                         RefreshConfig = false; // False after 1st download
-                        rtnVal = false;
+                        isPresent = false;
                     }
                     else
                     {
-                        rtnVal = true;
+                        isPresent = true;
                     }
                 }
                 catch (Exception e)
@@ -159,7 +159,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
                 }
 
 
-                return rtnVal;
+                return isPresent;
             }
         }
 
@@ -264,10 +264,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
                 if (!CheckConsentConfigPresent)
                 {
                     // The server path has the MD5 hash of the serial, not the serial itself.
-                    string converedToMD5 = CryptoUtils.HashWithMD5(ConsentConfigurationFile.DeviceSerialNumber);
+                    string serialHash = CryptoUtils.HashWithMD5(ConsentConfigurationFile.DeviceSerialNumber);
                     string endPoint = string.Format("{0}{1}{2}/config", ConsentConfigurationFile.EndPointUrl,
                         ConsentConfigurationFile.ConsentConfigApi,
-                        converedToMD5);
+                        serialHash);
                     try
                     {
                         string jsonData = HttpHandler.DownloadString(endPoint, TouchpointAnalyticsClientConstants.ConsentConfigurationMRUFile, 2, 60000, 60000);
@@ -283,10 +283,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
                                 // These values are only for the log line; a missing key falls back
                                 // to the configured default in the message.
                                 string deviceHealth = HasValue(jsonData, DEVICEHEALTH);
-                                string SWInv = HasValue(jsonData, SOFTWAREINVENTORY);
+                                string softwareInventory = HasValue(jsonData, SOFTWAREINVENTORY);
                                 string info = string.Format("Using Downloaded CC-Config \"DeviceHealth : {0}, SoftwareInventory : {1}\"",
                                     string.IsNullOrEmpty(deviceHealth) ? TaConfigurationFile.Instance.ReadBool("cccConfigDefaults.deviceHealth") : Convert.ToBoolean(deviceHealth),
-                                    string.IsNullOrEmpty(SWInv) ? TaConfigurationFile.Instance.ReadBool("cccConfigDefaults.swInventory") : Convert.ToBoolean(SWInv));
+                                    string.IsNullOrEmpty(softwareInventory) ? TaConfigurationFile.Instance.ReadBool("cccConfigDefaults.swInventory") : Convert.ToBoolean(softwareInventory));
                                 LOG.Info(info + ", validated and saved with success.");
                             }
                             else
@@ -378,11 +378,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
         {
             try
             {
-                JToken obj = TouchpointAnalyticsClientJsonConverter.FindToken(downloadData, propertyName);
+                JToken token = TouchpointAnalyticsClientJsonConverter.FindToken(downloadData, propertyName);
 
-                if (obj != null)
+                if (token != null)
                 {
-                    return Convert.ToString(obj);
+                    return Convert.ToString(token);
                 }
                 else
                 {
