@@ -39,8 +39,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
         public static string ReadDaaSAgentAutoConfigProxyURL()
         {
             //Read auto config proxy url from registry
-            var autoConfigURL = RegistryUtils.ReadValue(Registry.LocalMachine, $@"{TouchpointAnalyticsClientConstants.DAAS_REGISTRY_PATH}\IXVEVO Touchpoint Manager\Agent", "AutoConfigProxyUrl");
-            return autoConfigURL;
+            return RegistryUtils.ReadValue(Registry.LocalMachine, $@"{TouchpointAnalyticsClientConstants.DAAS_REGISTRY_PATH}\IXVEVO Touchpoint Manager\Agent", "AutoConfigProxyUrl");
         }
 
         /// <summary>
@@ -50,8 +49,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
         public static string ReadDaaSAgentIEProxyURL()
         {
             //Read static proxy url from registry
-            var staticProxyURL = RegistryUtils.ReadValue(Registry.LocalMachine, $@"{TouchpointAnalyticsClientConstants.DAAS_REGISTRY_PATH}\IXVEVO Touchpoint Manager\Agent", "StaticProxy");
-            return staticProxyURL;
+            return RegistryUtils.ReadValue(Registry.LocalMachine, $@"{TouchpointAnalyticsClientConstants.DAAS_REGISTRY_PATH}\IXVEVO Touchpoint Manager\Agent", "StaticProxy");
         }
 
         /// <summary>
@@ -99,8 +97,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
             if (IsIEStaticProxyEnabled())
             {
                 // Reaching here means IsIEStaticProxyEnabled found a non-empty SID.
-                var userIEstaticProxy = RegistryUtils.ReadValue(Registry.Users, Path.Combine(sid, TouchpointAnalyticsClientConstants.UserIESettingsRegPath), TouchpointAnalyticsClientConstants.ProxyServer);
-                return userIEstaticProxy;
+                return RegistryUtils.ReadValue(Registry.Users, Path.Combine(sid, TouchpointAnalyticsClientConstants.UserIESettingsRegPath), TouchpointAnalyticsClientConstants.ProxyServer);
 
             }
             return string.Empty;
@@ -113,8 +110,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
         public static string ReadGPOEnabledDaaSAgentIEProxyURL()
         {
             //Read static proxy url from registry
-            var staticProxyURL = RegistryUtils.ReadValue(Registry.LocalMachine, $@"{TouchpointAnalyticsClientConstants.MellaDorPolicyRegistryPath}\IXVEVO Touchpoint Manager\GPO\ProxyPath", "StaticProxy");
-            return staticProxyURL;
+            return RegistryUtils.ReadValue(Registry.LocalMachine, $@"{TouchpointAnalyticsClientConstants.MellaDorPolicyRegistryPath}\IXVEVO Touchpoint Manager\GPO\ProxyPath", "StaticProxy");
         }
 
         /// <summary>
@@ -124,8 +120,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
         public static string ReadGPOEnabledDaaSAgentAutoConfigProxyURL()
         {
             //Read auto config proxy url from registry
-            var autoConfigURL = RegistryUtils.ReadValue(Registry.LocalMachine, $@"{TouchpointAnalyticsClientConstants.MellaDorPolicyRegistryPath}\IXVEVO Touchpoint Manager\GPO\ProxyPath", "AutoConfigProxy");
-            return autoConfigURL;
+            return RegistryUtils.ReadValue(Registry.LocalMachine, $@"{TouchpointAnalyticsClientConstants.MellaDorPolicyRegistryPath}\IXVEVO Touchpoint Manager\GPO\ProxyPath", "AutoConfigProxy");
         }
 
         public static bool IsEnableUserAuthProxy()
@@ -135,7 +130,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
                 string userEnableAuthProxy = RegistryUtils.ReadValue(Registry.LocalMachine, $@"{TouchpointAnalyticsClientConstants.MellaDorPolicyRegistryPath}\IXVEVO Touchpoint Manager", "EnableUserAuthProxy").ToLower();
                 // Only the text "true", in any letter case, enables it; a missing value throws on
                 // ToLower, and the catch returns false.
-                return (userEnableAuthProxy == "true" ? 1 : 0) != 0;
+                return userEnableAuthProxy == "true";
             }
             catch (Exception error)
             {
@@ -150,7 +145,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
             try
             {
                 string computerEnableAuthProxy = RegistryUtils.ReadValue(Registry.LocalMachine, $@"{TouchpointAnalyticsClientConstants.MellaDorPolicyRegistryPath}\IXVEVO Touchpoint Manager", "EnableComputerAuthProxy").ToLower();
-                return (computerEnableAuthProxy == "true" ? 1 : 0) != 0;
+                return computerEnableAuthProxy == "true";
             }
             catch (Exception error)
             {
@@ -198,7 +193,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
 
                 // An LmCompatibilityLevel of 3 or higher means NTLMv2 is sent, so 0 to 2 report
                 // unsupported.
-                return (computerEnableNTLMv2Entry < 3 ? 0 : 1) != 0;
+                return computerEnableNTLMv2Entry >= 3;
             }
             catch (Exception error)
             {
@@ -216,13 +211,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
         {
             try
             {
-                var line = GetProxyForUrlUsingPac(DestinationUrl, PacUri);
+                var pacResult = GetProxyForUrlUsingPac(DestinationUrl, PacUri);
                 // A PAC result can list several proxies separated by semicolons or spaces, so each
                 // piece becomes its own entry. A null result throws here and is returned as an
                 // empty list.
-                var lsOfUrls = line.Split(new char[] { ';', ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-
-                return lsOfUrls;
+                return pacResult.Split(new char[] { ';', ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             }
             catch (Exception)
             {
@@ -240,7 +233,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
         {
             // The session opens with the default-proxy access type. The handle is closed right
             // after the lookup, on both success and failure.
-            var sessionHandle = Win32ProxyApi.WinHttpOpen("User", 0, IntPtr.Zero, IntPtr.Zero, 0);
+            var sessionHandle = Win32ProxyApi.WinHttpOpen("User", Win32ProxyApi.WINHTTP_ACCESS_TYPE_DEFAULT_PROXY, IntPtr.Zero, IntPtr.Zero, 0);
 
             var AutoProxyOptions = new Win32ProxyApi.WINHTTP_AUTOPROXY_OPTIONS();
             var ProxyInfo = new Win32ProxyApi.WINHTTP_PROXY_INFO();
