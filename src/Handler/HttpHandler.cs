@@ -196,18 +196,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
                         // The MRU store is kept per caller identity, so different callers keep
                         // separate proxy orderings.
                         string mruFilepathWithIdentity = Path.Combine(TouchpointAnalyticsClientConstants.MRUFolderPath, callerMRUIdentity);
-                        MRUXmlFileStore<ProxyList> 
-                            xmlMruHandler = new MRUXmlFileStore<ProxyList>(mruFilepathWithIdentity);
+                        MRUXmlFileStore<ProxyList> mruStore = new MRUXmlFileStore<ProxyList>(mruFilepathWithIdentity);
 
-                        MRUAction<ProxyList> proxyMru = new MRUAction<ProxyList>(proxies, new ProxyObjectComparer(), xmlMruHandler);
+                        MRUAction<ProxyList> proxyMru = new MRUAction<ProxyList>(proxies, new ProxyObjectComparer(), mruStore);
 
                         // The loop body is empty. All the work happens in the delegate, which
                         // returns true only when a proxy answered 200 OK.
                         foreach (ProxyList proxy in proxyMru.TryNextAction(proxyInfo =>
                         {
-                            foreach (string pro in proxyInfo.ListOfProxy ?? new List<string>())
+                            foreach (string proxyAddress in proxyInfo.ListOfProxy ?? new List<string>())
                             {
-                                if (!string.IsNullOrWhiteSpace(pro))
+                                if (!string.IsNullOrWhiteSpace(proxyAddress))
                                 {
                                     // Set only when the proxy's error response passes the NTLM
                                     // check. The two authenticated attempts below run only in that
@@ -220,8 +219,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
 
                                     try
                                     {
-                                        LOG.Warn($"Retrieved Address = {address} Proxy =  {pro}");
-                                        webResponse = CreateWebRequest(address, pro);
+                                        LOG.Warn($"Retrieved Address = {address} Proxy =  {proxyAddress}");
+                                        webResponse = CreateWebRequest(address, proxyAddress);
 
                                         if (webResponse != null)
                                         {
@@ -258,14 +257,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
                                         {
                                             // Some failures arrive wrapped, so the inner
                                             // WebException's response is inspected the same way.
-                                            if (exception.InnerException is WebException)
+                                            if (exception.InnerException is WebException innerWebException)
                                             {
-                                                WebException webExcep = (WebException)exception.InnerException;
-                                                HttpWebResponse httpWebResp = (HttpWebResponse)webExcep.Response;
-                                                if (webExcep.Response != null)
+                                                HttpWebResponse httpWebResp = (HttpWebResponse)innerWebException.Response;
+                                                if (innerWebException.Response != null)
                                                 {
                                                     checkIfProxyNeedAuth = Proxy.CheckValidNTMLAuthProxyProtocol(httpWebResp);
-                                                    webExcep.Response.Close();
+                                                    innerWebException.Response.Close();
                                                 }
                                             }
 
@@ -286,20 +284,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
                                             LOG.Warn("User Auth Proxy: Enabled");
                                             try
                                             {
-                                                SafeTokenHandle safeTokenHandle;
-                                                uint dwSessionId = 0;
-
                                                 // The token is taken from the active console
                                                 // session, so the proxy sees the signed-in user
                                                 // rather than the service account. WTSQueryUserToken
                                                 // succeeds only for callers holding the privilege
                                                 // Windows requires for it, which is normally a
                                                 // LocalSystem service.
-                                                dwSessionId = InteractiveProcess.GetActiveSessionId();
+                                                uint dwSessionId = InteractiveProcess.GetActiveSessionId();
 
                                                 LOG.Warn($"GetSid() dwSessionId = {dwSessionId}");
 
-                                                bool returnValue = WTSQueryUserToken(dwSessionId, out safeTokenHandle);
+                                                bool returnValue = WTSQueryUserToken(dwSessionId, out SafeTokenHandle safeTokenHandle);
 
                                                 LOG.Warn($"Logon User Token called.");
 
@@ -332,8 +327,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
 
                                                                 try
                                                                 {
-                                                                    LOG.Warn($"Retrieved Address = {address} Proxy =  {pro}");
-                                                                    webResponse = CreateWebRequest(address, pro, true);
+                                                                    LOG.Warn($"Retrieved Address = {address} Proxy =  {proxyAddress}");
+                                                                    webResponse = CreateWebRequest(address, proxyAddress, true);
                                                                 }
                                                                 catch (WebException webException)
                                                                 {
@@ -382,8 +377,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
                                             LOG.Warn("Computer Auth Proxy: Enabled");
                                             try
                                             {
-                                                LOG.Warn($"Retrieved Address = {address} Proxy =  {pro}");
-                                                webResponse = CreateWebRequest(address, pro, true);
+                                                LOG.Warn($"Retrieved Address = {address} Proxy =  {proxyAddress}");
+                                                webResponse = CreateWebRequest(address, proxyAddress, true);
 
                                                 if (webResponse != null)
                                                 {
@@ -469,16 +464,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
                 var webRequest = WebRequest.Create(address);
                 if (sProxy != null)
                 {
-                    WebProxy webProxy = null;
-
-                    webProxy = new WebProxy(sProxy);
+                    WebProxy webProxy = new WebProxy(sProxy);
                     // Forces local addresses through the proxy too.
                     webProxy.BypassProxyOnLocal = false;
 
                     if (bAuth)
                     {
                         webProxy.UseDefaultCredentials = true;
-                        webProxy.Credentials = CredentialCache.DefaultCredentials; ;
+                        webProxy.Credentials = CredentialCache.DefaultCredentials;
                     }
                     webRequest.Proxy = webProxy;
                 }
