@@ -105,11 +105,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
                     }
                 }
             }
-            catch (Exception warn)
+            catch (Exception error)
             {
                 // Any failure here falls through to the counter reset and returns false, so no
                 // further postponement happens.
-                LOG.Info($"Error while Schedule Core NextTime : '{dateTime}'.Error : {warn}");
+                LOG.Info($"Error while Schedule Core NextTime : '{dateTime}'.Error : {error}");
             }
 
             //Reset Total Retry Attempt counter
@@ -164,11 +164,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
                         if (sampleFiles != null && sampleFiles.Length > 0)
                         {
                             //Select Latest File after Ordering on LastWriteTime
-                            var latestsampleCSV = sampleFiles.OrderBy(item => item.LastWriteTime)?.LastOrDefault();
+                            var latestSampleCsv = sampleFiles.OrderBy(item => item.LastWriteTime)?.LastOrDefault();
 
                             // Splitting on both CR and LF with empty entries removed handles CRLF
                             // or bare LF endings and skips blank lines.
-                            var fileLines = FileSystemUtils.ReadLineWithPermission(latestsampleCSV)?.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries) ?? new string[] { };
+                            var fileLines = FileSystemUtils.ReadLineWithPermission(latestSampleCsv)?.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries) ?? new string[] { };
                             var cpuValues = CpuDataSet(fileLines);
 
                             if (cpuValues != null && cpuValues.Count() > 0)
@@ -223,7 +223,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
                     var cpuPoints = 5;
 
                     // Lines are walked from the end so the newest samples are collected first.
-                    for (int count = fileLines.Length - 1; count >= 0; count--)
+                    for (int lineIndex = fileLines.Length - 1; lineIndex >= 0; lineIndex--)
                     {
                         //Break on Collection of Expected cpu points
                         if (cpuPoints == dataCollection.Count)
@@ -232,13 +232,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
                         }
 
                         //Read Cpu value from current line and Add in collection
-                        var properties = fileLines[count]?.Split(@",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                        var fields = fileLines[lineIndex]?.Split(@",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 
-                        double cpuValue;
                         // Only rows with at most four fields whose first field parses as a number
                         // are used; other lines, such as a header, are skipped without counting
                         // toward the five.
-                        if (properties != null && properties.Length <= 4 && double.TryParse(properties[0], out cpuValue))
+                        if (fields != null && fields.Length <= 4 && double.TryParse(fields[0], out double cpuValue))
                         {
                             dataCollection.Add(cpuValue);
                         }
