@@ -247,14 +247,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Properties
                 }
                 catch (Exception)
                 {
-                    string ProcessId = Process.GetCurrentProcess().Id.ToString();
+                    string processId = Process.GetCurrentProcess().Id.ToString();
 
-                    var srchr = new ManagementObjectSearcher("SELECT ExecutablePath, ProcessID FROM Win32_Process WHERE ProcessID = " + ProcessId);
+                    var searcher = new ManagementObjectSearcher("SELECT ExecutablePath, ProcessID FROM Win32_Process WHERE ProcessID = " + processId);
 
                     // The query filters on a single ProcessID, so at most one row is expected. If
                     // WMI returns nothing, fileName stays "Unknown" and GetDirectoryName returns
                     // an empty string.
-                    foreach (var item in srchr.Get())
+                    foreach (var item in searcher.Get())
                     {
                         fileName = item["ExecutablePath"].ToString();
                     }
@@ -562,14 +562,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Properties
                 // string.Format with no arguments still parses the text for braces, and it would
                 // throw if the path contained one. The second piece starts with a backslash, which
                 // is why plain concatenation is used here instead of Path.Combine.
-                string regPath = string.Format(_ProgramDataPath + _MRUFolderPath);
+                string mruFolderPath = string.Format(_ProgramDataPath + _MRUFolderPath);
                 // This getter creates the folder on every call if it is missing, so reading the
                 // property has a side effect on disk.
-                if (!FileSystemUtils.DirectoryExist(regPath))
+                if (!FileSystemUtils.DirectoryExist(mruFolderPath))
                 {
-                    FileSystemUtils.CreateDirectory(regPath);
+                    FileSystemUtils.CreateDirectory(mruFolderPath);
                 }
-                return regPath;
+                return mruFolderPath;
             }
         }
         /// <summary>
