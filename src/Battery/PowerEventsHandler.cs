@@ -26,11 +26,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Battery
         /// Seeded from the live power state when the type is first used, so the first change event
         /// compares against that state.
         /// </summary>
-        private static string _powerModeChangedLasted = GetCurrentPowerModeStatus();
-        private static bool _isByEventHandler = false;
+        private static string _lastPowerMode = GetCurrentPowerModeStatus();
+        private static bool _isStatusChangePending = false;
         public PowerEventsHandler()
         {
-            var registrar = new SystemPowerEventsRegister(this);
+            new SystemPowerEventsRegister(this);
         }
         public void OnPowerChange(object s, PowerModeChangedEventArgs e)
         {
@@ -39,51 +39,51 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Battery
                 case PowerModes.StatusChange:
                     // Only sets a flag; the transition is worked out later when
                     // GetBatteryPowerStatus is called.
-                    _isByEventHandler = true;
+                    _isStatusChangePending = true;
                     break;
             }
         }
         public int GetBatteryPowerStatus()
         {
 
-            int _trigger = 0;
-            if (_isByEventHandler)
+            int trigger;
+            if (_isStatusChangePending)
             {
-                _trigger = GenerateBatteryObjectByEventHandle();
+                trigger = GenerateBatteryObjectByEventHandle();
             }
             else
             {
-                _trigger = (int) EventTriggerStatus.TIME_SCHEDULE;
+                trigger = (int) EventTriggerStatus.TIME_SCHEDULE;
             }
-            return _trigger;
+            return trigger;
         }
-        public static int EnumTypeToInt<T>(T _type)
+        public static int EnumTypeToInt<T>(T value)
         {
-            return (int) Enum.Parse(typeof(T), _type.ToString());
+            return (int) Enum.Parse(typeof(T), value.ToString());
         }
-        public static T EnumIntToType<T>(int _type)
+        public static T EnumIntToType<T>(int value)
         {
-            return (T) Enum.Parse(typeof(T), _type.ToString());
+            return (T) Enum.Parse(typeof(T), value.ToString());
         }
         private static int GenerateBatteryObjectByEventHandle()
         {
-            string _currentPowerStatus = GetCurrentPowerModeStatus();
-            int _trigger = (int) EventTriggerStatus.TIME_SCHEDULE;
+            string currentPowerStatus = GetCurrentPowerModeStatus();
+            int trigger = (int) EventTriggerStatus.TIME_SCHEDULE;
             // Only a switch of the source is reported as a transition; a status change with no
             // switch, such as a battery percentage update, stays TIME_SCHEDULE.
-            if (_currentPowerStatus.Equals(_AC) && _powerModeChangedLasted.Equals(_DC))
+            if (currentPowerStatus.Equals(_AC) && _lastPowerMode.Equals(_DC))
             {
-                _trigger = (int)EventTriggerStatus.DC_TO_AC;
-                _powerModeChangedLasted = _AC;
+                trigger = (int)EventTriggerStatus.DC_TO_AC;
+                _lastPowerMode = _AC;
             }
-            else if (_currentPowerStatus.Equals(_DC) && _powerModeChangedLasted.Equals(_AC))
+            else if (currentPowerStatus.Equals(_DC) && _lastPowerMode.Equals(_AC))
             {
-                _trigger = (int) EventTriggerStatus.AC_TO_DC;
-                _powerModeChangedLasted = _DC;
+                trigger = (int) EventTriggerStatus.AC_TO_DC;
+                _lastPowerMode = _DC;
             }
             // Cleared so the next call without a new event falls back to TIME_SCHEDULE.
-            _isByEventHandler = false;
-            return _trigger;
+            _isStatusChangePending = false;
+            return trigger;
         }
         private static string GetCurrentPowerModeStatus()
         {
@@ -96,13 +96,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Battery
         }
         private static bool ACPowerPluggedIn()
         {
-            SystemPowerStatus pwr = new SystemPowerStatus();
             // get the System Power Status...
-            GetSystemPowerStatus(out pwr);
+            GetSystemPowerStatus(out SystemPowerStatus powerStatus);
 
             // The return value of GetSystemPowerStatus is not checked; unknown line status counts
             // as not plugged in, i.e. DC.
-            if (pwr.LineStatus == ACLineStatus.Online)
+            if (powerStatus.LineStatus == ACLineStatus.Online)
             {
                 return true;
             }
@@ -110,11 +109,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Battery
         }
         private int BatteryCharge()
         {
-            SystemPowerStatus pwr = new SystemPowerStatus();
             // get the System Power Status...
-            GetSystemPowerStatus(out pwr);
+            GetSystemPowerStatus(out SystemPowerStatus powerStatus);
 
-            return pwr.BatteryLifePercent;
+            return powerStatus.BatteryLifePercent;
         }
     }
 
