@@ -48,10 +48,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Battery
                 
                 // The root name and namespace must match the XmlRoot attribute on BatteryCaslInfo,
                 // or deserialisation throws and null is returned.
-                BatteryCaslInfo i = (BatteryCaslInfo)serializer.Deserialize(reader);
+                BatteryCaslInfo batteryCaslInfo = (BatteryCaslInfo)serializer.Deserialize(reader);
 
                 reader.Close();
-                return i;
+                return batteryCaslInfo;
             }
             catch (Exception)
             {

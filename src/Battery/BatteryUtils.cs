@@ -176,19 +176,19 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Battery
             string result = null;
             try
             {
-                string cellVoltag1 = _casl._batteryInfo.getCurrentData().CellVoltage1;
-                string cellVoltag2 = _casl._batteryInfo.getCurrentData().CellVoltage2;
-                string cellVoltag3 = _casl._batteryInfo.getCurrentData().CellVoltage3;
-                string cellVoltag4 = _casl._batteryInfo.getCurrentData().CellVoltage4;
+                string cellVoltage1 = _casl._batteryInfo.getCurrentData().CellVoltage1;
+                string cellVoltage2 = _casl._batteryInfo.getCurrentData().CellVoltage2;
+                string cellVoltage3 = _casl._batteryInfo.getCurrentData().CellVoltage3;
+                string cellVoltage4 = _casl._batteryInfo.getCurrentData().CellVoltage4;
                 // Null only when all four cells are empty; otherwise empty cells stay as blank
                 // fields, e.g. "3800,3810,," keeps four comma-separated positions.
-                if (String.IsNullOrEmpty(cellVoltag1) && String.IsNullOrEmpty(cellVoltag2) && String.IsNullOrEmpty(cellVoltag3) && String.IsNullOrEmpty(cellVoltag4))
+                if (String.IsNullOrEmpty(cellVoltage1) && String.IsNullOrEmpty(cellVoltage2) && String.IsNullOrEmpty(cellVoltage3) && String.IsNullOrEmpty(cellVoltage4))
                 {
                     result = null;
                 }
                 else
                 {
-                    result = cellVoltag1 + "," + cellVoltag2 + "," + cellVoltag3 + "," + cellVoltag4;
+                    result = cellVoltage1 + "," + cellVoltage2 + "," + cellVoltage3 + "," + cellVoltage4;
                 }
             }
             catch (Exception)
@@ -453,9 +453,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Battery
         {
             // No try/catch here, unlike the other getters, so a WMI or conversion failure reaches
             // the caller; GetWMIBatteryRuntimeToEmpty catches it.
-            string isDischarging = WmiUtils.GetSingleWmiValue<string>("root\\wmi:BatteryStatus", "Discharging");
+            string dischargingValue = WmiUtils.GetSingleWmiValue<string>("root\\wmi:BatteryStatus", "Discharging");
             bool isCharging = Convert.ToBoolean(WmiUtils.GetSingleWmiValue<string>("root\\wmi:BatteryStatus", "Charging"));
-            bool discharging = Convert.ToBoolean(isDischarging);
+            bool discharging = Convert.ToBoolean(dischargingValue);
 
             ChargeState result;
             // Charging and discharging both set, or both clear, falls into ON_AC_NOT_CHARGING.
@@ -525,11 +525,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Battery
         /// Presence test only: the row counts as available when the query does not throw, whatever
         /// its value.
         /// </summary>
-        private bool IsBatteryAvaliableWmi(string _table, string _column)
+        private bool IsBatteryAvaliableWmi(string table, string column)
         {
             try
             {
-                WmiUtils.GetSingleWmiValue<string>(_table, _column);
+                WmiUtils.GetSingleWmiValue<string>(table, column);
                 return true;
             }
             catch (Exception)
