@@ -111,14 +111,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Graphic
 
                 if (_thresholdInDays > 0)
                 {
-                    var deltaRecordTime = workingStatusInfo.RecordTime;
+                    var recordTime = workingStatusInfo.RecordTime;
                     // Local time is used, so RecordTime is expected to be local time as well.
                     var nowTime = DateTime.Now;
                     var thresholdDatetime = nowTime.AddDays(-_thresholdInDays);
-                    if (deltaRecordTime <= thresholdDatetime)
+                    if (recordTime <= thresholdDatetime)
                     {
-                        returnObj = true;
-                        return returnObj;
+                        return true;
                     }
                 }
                 returnObj = this.Handler.ProcessInformation(request);
