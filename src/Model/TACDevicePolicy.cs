@@ -2,6 +2,7 @@ using System;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Enums;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Helper;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Json;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Enums.DevicePolicyEnums;
@@ -62,21 +63,21 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Model
         /// PreExpirationDate Date and Time
         /// </summary>
         [JsonProperty("PolicyPreExpDate")]
-        [JsonConverter(typeof(TouchpointAnalyticsClientDateTimeConverter), "yyyyMMddTHHmmss")]
+        [JsonConverter(typeof(TouchpointAnalyticsClientDateTimeConverter), TouchpointAnalyticsClientConstants.TACDevicePolicyDateFormat)]
         public DateTime? PolicyPreExpDate { get; set; }
 
         /// <summary>
         /// Expiration Date and Time
         /// </summary>
         [JsonProperty("PolicyExpDate")]
-        [JsonConverter(typeof(TouchpointAnalyticsClientDateTimeConverter), "yyyyMMddTHHmmss")]
+        [JsonConverter(typeof(TouchpointAnalyticsClientDateTimeConverter), TouchpointAnalyticsClientConstants.TACDevicePolicyDateFormat)]
         public DateTime? PolicyExpDate { get; set; }
 
         /// <summary>
         ///  GracePeriod Date and Time
         /// </summary>
         [JsonProperty("PolicyGraceExpDate")]
-        [JsonConverter(typeof(TouchpointAnalyticsClientDateTimeConverter), "yyyyMMddTHHmmss")]
+        [JsonConverter(typeof(TouchpointAnalyticsClientDateTimeConverter), TouchpointAnalyticsClientConstants.TACDevicePolicyDateFormat)]
         public DateTime? PolicyGraceExpDate { get; set; }
 
         /// <summary>
@@ -96,7 +97,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Model
         /// Date Time
         /// </summary>
         [JsonProperty("DateTime")]
-        [JsonConverter(typeof(TouchpointAnalyticsClientDateTimeConverter), "yyyyMMddTHHmmss")]
+        [JsonConverter(typeof(TouchpointAnalyticsClientDateTimeConverter), TouchpointAnalyticsClientConstants.TACDevicePolicyDateFormat)]
         public DateTime DateTime { get; set; } = DateTime.Now;
         #endregion
 
