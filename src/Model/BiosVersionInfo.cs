@@ -58,8 +58,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Model
                 if (fileInfo.Exists)
                 {
                     string data = FileSystemUtils.ReadLine(fileInfo.FullName);
-                    string jsonData = string.Empty;
-                    jsonData = CryptoUtils.DecryptString(data);
+                    string jsonData = CryptoUtils.DecryptString(data);
                     // Can return null if the decrypted text is the JSON literal null.
                     biosVersionInfo = JsonConvert.DeserializeObject<BiosVersionInfo>(jsonData);
                 }
@@ -85,8 +84,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Model
                 // practice.
                 if (!string.IsNullOrEmpty(jsonData))
                 {
-                    string encryptedJsonData = string.Empty;
-                    encryptedJsonData = CryptoUtils.EncryptString(jsonData);
+                    string encryptedJsonData = CryptoUtils.EncryptString(jsonData);
                     return FileSystemUtils.WriteLine(new FileInfo(Path.Combine(TouchpointAnalyticsClientConstants.CommonDataFolderPath, "Provider Data", "HPBiosSensors", "HpBiosSensor.json")), encryptedJsonData);
                 }
                 return false;
