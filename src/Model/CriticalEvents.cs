@@ -38,11 +38,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Model
             RecordTime = loggingEvent.TimeStamp;
         }
 
-        private void SetProviderName(string loggerProvider)
+        private void SetProviderName(string loggerName)
         {
             // Keeps the last dotted segment, e.g. "A.B.Disk" gives "Disk"; throws when the logger
             // name is null.
-            ProviderName = loggerProvider.Split(".".ToCharArray(),StringSplitOptions.RemoveEmptyEntries).LastOrDefault();
+            ProviderName = loggerName.Split(".".ToCharArray(),StringSplitOptions.RemoveEmptyEntries).LastOrDefault();
         }
 
         private void SetEventLogEntryType(Level eventlevel)
