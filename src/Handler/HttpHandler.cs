@@ -211,7 +211,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
                                     // Set only when the proxy's error response passes the NTLM
                                     // check. The two authenticated attempts below run only in that
                                     // case.
-                                    bool checkIfProxyNeedAuth = false;
+                                    bool proxyNeedsAuth = false;
 
                                     #region === Check if proxy is without authentication ===
 
@@ -243,7 +243,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
                                         HttpWebResponse httpWebResp = (HttpWebResponse)webException.Response;
                                         if (webException.Response != null)
                                         {
-                                            checkIfProxyNeedAuth = Proxy.CheckValidNTMLAuthProxyProtocol(httpWebResp);
+                                            proxyNeedsAuth = Proxy.CheckValidNTMLAuthProxyProtocol(httpWebResp);
                                             // Closed so the error response does not hold its connection.
                                             webException.Response.Close();
                                         }
@@ -262,7 +262,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
                                                 HttpWebResponse httpWebResp = (HttpWebResponse)innerWebException.Response;
                                                 if (innerWebException.Response != null)
                                                 {
-                                                    checkIfProxyNeedAuth = Proxy.CheckValidNTMLAuthProxyProtocol(httpWebResp);
+                                                    proxyNeedsAuth = Proxy.CheckValidNTMLAuthProxyProtocol(httpWebResp);
                                                     innerWebException.Response.Close();
                                                 }
                                             }
@@ -272,11 +272,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
 
                                         LOG.Warn(message);
                                     }
-                                    LOG.Warn($"Use Auth Proxy: {checkIfProxyNeedAuth}");
+                                    LOG.Warn($"Use Auth Proxy: {proxyNeedsAuth}");
 
                                     #endregion
 
-                                    if (checkIfProxyNeedAuth)
+                                    if (proxyNeedsAuth)
                                     {
                                         #region === Check User Authenticated Proxy ===
                                         if (Proxy.IsEnableUserAuthProxy())
@@ -300,8 +300,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
 
                                                 if (returnValue == false)
                                                 {
-                                                    int exceptionCode = Marshal.GetLastWin32Error();
-                                                    LOG.Warn($"Logon User Token failed with error code : {exceptionCode}");
+                                                    int errorCode = Marshal.GetLastWin32Error();
+                                                    LOG.Warn($"Logon User Token failed with error code : {errorCode}");
 
                                                 }
                                                 else
