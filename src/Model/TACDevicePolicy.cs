@@ -2,7 +2,6 @@ using System;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Enums;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Helper;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Json;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Enums.DevicePolicyEnums;
@@ -63,21 +62,21 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Model
         /// PreExpirationDate Date and Time
         /// </summary>
         [JsonProperty("PolicyPreExpDate")]
-        [JsonConverter(typeof(TouchpointAnalyticsClientDateTimeConverter), TouchpointAnalyticsClientConstants.TACDevicePolicyDateFormat)]
+        [JsonConverter(typeof(TouchpointAnalyticsClientDateTimeConverter), "yyyyMMddTHHmmss")]
         public DateTime? PolicyPreExpDate { get; set; }
 
         /// <summary>
         /// Expiration Date and Time
         /// </summary>
         [JsonProperty("PolicyExpDate")]
-        [JsonConverter(typeof(TouchpointAnalyticsClientDateTimeConverter), TouchpointAnalyticsClientConstants.TACDevicePolicyDateFormat)]
+        [JsonConverter(typeof(TouchpointAnalyticsClientDateTimeConverter), "yyyyMMddTHHmmss")]
         public DateTime? PolicyExpDate { get; set; }
 
         /// <summary>
         ///  GracePeriod Date and Time
         /// </summary>
         [JsonProperty("PolicyGraceExpDate")]
-        [JsonConverter(typeof(TouchpointAnalyticsClientDateTimeConverter), TouchpointAnalyticsClientConstants.TACDevicePolicyDateFormat)]
+        [JsonConverter(typeof(TouchpointAnalyticsClientDateTimeConverter), "yyyyMMddTHHmmss")]
         public DateTime? PolicyGraceExpDate { get; set; }
 
         /// <summary>
@@ -97,7 +96,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Model
         /// Date Time
         /// </summary>
         [JsonProperty("DateTime")]
-        [JsonConverter(typeof(TouchpointAnalyticsClientDateTimeConverter), TouchpointAnalyticsClientConstants.TACDevicePolicyDateFormat)]
+        [JsonConverter(typeof(TouchpointAnalyticsClientDateTimeConverter), "yyyyMMddTHHmmss")]
         public DateTime DateTime { get; set; } = DateTime.Now;
         #endregion
 
